@@ -11,7 +11,7 @@ namespace Moonmail2
     /// A turn-based duel between two teams of carriers on destructible terrain.
     /// </summary>
     [DisallowMultipleComponent]
-    public sealed class MM2Duel : MonoBehaviour
+    public sealed class MM2Duel : MonoBehaviour, IMM2RemoteDuel
     {
         // === Saved match against a friend ====================================
 
@@ -1599,10 +1599,10 @@ namespace Moonmail2
                 throw new ArgumentOutOfRangeException("Unavailable carrier leader.");
             // With no crew chosen, each leader gets a fixed partner that depends on the leader.
             CarrierKind[] a = selectedCrews == null
-                ? new[] { left, left == CarrierKind.Tuck ? CarrierKind.Pi : CarrierKind.Jie }
+                ? new[] { left, left == CarrierKind.Tuck ? CarrierKind.Post : CarrierKind.Tuck }
                 : selectedCrews[0];
             CarrierKind[] b = selectedCrews == null
-                ? new[] { right, right == CarrierKind.Zip ? CarrierKind.Post : CarrierKind.Cargo }
+                ? new[] { right, right == CarrierKind.Zip ? CarrierKind.Post : CarrierKind.Zip }
                 : selectedCrews[1];
             ValidateCrew(a, "teamA"); ValidateCrew(b, "teamB");
             // Unit order is team A's two carriers, then team B's.
@@ -2300,6 +2300,10 @@ namespace Moonmail2
             powers[ActivePlayer] = aim.power;
             dragSpeeds[ActivePlayer] = aim.speed;
         }
+        AimSnapshot IMM2RemoteDuel.CaptureAim() { return CaptureAim(); }
+        void IMM2RemoteDuel.RestoreAim(AimSnapshot aim) { RestoreAim(aim); }
+        void IMM2RemoteDuel.MoveActive(float distance) { MoveScreen(distance); }
+        void IMM2RemoteDuel.Rematch() { var menu = GetComponent<MM2Menu>(); if (menu == null || !menu.RematchNewArena()) StartDuel(LeftKind, RightKind); }
 
         public void MoveActive(float direction)
         {

@@ -119,7 +119,7 @@ namespace Moonmail2
             if (!string.IsNullOrEmpty(parsed.UserInfo) || !string.IsNullOrEmpty(parsed.Query)
                 || !string.IsNullOrEmpty(parsed.Fragment) || (parsed.AbsolutePath != "/" && parsed.AbsolutePath.Length > 0))
             { error = "The saved-match service address must be a bare origin."; return false; }
-            if (parsed.Host.Contains("REPLACE-WITH"))
+            if (parsed.Host.IndexOf("REPLACE-WITH", StringComparison.OrdinalIgnoreCase) >= 0)
             { error = "Saved matches aren't set up in this build (placeholder address)."; return false; }
             uri = parsed;
             return true;

@@ -75,10 +75,10 @@ namespace Moonmail2
 
         static bool MenuReady(MM2Menu m)
         {
-            // Ready means open on Home or Online and not in, or about to start, a multiplayer
+            // Ready means open on Main or Online and not in, or about to start, a multiplayer
             // game.
             if (m == null || !m.IsOpen) return false;
-            if (m.Current != MM2Menu.Page.Home && m.Current != MM2Menu.Page.Online) return false;
+            if (m.Current != MM2Menu.Page.Main && m.Current != MM2Menu.Page.Online) return false;
             var online = m.Online;
             return online == null || (!online.MatchReady && !(online.Connected && online.Players > 1));
         }
@@ -98,9 +98,6 @@ namespace Moonmail2
             switch (phase)
             {
                 case MM2FriendPlay.Phase.Ready: return localTurnOpen ? TapRoute.Open : TapRoute.Hold;
-                case MM2FriendPlay.Phase.ChoosingSide:
-                case MM2FriendPlay.Phase.Drawing:
-                case MM2FriendPlay.Phase.NeedsUpdate: return TapRoute.Open;
                 default: return TapRoute.Hold;
             }
         }

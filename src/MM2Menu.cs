@@ -3022,6 +3022,38 @@ namespace Moonmail2
             return StartCrewMatch(lastCrewA, lastCrewB, lastCrewArena, lastCrewTerrain);
         }
 
+        /// <summary>
+        /// The R-key rematch of an offline crew match, on another cell (Layout Test keeps its
+        /// cell). False leaves the duel to restart the same leaders.
+        /// </summary>
+        public bool RematchNewArena()
+        {
+            if (!CrewMatchActive || lastCrewA == null || onlineMatch) return false;
+            if (MM2LayoutLab.ActiveForMatch) return RematchCrew();
+            LastRematchFrom = MM2RematchRotation.Key(lastCrewArena, lastCrewTerrain);
+            var cells = RematchCells();
+            LastRematchOffered = cells.FindAll((c) => MM2RematchRotation.Key(c.Key, c.Value) != LastRematchFrom
+                && !rematchRecent.Contains(MM2RematchRotation.Key(c.Key, c.Value))).Count;
+            int before = duel.MatchId;
+            for (int attempt = 1; attempt <= MaxRematchAttempts; attempt++)
+            {
+                KeyValuePair<string, MM2TerrainKind> cell;
+                int tier;
+                if (!MM2RematchRotation.Pick(cells, LastRematchFrom, rematchRecent, menuRandom, out cell, out tier)) return false;
+                if (StartCrewMatch(lastCrewA, lastCrewB, cell.Key, cell.Value))
+                {
+                    RematchStarted(before, attempt, tier);
+                    RematchRotations++;
+                    // The last three cells left are kept out of the next picks.
+                    rematchRecent.Add(LastRematchFrom);
+                    if (rematchRecent.Count > 3) rematchRecent.RemoveAt(0);
+                    return true;
+                }
+                cells.Remove(cell);
+            }
+            return false;
+        }
+
         // === Online rooms ==================================================
         public void OpenOnline()
         {

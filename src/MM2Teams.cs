@@ -31,6 +31,7 @@ namespace Moonmail2
         public bool Alive(int unit) { Validate(unit); return alive[unit]; }
         public void KnockOut(int unit) { Validate(unit); alive[unit] = false; }
         public int Living(int side) { if (side < 0 || side > 1) throw new ArgumentOutOfRangeException(nameof(side)); int count = 0; for (int i = side * Size; i < (side + 1) * Size; i++) if (alive[i]) count++; return count; }
+        public const int DrawWinner = -2;
         /// <summary>
         /// -1 while both sides live, 0 or 1 for the winning side, and -2 when both sides are wiped
         /// out.
