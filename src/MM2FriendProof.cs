@@ -495,6 +495,8 @@ namespace Moonmail2
                 if (report.complete) yield break;
             }
             yield return Notify();
+            // Notify's Your Matches page leaves the open match; go back into it.
+            if (!play.Attached) menu.OpenFriendMatch(report.matchId);
             yield return Play(false);
         }
 

@@ -34,6 +34,15 @@ namespace Moonmail2
             Line(ref y, aim);
             if (duel.NetworkWaiting) Line(ref y, "Waiting for the other side");
             if (duel.NetworkEndReason.Length > 0) Line(ref y, duel.NetworkEndReason);
+            // A finished shared match offers its rematch here; the menu decides how it is asked for.
+            else if (duel.IsFinished && duel.IsNetworkMatch)
+            {
+                MM2Menu menu = GetComponent<MM2Menu>();
+                if (menu != null && GUI.Button(new Rect(Console.x, y, 160f, 32f), "Rematch", style)) menu.RematchOnline();
+                string note = menu != null && menu.Online != null && menu.Online.RematchStatus.Length > 0
+                    && !duel.IsFriendMatch ? menu.Online.RematchStatus : MM2MatchResult.OnlineRematchNote;
+                GUI.Label(new Rect(Console.x + 172f, y + 5f, 400f, 22f), note, style);
+            }
             Rect view = duel.ArenaCamera != null ? duel.ArenaCamera.pixelRect : new Rect(0f, 0f, Screen.width, Screen.height);
             var layout = new MM2CarrierOverlay.Layout
             {

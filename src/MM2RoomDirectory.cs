@@ -163,5 +163,22 @@ namespace Moonmail2
             string code = MM2OnlineCode.Normalize(normalizedCode);
             return code == null ? null : MM2FriendConfig.PublicLinkOrigin + "/r/" + code;
         }
+
+        // An opened room link joins that room through the menu (MM2Menu.OpenInvite).
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Listen()
+        {
+            Application.deepLinkActivated -= Open;
+            Application.deepLinkActivated += Open;
+        }
+
+        static void Open(string url)
+        {
+            string prefix = MM2FriendConfig.PublicLinkOrigin + "/r/";
+            if (url == null || !url.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return;
+            string code = MM2OnlineCode.Normalize(url.Substring(prefix.Length).Split('?', '#')[0].TrimEnd('/'));
+            MM2Menu menu = UnityEngine.Object.FindFirstObjectByType<MM2Menu>();
+            if (code != null && menu != null) menu.OpenInvite(code);
+        }
     }
 }

@@ -141,8 +141,9 @@ namespace Moonmail2
 
         public static readonly string[] Cells = { "lunar-turquoise--ridge", "lunar-turquoise--standard", "lunar-silica--barricades" };
 
-        // Diagnostics ship in test builds, the ones that talk to a local service.
-        public static bool DiagnosticsAvailable { get { return MM2FriendConfig.TestBuild; } }
+        // Diagnostics ship in test builds, the ones that talk to a local service; TestBuild reads
+        // the baked address, which is known only once the config has resolved.
+        public static bool DiagnosticsAvailable { get { MM2FriendConfig.TryGetBase(out _, out _); return MM2FriendConfig.TestBuild; } }
 
         public static bool Enabled { get; private set; }
         public static MM2LabOption Option { get; private set; }

@@ -42,6 +42,8 @@ static class Program
         }) { IsBackground = true };
 
         EngineHost.Boot(Assembly.Load("Moonmail2"), data, width, height);
+        // One frame first, so the first command finds the start's screen drawn.
+        EngineHost.Frame();
         reader.Start();
         while (!EngineHost.HasQuit)
         {

@@ -33,6 +33,8 @@ namespace Moonmail2.Server
             public int Seat = -1;
             public bool Ready;
             public int Done;
+            // The saved-match player a room ticket proved, or null.
+            public string Player;
             public Member(WebSocket socket) { Socket = socket; }
         }
 
@@ -84,7 +86,7 @@ namespace Moonmail2.Server
             bool open = context.Request.Query["open"] != "0";
             using (WebSocket socket = await context.WebSockets.AcceptWebSocketAsync())
             {
-                var member = new Member(socket);
+                var member = new Member(socket) { Player = FriendService.RedeemRoomTicket(context.Request.Query["saved"]) };
                 Task sending = Pump(member);
                 lock (gate)
                 {
@@ -182,8 +184,7 @@ namespace Moonmail2.Server
                 ["locked"] = false, ["participants"] = participants, ["owners"] = Ints(room.Owners),
                 ["revision"] = room.Revision, ["canStart"] = players >= 2 && allReady
             };
-            // No saved matches here: every room answers that it plays live.
-            var mode = new JsonObject { ["t"] = "savedmode", ["saved"] = false, ["players"] = players };
+            var mode = new JsonObject { ["t"] = "savedmode", ["saved"] = Saved(room) != null, ["players"] = players };
             Broadcast(room, lobby);
             Broadcast(room, mode);
         }
@@ -291,11 +292,29 @@ namespace Moonmail2.Server
             if (b == null || !MM2CrewSelection.ValidCrew(a) || !MM2CrewSelection.ValidCrew(b)
                 || !Deal(room, avoid, avoid.Length > 0 ? Int(frame, "avoidTerrain", -1) : -1))
             { Send(member, Error("setup", "The room could not deal a match.")); return; }
+            // Two different ticket holders get a saved match instead of a live one.
+            Member[] pair = Saved(room);
+            string match = pair == null ? null : FriendService.CreateRoomMatch(pair[0].Player, pair[1].Player);
+            if (match != null)
+            {
+                room.Open = false;
+                for (int s = 0; s < 2; s++)
+                    Send(pair[s], new JsonObject { ["t"] = "saved", ["match"] = match, ["seat"] = s, ["code"] = room.Code });
+                return;
+            }
             room.CrewA = a.Select(k => (int)k).ToArray();
             room.CrewB = b.Select(k => (int)k).ToArray();
             room.Match = 1;
             room.Open = false;
             Begin(room, false);
+        }
+
+        // Host first, then the guest, when the room is two players who each proved a different saved-match player.
+        static Member[] Saved(Room room)
+        {
+            Member[] pair = room.Seats.Where(m => m != null).ToArray();
+            return pair.Length == 2 && pair[0].Player != null && pair[1].Player != null && pair[0].Player != pair[1].Player
+                ? pair : null;
         }
 
         // A cell every build can play online, other than the one asked to avoid when another exists.
@@ -418,13 +437,14 @@ namespace Moonmail2.Server
         {
             rooms.Remove(room.Code);
             Broadcast(room, new JsonObject { ["t"] = "closed", ["reason"] = reason });
+            // The members hang up themselves once they have read why: a socket closed at once can
+            // reach a game's match before the frame that explains it.
             for (int s = 0; s < Capacity; s++)
             {
                 Member m = room.Seats[s];
                 if (m == null) continue;
                 room.Seats[s] = null;
                 m.Room = null;
-                m.Out.Writer.TryComplete();
             }
         }
 

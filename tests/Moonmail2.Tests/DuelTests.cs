@@ -106,8 +106,97 @@ namespace Moonmail2.Tests
             Assert.Same(duel.gameObject, menu.gameObject);
             Assert.Equal("Uninitialized", duel.Phase);
             Assert.True(duel.MenuOpen && duel.InputBlocked);
-            foreach (string caption in new[] { "Single Player", "Pass and Play", "Online" })
+            // This is a test build (its service address is http://), so diagnostics show Layout Test.
+            Assert.True(MM2FriendConfig.TestBuild && MM2LayoutLab.DiagnosticsAvailable);
+            foreach (string caption in new[] { "Single Player", "Pass and Play", "Online", "Settings", "Layout Test", "Quit" })
                 Assert.NotNull(EngineHost.FindText(caption));
+        }
+
+        [Fact]
+        public void SettingsSetSoundHandAndSpacingAndTheNextStartKeepsThem()
+        {
+            MM2Duel duel = Boot();
+            string data = Application.persistentDataPath;
+            Click("Settings");
+            Click("Off");
+            Click("Left");
+            Click("20%");
+            try
+            {
+                Assert.Equal(0f, AudioListener.volume);
+                Assert.False(MM2Handedness.RightHanded);
+                Assert.False(duel.PreferHumanOnRight);
+                Assert.Equal(MM2SpacingOption.Closer20, MM2Spacing.Selected);
+                Assert.NotNull(EngineHost.FindText("Your team plays from the left."));
+                EngineHost.Boot(typeof(MM2Duel).Assembly, data, 1280, 720);
+                EngineHost.Frames(2);
+                Assert.False(UnityEngine.Object.FindFirstObjectByType<MM2Menu>().SoundOn);
+                Assert.Equal(0f, AudioListener.volume);
+                Assert.False(MM2Handedness.RightHanded);
+            }
+            finally
+            {
+                // Spacing is held in a static, so later tests get Original back.
+                MM2Spacing.TrySelectFromUi(MM2SpacingOption.Original);
+            }
+        }
+
+        [Fact]
+        public void LayoutTestStartsItsSceneWithTheLabCrews()
+        {
+            MM2Duel duel = Boot();
+            var menu = duel.GetComponent<MM2Menu>();
+            Click("Layout Test");
+            Assert.True(menu.LayoutTestOpen);
+            Click("Turquoise · Standard");
+            Click("Start Layout Test");
+            Assert.True(WaitFor(() => duel.Phase == "Ready" && duel.CanAct, 5f), duel.Status);
+            Assert.Equal(MM2Menu.Page.Playing, menu.Current);
+            Assert.True(MM2LayoutLab.ActiveForMatch);
+            Assert.Equal("lunar-turquoise--standard", MM2LayoutLab.AppliedCell);
+            Assert.Equal(new[] { CarrierKind.Post, CarrierKind.Tuck, CarrierKind.Cargo, CarrierKind.Zip },
+                new[] { duel.KindOf(0), duel.KindOf(1), duel.KindOf(2), duel.KindOf(3) });
+        }
+
+        [Fact]
+        public void EscLeavesAMatchForTheMenuAndEscOnTheMenuResumesIt()
+        {
+            MM2Duel duel = StartMatch(true);
+            var menu = duel.GetComponent<MM2Menu>();
+            Hold(KeyCode.Escape, 0.05f);
+            Assert.Equal(MM2Menu.Page.Main, menu.Current);
+            Assert.True(duel.MenuOpen);
+            Assert.NotNull(EngineHost.FindText("Single Player"));
+            Hold(KeyCode.Escape, 0.05f);
+            Assert.Equal(MM2Menu.Page.Playing, menu.Current);
+            Assert.False(duel.MenuOpen);
+            Assert.True(WaitFor(() => duel.CanAct, 2f), duel.Status);
+        }
+
+        [Fact]
+        public void RInAnOfflineMatchRematchesTheCrewsOnANewArena()
+        {
+            MM2Duel duel = StartMatch(true);
+            var menu = duel.GetComponent<MM2Menu>();
+            MM2Scene scene = duel.GetComponent<MM2Scene>();
+            string before = MM2RematchRotation.Key(scene.SelectedArenaId, scene.SelectedTerrain);
+            int match = duel.MatchId;
+            var crews = new[] { duel.KindOf(0), duel.KindOf(1), duel.KindOf(2), duel.KindOf(3) };
+            Hold(KeyCode.R, 0.05f);
+            Assert.True(duel.MatchId > match);
+            Assert.Equal(1, menu.RematchRotations);
+            Assert.NotEqual(before, MM2RematchRotation.Key(scene.SelectedArenaId, scene.SelectedTerrain));
+            Assert.Equal(crews, new[] { duel.KindOf(0), duel.KindOf(1), duel.KindOf(2), duel.KindOf(3) });
+            Assert.True(WaitFor(() => duel.Phase == "Ready" && duel.CanAct, 5f), duel.Status);
+        }
+
+        [Fact]
+        public void QuitClosesTheGame()
+        {
+            Boot();
+            Click("Quit");
+            Assert.True(EngineHost.HasQuit);
+            Assert.Equal(0, EngineHost.ExitCode);
         }
 
         [Fact]
