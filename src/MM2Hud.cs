@@ -43,6 +43,18 @@ namespace Moonmail2
                     && !duel.IsFriendMatch ? menu.Online.RematchStatus : MM2MatchResult.OnlineRematchNote;
                 GUI.Label(new Rect(Console.x + 172f, y + 5f, 400f, 22f), note, style);
             }
+            // Layout Test switches its option in the match, or goes back to its page.
+            MM2Menu lab = MM2LayoutLab.ActiveForMatch ? GetComponent<MM2Menu>() : null;
+            if (lab != null)
+            {
+                float x = Screen.width - 232f, ly = Console.y;
+                foreach (var option in MM2LayoutLab.Options)
+                {
+                    if (GUI.Button(new Rect(x, ly, 220f, 26f), MM2LayoutLab.Label(option), style)) lab.SwitchLayoutTest(option);
+                    ly += 30f;
+                }
+                if (GUI.Button(new Rect(x, ly, 220f, 26f), "Leave Layout Test", style)) lab.ExitLayoutTest();
+            }
             Rect view = duel.ArenaCamera != null ? duel.ArenaCamera.pixelRect : new Rect(0f, 0f, Screen.width, Screen.height);
             var layout = new MM2CarrierOverlay.Layout
             {

@@ -142,7 +142,7 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
-        public void LayoutTestStartsItsSceneWithTheLabCrews()
+        public void LayoutTestStartsItsSceneWithTheLabCrewsAndSwitchesInTheMatch()
         {
             MM2Duel duel = Boot();
             var menu = duel.GetComponent<MM2Menu>();
@@ -156,6 +156,11 @@ namespace Moonmail2.Tests
             Assert.Equal("lunar-turquoise--standard", MM2LayoutLab.AppliedCell);
             Assert.Equal(new[] { CarrierKind.Post, CarrierKind.Tuck, CarrierKind.Cargo, CarrierKind.Zip },
                 new[] { duel.KindOf(0), duel.KindOf(1), duel.KindOf(2), duel.KindOf(3) });
+            // The HUD switches the option in the match and leaves for the Layout Test page.
+            Click("10% closer +30%");
+            Assert.Equal(MM2LabOption.Closer10Plus30, MM2LayoutLab.AppliedOption);
+            Click("Leave Layout Test");
+            Assert.True(menu.OnLayoutTestPage);
         }
 
         [Fact]
