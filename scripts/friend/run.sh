@@ -2,15 +2,18 @@
 # Saved matches between two copies of the game on this machine (jobs 18-31 of shared/gaps/menu.md §8
 # and a rematch): starts the servers stand-in on PORT and headless copies, each with its own --data and
 # --mm2-friend-profile, drives them with the command files beside this script and prints pass/fail.
-# Usage: scripts/friend/run.sh   (env: PORT, OUT, ART)
+# Usage: scripts/friend/run.sh   (env: PORT default 18797, OUT logs default /tmp/friend-run, ART build
+# folder default /tmp/art-friend-scripts). Copies run at the player's default 1280x720, which the few
+# clicks by position assume (the header's Back arrow, the paste field, an empty spot of sky).
 source "$(dirname "$0")/lib.sh"
 rm -rf "$OUT"; mkdir -p "$OUT"
 build; server
 trap 'finish; exit $?' EXIT
 
 link_ids() { grep -ao "$ORIGIN/f/[A-Za-z0-9_-]*" "$OUT/host.log" | awk '!seen[$0]++'; }
-# Text the copy drew or printed (its echoed commands left out).
-seen() { grep -av "^> " "$OUT/$1.log" 2>/dev/null | grep -qF "$2"; }
+# Text the copy drew or printed (its echoed commands left out), after line $3 of its log if given.
+seen() { tail -n +"$((${3:-0} + 1))" "$OUT/$1.log" | grep -av "^> " 2>/dev/null | grep -qF "$2"; }
+at() { wc -l < "$OUT/$1.log"; }
 state() { line "$1" "^MM2FriendPlay.State = " | sed 's/.* = //'; }
 match_id() { line "$1" "^MM2FriendPlay.MatchId = " | sed 's/.* = //; s/"//g'; }
 # Both copies adopted the same terrain hash at every version both reached.
@@ -54,7 +57,8 @@ for how in recap recap skip; do
     a=$(mover); b=$(other "$a")
     send "$a" turn.txt && send "$b" "$how.txt" && send "$a" state.txt && send "$b" state.txt || { ok=0; break; }
 done
-job 25 "turns on both sides with the recap and Skip, same boards" eval '[ $ok = 1 ] && same_boards 4'
+job 25 "turns on both sides with the recap and Skip, same boards" \
+    eval '[ $ok = 1 ] && same_boards 4 && grep -aq "RecapsSkipped = 1" "$OUT/$b.log"'
 
 # Jobs 30-31: the waiting side turns alerts on and waits in the lobby; the other side's turn
 # brings the banner.
@@ -66,14 +70,15 @@ job 31 "the your-turn banner from a live update" eval 'seen "$b" "It'"'"'s your 
 
 # Job 26 from the match, then a rematch.
 send "$b" quit-match.txt && send "$a" won.txt
-job 26a "quit a match from the match" eval 'seen "$b" "You quit ·" && seen "$a" "quit · you won"'
+job 26a "quit a match from the match" eval 'seen "$b" "wins the route" && seen "$a" "wins the route"'
 send "$a" rematch-ask.txt && send "$b" rematch-open.txt CLICK='click "Rematch"' && send "$a" rematch-open.txt CLICK=
 job rematch "a rematch opens the next match on both sides" \
     eval 'NEXT=$(match_id host); [ -n "$NEXT" ] && [ "$NEXT" != "$MATCH" ] && [ "$NEXT" = "$(match_id guest)" ]'
 
 # Job 26 from a row: the host quits the rematch on Your Matches.
+g=$(at guest)
 send host row-quit.txt && send guest won.txt
-job 26b "quit a match from a row" eval 'seen host "You quit the match with" && seen guest "quit · you won"'
+job 26b "quit a match from a row" eval 'seen host "You quit the match with" && seen guest "wins the route" $g'
 
 # Jobs 28-29: the host moves to a new device; the old one starts fresh.
 send host transfer-code.txt
@@ -83,3 +88,10 @@ send host2 transfer-claim.txt CODE="$CODE"
 job 28 "move to another device" eval '[ -n "$CODE" ] && seen host2 "FINISHED · 2"'
 send host revoked.txt
 job 29 "the moved-away device starts fresh" eval 'seen host "Start fresh" && seen host "No saved matches yet"'
+
+# Job 27: the moved host and the guest meet in a room; Start hands them a saved match.
+send host2 room-host.txt
+ALIAS=$(grep -aA1 'label "Your room · 1/4"' "$OUT/host2.log" | tail -1 | grep -o 'label "[^"]*"' | cut -d'"' -f2)
+send guest room-join.txt ALIAS="$ALIAS" && send host2 room-start.txt && send guest room-saved.txt
+job 27 "a saved pair from a room" \
+    eval 'ROOM=$(match_id host2); [ -n "$ROOM" ] && [ "$ROOM" != "$NEXT" ] && [ "$ROOM" = "$(match_id guest)" ]'

@@ -18,7 +18,7 @@ namespace Moonmail2.Tests
             return UnityEngine.Object.FindFirstObjectByType<MM2Duel>();
         }
 
-        static void Click(string text)
+        internal static void Click(string text)
         {
             GuiDraw item = EngineHost.FindText(text);
             Assert.True(item != null, "no \"" + text + "\" on screen");
@@ -38,7 +38,7 @@ namespace Moonmail2.Tests
             EngineHost.Frame();
         }
 
-        static bool WaitFor(Func<bool> done, float seconds)
+        internal static bool WaitFor(Func<bool> done, float seconds)
         {
             float end = Time.realtimeSinceStartup + seconds;
             while (!done() && Time.realtimeSinceStartup < end) EngineHost.Wait(0.05f);

@@ -48,43 +48,24 @@ namespace Moonmail2.Tests
             return guest;
         }
 
-        static void Click(string text)
-        {
-            GuiDraw item = EngineHost.FindText(text);
-            Assert.True(item != null, "no \"" + text + "\" on screen");
-            Vector2 c = item.Rect.center;
-            EngineHost.MouseMove(c.x, c.y);
-            EngineHost.MouseDown(c.x, c.y);
-            EngineHost.Frame();
-            EngineHost.MouseUp(c.x, c.y);
-            EngineHost.Frames(2);
-        }
-
-        static bool WaitFor(Func<bool> done, float seconds)
-        {
-            float end = Time.realtimeSinceStartup + seconds;
-            while (!done() && Time.realtimeSinceStartup < end) EngineHost.Frame();
-            return done();
-        }
-
         // The host's room as the guest's own room list shows it, joined from that row.
         static void JoinFromList(Guest guest, MM2OnlineSession host)
         {
             guest.Directory.Begin();
             MM2OpenRoom row = null;
-            Assert.True(WaitFor(() => (row = (guest.Directory.State == MM2RoomDirectory.Phase.Ready ? guest.Directory.Rooms : null)?
+            Assert.True(DuelTests.WaitFor(() => (row = (guest.Directory.State == MM2RoomDirectory.Phase.Ready ? guest.Directory.Rooms : null)?
                 .FirstOrDefault(r => MM2OnlineCode.Normalize(r.code) == MM2OnlineCode.Normalize(host.YourCode))) != null, 10f),
                 "the room is not listed");
             guest.Session.JoinListedRoom(row.code);
-            Assert.True(WaitFor(() => guest.Session.Connected && !guest.Session.Busy, 10f), guest.Session.Error);
+            Assert.True(DuelTests.WaitFor(() => guest.Session.Connected && !guest.Session.Busy, 10f), guest.Session.Error);
             guest.Directory.End();
         }
 
         static MM2Menu OpenHostRoom(ServerProcess server)
         {
             MM2Menu menu = Boot(server);
-            Click("Online");
-            Assert.True(WaitFor(() => EngineHost.FindText("Your room · 1/4") != null, 10f), menu.Online?.Error);
+            DuelTests.Click("Online");
+            Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Your room · 1/4") != null, 10f), menu.Online?.Error);
             return menu;
         }
 
@@ -243,18 +224,18 @@ namespace Moonmail2.Tests
                 MM2Menu menu = Boot(server);
                 Guest host = AddGuest("Moon Mail host");
                 host.Session.CreateRoom(true);
-                Assert.True(WaitFor(() => host.Session.Connected, 10f), host.Session.Error);
+                Assert.True(DuelTests.WaitFor(() => host.Session.Connected, 10f), host.Session.Error);
 
                 // The room's public link, opened on the main menu, ends in the lobby as seat 1.
                 EngineHost.Link(host.Session.InviteLink);
-                Assert.True(WaitFor(() => EngineHost.FindText("Joined room · 2/4") != null, 10f), menu.Online?.Error);
+                Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Joined room · 2/4") != null, 10f), menu.Online?.Error);
                 Assert.Equal((MM2Menu.Page.Online, 1), (menu.Current, menu.Online.LocalSeat));
 
                 // The host goes; the guest's lobby says why and opens a room of its own.
                 host.Session.LeaveRoom();
-                Assert.True(WaitFor(() => EngineHost.FindText("The room closed (host left).") != null, 10f));
-                Click("Open a room");
-                Assert.True(WaitFor(() => EngineHost.FindText("Your room · 1/4") != null, 10f), menu.Online.Error);
+                Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("The room closed (host left).") != null, 10f));
+                DuelTests.Click("Open a room");
+                Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Your room · 1/4") != null, 10f), menu.Online.Error);
             }
         }
 
@@ -268,19 +249,19 @@ namespace Moonmail2.Tests
                 foreach (Guest g in guests)
                 {
                     g.Session.JoinRoom(menu.Online.YourCode);
-                    Assert.True(WaitFor(() => g.Session.Connected, 10f), g.Session.Error);
+                    Assert.True(DuelTests.WaitFor(() => g.Session.Connected, 10f), g.Session.Error);
                 }
-                Assert.True(WaitFor(() => EngineHost.FindText("Your room · 4/4") != null && menu.Online.CanStart, 10f));
+                Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Your room · 4/4") != null && menu.Online.CanStart, 10f));
                 Assert.Equal(new[] { 0, 1, 2, 3 }, menu.Online.Owners);
 
-                Click("Team 1 + " + menu.Online.Person(2));
+                DuelTests.Click("Team 1 + " + menu.Online.Person(2));
                 int[] moved = { 0, 2, 1, 3 };
-                Assert.True(WaitFor(() => guests.All(g => g.Session.Owners.SequenceEqual(moved)) && menu.Online.Owners.SequenceEqual(moved), 10f));
+                Assert.True(DuelTests.WaitFor(() => guests.All(g => g.Session.Owners.SequenceEqual(moved)) && menu.Online.Owners.SequenceEqual(moved), 10f));
                 Assert.Equal(0, guests[1].Session.LocalSide);
 
-                Assert.True(WaitFor(() => menu.Online.CanStart, 5f));
-                Click("Start");
-                Assert.True(WaitFor(() => menu.Current == MM2Menu.Page.Playing && guests.All(g => g.Session.MatchReady), 10f), menu.Online.Error);
+                Assert.True(DuelTests.WaitFor(() => menu.Online.CanStart, 5f));
+                DuelTests.Click("Start");
+                Assert.True(DuelTests.WaitFor(() => menu.Current == MM2Menu.Page.Playing && guests.All(g => g.Session.MatchReady), 10f), menu.Online.Error);
                 Assert.All(guests, g => Assert.Equal((4, menu.Online.Seed), (g.Session.Players, g.Session.Seed)));
             }
         }
@@ -295,12 +276,12 @@ namespace Moonmail2.Tests
                 MM2Duel duel = UnityEngine.Object.FindFirstObjectByType<MM2Duel>();
                 Guest guest = AddGuest("Moon Mail guest");
                 JoinFromList(guest, host);
-                Assert.True(WaitFor(() => host.CanStart && EngineHost.FindText("Your room · 2/4") != null, 10f));
+                Assert.True(DuelTests.WaitFor(() => host.CanStart && EngineHost.FindText("Your room · 2/4") != null, 10f));
                 Assert.Equal(1, guest.Session.LocalSeat);
                 Assert.Equal(new[] { 0, 0, 1, 1 }, guest.Session.Owners);
 
-                Click("Start");
-                Assert.True(WaitFor(() => menu.Current == MM2Menu.Page.Playing && guest.Session.MatchReady, 10f), host.Error);
+                DuelTests.Click("Start");
+                Assert.True(DuelTests.WaitFor(() => menu.Current == MM2Menu.Page.Playing && guest.Session.MatchReady, 10f), host.Error);
                 Assert.True(guest.Duel.StartNetworkMatch(guest.Session, out string error), error);
                 // What the menu's Resume does for the booted game.
                 guest.Duel.MenuOpen = guest.Duel.InputBlocked = false;
@@ -311,31 +292,31 @@ namespace Moonmail2.Tests
                 int turns = 0;
                 while (!duel.IsFinished && turns < 30)
                 {
-                    Assert.True(WaitFor(() => Settled(duel, guest.Duel), 15f), duel.Status + " / " + guest.Duel.Status);
+                    Assert.True(DuelTests.WaitFor(() => Settled(duel, guest.Duel), 15f), duel.Status + " / " + guest.Duel.Status);
                     if (duel.IsFinished) break;
                     PlayTurn(duel.NetworkLocalTurn ? duel : guest.Duel);
                     turns++;
-                    Assert.True(WaitFor(() => duel.TurnNumber == turns + 1 && guest.Duel.TurnNumber == turns + 1 && Settled(duel, guest.Duel)
+                    Assert.True(DuelTests.WaitFor(() => duel.TurnNumber == turns + 1 && guest.Duel.TurnNumber == turns + 1 && Settled(duel, guest.Duel)
                         || duel.IsFinished && guest.Duel.IsFinished, 15f), duel.Status + " / " + guest.Duel.Status);
                     AssertAgree(duel, guest.Duel);
                 }
-                Assert.True(WaitFor(() => duel.IsFinished && guest.Duel.IsFinished, 10f));
+                Assert.True(DuelTests.WaitFor(() => duel.IsFinished && guest.Duel.IsFinished, 10f));
                 AssertAgree(duel, guest.Duel);
                 Assert.True(duel.Winner >= 0);
 
                 // The result's Rematch on the host's HUD; the room deals match 2 with the same crews.
-                Assert.True(WaitFor(() => host.CanRematchInRoom && EngineHost.FindText("Rematch") != null, 5f));
-                Click("Rematch");
-                Assert.True(WaitFor(() => host.MatchNumber == 2 && guest.Session.MatchNumber == 2
+                Assert.True(DuelTests.WaitFor(() => host.CanRematchInRoom && EngineHost.FindText("Rematch") != null, 5f));
+                DuelTests.Click("Rematch");
+                Assert.True(DuelTests.WaitFor(() => host.MatchNumber == 2 && guest.Session.MatchNumber == 2
                     && !duel.IsFinished && !guest.Duel.IsFinished && duel.TurnNumber == 1 && guest.Duel.TurnNumber == 1, 10f),
                     host.Error + " / " + guest.Session.Error);
                 Assert.Equal(guest.Session.CrewB, host.CrewB);
 
                 // The guest leaves: the host's match ends with the room's reason.
                 guest.Session.LeaveRoom();
-                Assert.True(WaitFor(() => EngineHost.FindText("Connection ended") != null, 10f));
+                Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Connection ended") != null, 10f));
                 Assert.True(EngineHost.FindText("The room closed (a player left).") != null, EngineHost.DumpScreen());
-                Click("Main Menu");
+                DuelTests.Click("Main Menu");
                 Assert.Equal(MM2Menu.Page.Main, menu.Current);
             }
         }

@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using Moonmail2;
+using UnityEngine;
+using Xunit;
+
+namespace Moonmail2.Tests
+{
+    // Saved-match jobs against the stand-in: the booted game (its menu, MM2FriendService, MM2FriendPlay
+    // and duel) is one player; the other is a device that speaks the service's HTTP with the game's own
+    // JSON and match types, and takes its shots from the board the game shows.
+    [Collection("Engine")]
+    public class FriendMatchTests : IClassFixture<ServerProcess>
+    {
+        readonly ServerProcess server;
+
+        public FriendMatchTests(ServerProcess server) => this.server = server;
+
+        sealed class Peer
+        {
+            static readonly HttpClient http = new HttpClient();
+            readonly string origin;
+            public string Device, Token, Callsign;
+
+            public Peer(string origin, bool register = true)
+            {
+                this.origin = origin;
+                if (!register) return;
+                var r = Call("POST", "/v4/devices", new Dictionary<string, object> { ["platform"] = "mac", ["build"] = 93, ["resolver"] = "mm2r-1" }, false);
+                Device = MM2FriendJson.Str(r.Json, "deviceId");
+                Token = MM2FriendJson.Str(r.Json, "token");
+                Callsign = MM2FriendJson.Str(r.Json, "callsign");
+            }
+
+            public (int Code, Dictionary<string, object> Json) Call(string method, string path, object body = null, bool auth = true)
+            {
+                var request = new HttpRequestMessage(new HttpMethod(method), origin + path);
+                if (auth) request.Headers.TryAddWithoutValidation("Authorization", "Bearer mm4." + Device + "." + Token);
+                if (body != null) request.Content = new StringContent(MM2FriendJson.Write(body), Encoding.UTF8, "application/json");
+                using (HttpResponseMessage response = http.Send(request))
+                    return ((int)response.StatusCode, MM2FriendJson.Object(response.Content.ReadAsStringAsync().Result));
+            }
+
+            public MM2FriendMatch Match(string id) => MM2FriendMatch.From(MM2FriendJson.Obj(Call("GET", "/v4/matches/" + id).Json, "match"));
+
+            // A turn without a walk, aimed as the board shows the active carrier: its launch is the
+            // board's own, as a device's fire would send it.
+            public (int Code, Dictionary<string, object> Json) Shoot(MM2Duel board, MM2FriendMatch m, string commandId, int baseVersion)
+            {
+                Vector3 feet = board.CarrierPosition(m.Unit), origin = board.MuzzlePosition;
+                Vector2 velocity = board.LaunchVelocity;
+                var c = new MM2FriendCommand
+                {
+                    XBits = MM2OnlineBits.Of(feet.x), YBits = MM2OnlineBits.Of(feet.y),
+                    AngleBits = m.State.AngleBits[m.Unit], PowerBits = m.State.PowerBits[m.Unit], DragSpeedBits = m.State.DragSpeedBits[m.Unit],
+                    OriginXBits = MM2OnlineBits.Of(origin.x), OriginYBits = MM2OnlineBits.Of(origin.y),
+                    VelocityXBits = MM2OnlineBits.Of(velocity.x), VelocityYBits = MM2OnlineBits.Of(velocity.y),
+                    WindBits = MM2OnlineBits.Of(board.Wind)
+                };
+                return Call("POST", "/v4/matches/" + m.Id + "/turns", new Dictionary<string, object>
+                {
+                    ["commandId"] = commandId, ["baseVersion"] = baseVersion, ["turn"] = m.Turn, ["unit"] = m.Unit, ["command"] = c.ToJson()
+                });
+            }
+        }
+
+        sealed class Game
+        {
+            public MM2Menu Menu;
+            public MM2FriendService Svc;
+            public MM2Duel Duel;
+            public MM2FriendPlay Play;
+            public Peer Peer;
+            public string MatchId;
+        }
+
+        Game Boot()
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            string dir = Path.Combine(Path.GetTempPath(), "mm2-friend-match-" + Guid.NewGuid().ToString("N"));
+            typeof(MM2LaunchArgs).GetField("all", flags).SetValue(null,
+                new[] { "--mm2-friend-service", server.Origin, "--mm2-friend-profile", Path.Combine(dir, "profile") });
+            typeof(MM2FriendStore).GetField("profile", flags).SetValue(null, null);
+            typeof(MM2FriendStore).GetField("profileResolved", flags).SetValue(null, false);
+            typeof(MM2FriendService).GetField("instance", flags).SetValue(null, null);
+            MM2FriendConfig.Reset();
+            EngineHost.Boot(typeof(MM2Duel).Assembly, Path.Combine(dir, "data"));
+            EngineHost.Frames(2);
+            var menu = UnityEngine.Object.FindFirstObjectByType<MM2Menu>();
+            return new Game { Menu = menu, Duel = menu.GetComponent<MM2Duel>(), Svc = MM2FriendService.Ensure() };
+        }
+
+        static bool WaitFor(Func<bool> done, float seconds)
+        {
+            float end = Time.realtimeSinceStartup + seconds;
+            while (!done() && Time.realtimeSinceStartup < end) EngineHost.Frame();
+            return done();
+        }
+
+        static T Await<T>(Action<Action<T>> call, float seconds = 15f)
+        {
+            T got = default;
+            bool done = false;
+            call(x => { got = x; done = true; });
+            Assert.True(WaitFor(() => done, seconds), "no answer");
+            return got;
+        }
+
+        static bool Settled(MM2FriendPlay p) => p.State == MM2FriendPlay.Phase.Ready || p.State == MM2FriendPlay.Phase.Waiting || p.State == MM2FriendPlay.Phase.Over;
+
+        // The game invites, the peer accepts, the game opens the match.
+        Game Opened()
+        {
+            Game g = Boot();
+            MM2FriendInvite invite = Await<(MM2FriendInvite, string)>(cb => g.Svc.CreateInvite((i, e) => cb((i, e)))).Item1;
+            Assert.NotNull(invite);
+            Assert.Equal(invite.Id, MM2FriendLinks.Parse(invite.Url, g.Svc.ServiceOrigin));
+            Assert.Equal(invite.Id, MM2FriendLinks.Parse(invite.AppUrl, null));
+            g.Peer = new Peer(server.Origin);
+            var preview = g.Peer.Call("GET", "/v4/invites/" + invite.Id);
+            Assert.Equal("open", MM2FriendJson.Str(preview.Json, "status"));
+            Assert.Equal(g.Svc.Callsign, MM2FriendJson.Str(MM2FriendJson.Obj(preview.Json, "host"), "callsign"));
+            g.MatchId = MM2FriendJson.Str(g.Peer.Call("POST", "/v4/invites/" + invite.Id + "/accept", new Dictionary<string, object> { ["accept"] = true }).Json, "matchId");
+            Assert.True(MM2FriendLinks.ValidId(g.MatchId));
+            // The used link still answers its guest with the match.
+            preview = g.Peer.Call("GET", "/v4/invites/" + invite.Id);
+            Assert.Equal((200, "guest", g.MatchId), (preview.Code, MM2FriendJson.Str(preview.Json, "you"), MM2FriendJson.Str(preview.Json, "matchId")));
+            g.Menu.OpenFriendMatch(g.MatchId);
+            g.Play = g.Menu.GetComponent<MM2FriendPlay>();
+            Assert.True(WaitFor(() => Settled(g.Play), 15f), g.Play.State + " " + g.Play.Error);
+            return g;
+        }
+
+        // One turn by whichever side has it; returns the new version.
+        static int PlayTurn(Game g, bool skip = false)
+        {
+            int version = g.Play.Match.Version;
+            if (g.Play.State == MM2FriendPlay.Phase.Ready)
+            {
+                Assert.True(WaitFor(() => g.Duel.CanAct, 10f), g.Duel.Phase);
+                Assert.True(g.Duel.FriendFireLocal(50f, 70f));
+                Assert.True(WaitFor(() => Settled(g.Play) && g.Play.Match.Version == version + 1, 30f), g.Play.State + " " + g.Play.LastTurnError);
+            }
+            else
+            {
+                var r = g.Peer.Shoot(g.Duel, g.Peer.Match(g.MatchId), Guid.NewGuid().ToString("N"), version);
+                Assert.True(r.Code == 200, MM2FriendJson.Write(r.Json));
+                // The live socket tells the game; it replays the turn (or skips it) and adopts the result.
+                if (skip && WaitFor(() => g.Play.State == MM2FriendPlay.Phase.Recap, 10f)) g.Play.SkipRecap();
+                Assert.True(WaitFor(() => Settled(g.Play) && g.Play.Match.Version == version + 1, 30f), g.Play.State.ToString());
+            }
+            return version + 1;
+        }
+
+        [Fact]
+        public void InviteAcceptedOpensTheSameBoardOnTheGame()
+        {
+            Game g = Opened();
+            MM2FriendMatch seen = g.Peer.Match(g.MatchId);
+            Assert.Equal(1, seen.You);
+            Assert.Equal(0, g.Play.Match.You);
+            Assert.Equal(seen.State.TerrainHash, g.Duel.FriendTerrainHash);
+            Assert.Equal(g.Play.Match.YourTurn, !seen.YourTurn);
+            Await<bool>(cb => g.Svc.RefreshMatches(cb));
+            Assert.Contains(g.Svc.Matches, m => m.Id == g.MatchId);
+        }
+
+        [Fact]
+        public void TurnsOfBothSidesAdoptTheSavedBoardExactly()
+        {
+            Game g = Opened();
+            for (int i = 0; i < 2; i++)
+            {
+                PlayTurn(g);
+                // The game's board after its own shot or the other's replay is the service's.
+                Assert.Equal(g.Peer.Match(g.MatchId).State.TerrainHash, g.Duel.FriendTerrainHash);
+            }
+            Assert.Equal(1, g.Play.RecapsShown);
+            Assert.Equal(2, g.Duel.AdoptRecords);
+            Assert.Equal(2, g.Duel.AdoptExact);
+        }
+
+        [Fact]
+        public void RepeatedCommandChangesNothingAndAStaleVersionIsRefused()
+        {
+            Game g = Opened();
+            if (g.Play.State != MM2FriendPlay.Phase.Ready) PlayTurn(g, true);
+            int version = PlayTurn(g);
+            Dictionary<string, object> sent = g.Play.LastSentEntry;
+            MM2FriendService.TurnResult again = Await<MM2FriendService.TurnResult>(cb => g.Svc.SubmitTurn(g.MatchId, sent, cb));
+            Assert.True(again.Ok && again.Duplicate, again.Error);
+            Assert.Equal(version, again.Version);
+            var stale = new Dictionary<string, object>(sent) { ["commandId"] = Guid.NewGuid().ToString("N") };
+            MM2FriendService.TurnResult refused = Await<MM2FriendService.TurnResult>(cb => g.Svc.SubmitTurn(g.MatchId, stale, cb));
+            Assert.False(refused.Ok);
+            Assert.Equal("stale_version", refused.Error);
+            MM2FriendMatch now = g.Peer.Match(g.MatchId);
+            Assert.Equal(version, now.Version);
+            Assert.Equal(MM2FriendJson.Str(sent, "commandId"), now.Last.CommandId);
+            // Seen never moves the version.
+            g.Peer.Call("POST", "/v4/matches/" + g.MatchId + "/seen", new Dictionary<string, object> { ["version"] = version });
+            Assert.Equal(version, g.Peer.Match(g.MatchId).Version);
+        }
+
+        [Fact]
+        public void ResignEndsTheMatchForBothAndRematchOpensTheNext()
+        {
+            Game g = Opened();
+            int version = g.Play.Match.Version;
+            g.Play.AskResign();
+            g.Play.ConfirmResign();
+            Assert.True(WaitFor(() => g.Play.State == MM2FriendPlay.Phase.Over, 15f), g.Play.State.ToString());
+            Assert.True(g.Duel.IsFinished);
+            MM2FriendMatch theirs = g.Peer.Match(g.MatchId);
+            Assert.True(theirs.Over);
+            Assert.Equal(1, theirs.Winner);
+            Assert.StartsWith("resign", theirs.EndReason);
+            Assert.Equal(version + 1, theirs.Version);
+            Assert.Null(theirs.Last.Command);
+            Assert.Equal("match_over", MM2FriendJson.Str(g.Peer.Call("POST", "/v4/matches/" + g.MatchId + "/resign", new Dictionary<string, object> { ["confirm"] = true }).Json, "error"));
+            // The peer asks first; the game's wish then creates the next match, which it opens at once.
+            Assert.Equal("", MM2FriendJson.Str(g.Peer.Call("POST", "/v4/matches/" + g.MatchId + "/rematch", new Dictionary<string, object> { ["want"] = true }).Json, "next"));
+            Assert.True(g.Play.RequestRematch());
+            Assert.True(WaitFor(() => g.Play.MatchId != g.MatchId && Settled(g.Play), 20f), g.Play.MatchId);
+            string next = g.Play.MatchId;
+            Assert.Equal(next, g.Peer.Match(g.MatchId).RematchNext);
+            Assert.True(WaitFor(() => g.Play.MatchId == next && Settled(g.Play), 20f), g.Play.MatchId);
+        }
+
+        [Fact]
+        public void MovingToTheGameTakesTheMatchesAndRevokesTheOldDevice()
+        {
+            Game g = Opened();
+            // The peer moves its account onto the game's device with the game's own claim.
+            string code = MM2FriendJson.Str(g.Peer.Call("POST", "/v4/me/transfer", new Dictionary<string, object>()).Json, "code");
+            Assert.Equal(code, MM2FriendService.NormalizeTransferCode(code.ToLowerInvariant().Replace("-", "")));
+            (bool ok, string error) = Await<(bool, string)>(cb => g.Svc.ClaimTransfer(code, (o, e) => cb((o, e))));
+            Assert.True(ok, error);
+            Assert.Equal(g.Peer.Callsign, g.Svc.Callsign);
+            // A list load still in flight from before the claim is followed by one as the new player.
+            Assert.True(WaitFor(() => g.Svc.Matches.Find(m => m.Id == g.MatchId)?.You == 1, 15f));
+            var old = g.Peer.Call("GET", "/v4/me");
+            Assert.Equal((401, "token_revoked"), (old.Code, MM2FriendJson.Str(old.Json, "error")));
+            // The same claim again gets the same answer; another device's claim of the code does not.
+            var stranger = new Peer(server.Origin, false);
+            var used = stranger.Call("POST", "/v4/devices/transfer", new Dictionary<string, object> { ["code"] = code, ["tokenHash"] = MM2FriendService.TokenHash(MM2FriendService.Base64Url(new byte[32])) }, false);
+            Assert.Equal("transfer_used", MM2FriendJson.Str(used.Json, "error"));
+        }
+
+        [Fact]
+        public void MovingAwayRevokesTheGameForGoodUntilItStartsFresh()
+        {
+            Game g = Opened();
+            (string code, long _, string error) = Await<(string, long, string)>(cb => g.Svc.RequestTransferCode((c, e, x) => cb((c, e, x))));
+            Assert.NotNull(code);
+            var raw = new byte[32];
+            raw[0] = 7;
+            string token = MM2FriendService.Base64Url(raw);
+            var moved = new Peer(server.Origin, false);
+            var claim = moved.Call("POST", "/v4/devices/transfer", new Dictionary<string, object>
+            {
+                ["code"] = code, ["tokenHash"] = MM2FriendService.TokenHash(token), ["platform"] = "mac", ["build"] = 93, ["resolver"] = "mm2r-1"
+            }, false);
+            // The new device signs its own token under the device id it was given.
+            moved.Device = MM2FriendJson.Str(claim.Json, "deviceId");
+            moved.Token = token;
+            Assert.Equal(0, moved.Match(g.MatchId).You);
+            // Any 401 revokes the game's device; only Start fresh makes it a new player.
+            Await<bool>(cb => g.Svc.RefreshMatches(cb));
+            Assert.True(g.Svc.Revoked);
+            Assert.True(Await<bool>(cb => g.Svc.StartFresh(cb)));
+            Assert.False(g.Svc.Revoked);
+            Assert.NotEqual(moved.Device, MM2FriendStore.LoadCredentials().DeviceId);
+            Await<bool>(cb => g.Svc.RefreshMatches(cb));
+            Assert.Empty(g.Svc.Matches);
+        }
+    }
+}
