@@ -73,18 +73,16 @@ namespace Moonmail2
 
     /// <summary>
     /// Slingshot aiming: press on the active carrier, pull back and release to fire; the right
-    /// button cancels. It draws its own arc while a pull is armed and keeps the duel's aim guide
-    /// fresh otherwise.
+    /// button cancels. It keeps the duel's aim guide fresh while no pull is armed.
     /// </summary>
     public sealed class MM2DragLaunch : MonoBehaviour
     {
         // Pull lengths in body heights: shorter than DeadZone aims nothing, FullPull is power 100.
         const float DeadZone = 0.35f, FullPull = 3f;
-        readonly Vector3[] arc = new Vector3[48];
         MM2Duel duel;
         MM2Hud hud;
         bool dragging, wasDown;
-        int unit, match, turn, arcPoints;
+        int unit, match, turn;
         Vector3 rootOffset;
         MM2Duel.AimSnapshot saved;
 
@@ -100,8 +98,7 @@ namespace Moonmail2
             if (dragging) Track(down, cancel, pointer);
             else if (down && !wasDown) Begin(pointer);
             wasDown = down;
-            if (dragging && duel.PointerAimArmed) arcPoints = duel.ForecastOriginalDragArc(arc, 0f);
-            else { arcPoints = 0; duel.RefreshAimGuide(); }
+            if (!(dragging && duel.PointerAimArmed)) duel.RefreshAimGuide();
         }
 
         void Begin(Vector2 pointer)

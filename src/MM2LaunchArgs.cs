@@ -11,11 +11,7 @@ namespace Moonmail2
         {
             get
             {
-                if (all == null)
-                {
-                    try { all = Environment.GetCommandLineArgs(); }
-                    catch (NotSupportedException) { all = new string[0]; }
-                }
+                if (all == null) all = Environment.GetCommandLineArgs();
                 return all;
             }
         }

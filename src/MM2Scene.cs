@@ -241,7 +241,6 @@ namespace Moonmail2
         public MM2ArenaSuiteData.Theme Theme { get { return Data.Palette; } }
         // The suite throws no cosmetic debris of its own.
         public int ActiveDebris { get { return 0; } }
-        MM2Duel owner;
-        public MM2Duel PresentationOwner { set { owner = value; } }
+        public MM2Duel PresentationOwner { set { } }
     }
 }

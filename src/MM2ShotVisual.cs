@@ -10,20 +10,17 @@ namespace Moonmail2
     {
         const float FadeSeconds = 0.4f;
         MM2Duel owner;
-        Color accent = Color.white;
-        Vector3 velocity;
         bool finished;
         float fadeLeft;
 
         public MM2Duel PresentationOwner { set { owner = value; } }
         public bool PresentationActive { get { return !finished || fadeLeft > 0f; } }
 
-        public void Initialize(Color accent) { this.accent = accent; }
+        public void Initialize(Color accent) { }
 
         public void SetPose(Vector3 position, Vector3 velocity)
         {
             transform.position = position;
-            this.velocity = velocity;
         }
 
         public void Finish()
