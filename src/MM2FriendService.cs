@@ -1088,8 +1088,9 @@ namespace Moonmail2
                     found = true;
                     row.YourTurn = MM2FriendJson.Bool(m, "yourTurn", row.YourTurn);
                     row.Phase = MM2FriendJson.Str(m, "phase", row.Phase);
+                    row.Winner = MM2FriendJson.Int(m, "winner", row.Winner);
                     // Only a higher version marks the row unseen and stamps UpdatedAt with local
-                    // time. An equal or older frame can still update yourTurn and phase.
+                    // time. An equal or older frame can still update yourTurn, phase and winner.
                     if (v > row.Version) { row.Version = v; row.Unseen = true; row.UpdatedAt = MM2FriendTime.NowMs; }
                 }
                 // An unknown id needs a full reload to get its row. During an in-flight load, the

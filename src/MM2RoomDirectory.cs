@@ -164,7 +164,8 @@ namespace Moonmail2
             return code == null ? null : MM2FriendConfig.PublicLinkOrigin + "/r/" + code;
         }
 
-        // An opened room link joins that room through the menu (MM2Menu.OpenInvite).
+        // An opened room link joins that room through the menu (MM2Menu.OpenInvite); the start
+        // routes the link the app was launched with once the menu exists.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Listen()
         {
@@ -172,7 +173,7 @@ namespace Moonmail2
             Application.deepLinkActivated += Open;
         }
 
-        static void Open(string url)
+        internal static void Open(string url)
         {
             string prefix = MM2FriendConfig.PublicLinkOrigin + "/r/";
             if (url == null || !url.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return;

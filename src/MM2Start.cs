@@ -19,6 +19,7 @@ namespace Moonmail2
             // No match yet: the default leaders cannot start one, and the menu starts every match.
             duel.Initialize(scene, false);
             menu.Initialize(duel);
+            MM2InviteRouting.Open(Application.absoluteURL);
         }
     }
 

@@ -531,7 +531,8 @@ namespace Moonmail2.Server
                 Account a = accounts[m.Seats[seat]];
                 FriendLive.Queue(a.Device, MM2FriendJson.Write(new Dictionary<string, object>
                 {
-                    ["t"] = "match", ["id"] = m.Id, ["version"] = m.Version, ["yourTurn"] = YourTurn(m, seat), ["phase"] = Phase(m)
+                    ["t"] = "match", ["id"] = m.Id, ["version"] = m.Version, ["yourTurn"] = YourTurn(m, seat), ["phase"] = Phase(m),
+                    ["winner"] = m.Winner
                 }));
                 FriendLive.Queue(a.Device, MM2FriendJson.Write(new Dictionary<string, object> { ["t"] = "inbox", ["unread"] = Unread(a) }));
             }

@@ -12,17 +12,22 @@ namespace UnityEngine
         N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
         Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262,
         Keypad7 = 263, Keypad8 = 264, Keypad9 = 265, KeypadEnter = 271,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
+        JoystickButton0 = 330, JoystickButton4 = 334, JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337,
+        JoystickButton14 = 344, JoystickButton15 = 345
     }
 
     public static class Input
     {
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        // Joysticks the host has connected; their buttons arrive as keys.
+        internal static readonly List<string> joysticks = new List<string>();
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static int touchCount => 0;
+        public static string[] GetJoystickNames() => joysticks.ToArray();
     }
 
     public enum TouchScreenKeyboardType { Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3 }

@@ -56,7 +56,18 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        bool on = true;
+        public bool enabled
+        {
+            get => on;
+            set
+            {
+                if (on == value) return;
+                on = value;
+                if (this is MonoBehaviour mb && mb.awoken && !destroyed && go != null && go.activeInHierarchy)
+                    Engine.Send(mb, value ? "OnEnable" : "OnDisable");
+            }
+        }
         public bool isActiveAndEnabled => !destroyed && enabled && go != null && go.activeInHierarchy;
     }
 

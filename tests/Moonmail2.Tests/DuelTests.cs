@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Moonmail2;
 using UnityEngine;
 using Xunit;
@@ -219,6 +220,43 @@ namespace Moonmail2.Tests
             int turn = duel.TurnNumber;
             Assert.True(WaitFor(() => duel.ShotsFired == 2, 5f), "the computer did not fire: " + duel.Status);
             Assert.True(WaitFor(() => duel.TurnNumber > turn && !duel.IsComputerTurn || duel.IsFinished, 10f), duel.Status);
+        }
+
+        static void Press(KeyCode button)
+        {
+            EngineHost.KeyDown(button);
+            EngineHost.Frames(2);
+            EngineHost.KeyUp(button);
+            EngineHost.Frames(2);
+        }
+
+        [Fact]
+        public void TheTvRemoteMovesTheMenuFocusOpensThePageAndFiresInAMatch()
+        {
+            MM2Duel duel = Boot();
+            var menu = duel.GetComponent<MM2Menu>();
+            // As InitializeRemote sets the driver up where the platform has a remote.
+            EngineHost.ConnectJoystick("Remote");
+            var driver = menu.gameObject.AddComponent<MM2RemoteDriver>();
+            typeof(MM2Menu).GetField("remote", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, driver);
+            Assert.True(menu.RemoteOwnsInput);
+            Press(KeyCode.JoystickButton6);
+            Assert.Equal(1, menu.ModeCursor);
+            Press(KeyCode.JoystickButton4);
+            Assert.Equal(0, menu.ModeCursor);
+            Press(KeyCode.JoystickButton14);
+            Assert.Equal(MM2Menu.Page.Crew, menu.Current);
+            CarrierKind first = menu.CrewCursor;
+            Press(KeyCode.JoystickButton14);
+            Press(KeyCode.JoystickButton5);
+            Assert.NotEqual(first, menu.CrewCursor);
+            Press(KeyCode.JoystickButton14);
+            Assert.True(WaitFor(() => duel.Phase == "Ready" && duel.CanAct, 5f), "the match did not start: " + duel.Status);
+            // The duel's own keys no longer fire; the remote's Select does.
+            Hold(KeyCode.Space, 0.05f);
+            Assert.Equal(0, duel.ShotsFired);
+            Press(KeyCode.JoystickButton14);
+            Assert.Equal(1, duel.ShotsFired);
         }
 
         [Fact]

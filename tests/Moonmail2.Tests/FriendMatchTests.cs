@@ -229,6 +229,13 @@ namespace Moonmail2.Tests
             string next = g.Play.MatchId;
             Assert.Equal(next, g.Peer.Match(g.MatchId).RematchNext);
             Assert.True(WaitFor(() => g.Play.MatchId == next && Settled(g.Play), 20f), g.Play.MatchId);
+            // The friend quits the next one: the live frame alone turns the game's row into its win.
+            Await<bool>(cb => g.Svc.RefreshMatches(cb));
+            MM2FriendMatchSummary Row() => g.Svc.Matches.Find(m => m.Id == next);
+            Assert.False(Row().Over);
+            Assert.Equal(200, g.Peer.Call("POST", "/v4/matches/" + next + "/resign", new Dictionary<string, object> { ["confirm"] = true }).Code);
+            Assert.True(WaitFor(() => Row().Over, 15f));
+            Assert.Equal(Row().You, Row().Winner);
         }
 
         [Fact]

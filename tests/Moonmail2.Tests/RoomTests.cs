@@ -21,7 +21,7 @@ namespace Moonmail2.Tests
             public MM2RoomDirectory Directory;
         }
 
-        static MM2Menu Boot(ServerProcess server)
+        static MM2Menu Boot(ServerProcess server, string launchUrl = "")
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
             typeof(MM2LaunchArgs).GetField("all", flags).SetValue(null, new[] { "--mm2-friend-service", server.Origin });
@@ -29,7 +29,7 @@ namespace Moonmail2.Tests
             typeof(MM2FriendStore).GetField("profileResolved", flags).SetValue(null, false);
             typeof(MM2FriendService).GetField("instance", flags).SetValue(null, null);
             MM2FriendConfig.Reset();
-            EngineHost.Boot(typeof(MM2Duel).Assembly, Path.Combine(Path.GetTempPath(), "mm2-room-" + Guid.NewGuid().ToString("N")));
+            EngineHost.Boot(typeof(MM2Duel).Assembly, Path.Combine(Path.GetTempPath(), "mm2-room-" + Guid.NewGuid().ToString("N")), 1280, 720, launchUrl);
             EngineHost.Frames(2);
             return UnityEngine.Object.FindFirstObjectByType<MM2Menu>();
         }
@@ -236,6 +236,14 @@ namespace Moonmail2.Tests
                 Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("The room closed (host left).") != null, 10f));
                 DuelTests.Click("Open a room");
                 Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Your room · 1/4") != null, 10f), menu.Online.Error);
+
+                // A game launched with a room's link joins it once its menu exists.
+                using (var wire = new Wire(server, null))
+                {
+                    menu = Boot(server, MM2InviteRouting.PublicLink(wire.Code));
+                    Assert.True(DuelTests.WaitFor(() => EngineHost.FindText("Joined room · 2/4") != null, 10f), menu.Online?.Error);
+                    Assert.Equal((MM2Menu.Page.Online, 1), (menu.Current, menu.Online.LocalSeat));
+                }
             }
         }
 
