@@ -222,14 +222,6 @@ namespace Moonmail2.Tests
             Assert.True(WaitFor(() => duel.TurnNumber > turn && !duel.IsComputerTurn || duel.IsFinished, 10f), duel.Status);
         }
 
-        static void Press(KeyCode button)
-        {
-            EngineHost.KeyDown(button);
-            EngineHost.Frames(2);
-            EngineHost.KeyUp(button);
-            EngineHost.Frames(2);
-        }
-
         [Fact]
         public void TheTvRemoteMovesTheMenuFocusOpensThePageAndFiresInAMatch()
         {
@@ -240,22 +232,22 @@ namespace Moonmail2.Tests
             var driver = menu.gameObject.AddComponent<MM2RemoteDriver>();
             typeof(MM2Menu).GetField("remote", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, driver);
             Assert.True(menu.RemoteOwnsInput);
-            Press(KeyCode.JoystickButton6);
+            Hold(KeyCode.JoystickButton6, 0.05f);
             Assert.Equal(1, menu.ModeCursor);
-            Press(KeyCode.JoystickButton4);
+            Hold(KeyCode.JoystickButton4, 0.05f);
             Assert.Equal(0, menu.ModeCursor);
-            Press(KeyCode.JoystickButton14);
+            Hold(KeyCode.JoystickButton14, 0.05f);
             Assert.Equal(MM2Menu.Page.Crew, menu.Current);
             CarrierKind first = menu.CrewCursor;
-            Press(KeyCode.JoystickButton14);
-            Press(KeyCode.JoystickButton5);
+            Hold(KeyCode.JoystickButton14, 0.05f);
+            Hold(KeyCode.JoystickButton5, 0.05f);
             Assert.NotEqual(first, menu.CrewCursor);
-            Press(KeyCode.JoystickButton14);
+            Hold(KeyCode.JoystickButton14, 0.05f);
             Assert.True(WaitFor(() => duel.Phase == "Ready" && duel.CanAct, 5f), "the match did not start: " + duel.Status);
             // The duel's own keys no longer fire; the remote's Select does.
             Hold(KeyCode.Space, 0.05f);
             Assert.Equal(0, duel.ShotsFired);
-            Press(KeyCode.JoystickButton14);
+            Hold(KeyCode.JoystickButton14, 0.05f);
             Assert.Equal(1, duel.ShotsFired);
         }
 
