@@ -9,17 +9,24 @@ namespace Moonmail2
         static void Boot()
         {
             if (Object.FindFirstObjectByType<MM2Menu>() != null) return;
-            var game = new GameObject("Moon Mail");
+            Build("Moon Mail");
+            MM2InviteRouting.Open(Application.absoluteURL);
+        }
+
+        // One game object on its main menu.
+        static MM2Menu Build(string name)
+        {
+            var game = new GameObject(name);
             // The scene reads the saved selection and makes the camera before the duel takes it.
             var scene = game.AddComponent<MM2Scene>();
             var duel = game.AddComponent<MM2Duel>();
             var menu = game.AddComponent<MM2Menu>();
             game.AddComponent<MM2ControlTelemetry>();
             game.AddComponent<MM2ComputerPlayer>();
-            // No match yet: the default leaders cannot start one, and the menu starts every match.
+            // No match yet: the menu starts every match.
             duel.Initialize(scene, false);
             menu.Initialize(duel);
-            MM2InviteRouting.Open(Application.absoluteURL);
+            return menu;
         }
     }
 

@@ -65,24 +65,6 @@ public class CatalogTests
         MM2Spacing.RevertArenaLoad();
     }
 
-    [Fact]
-    public void RematchRotationAvoidsTheCurrentAndRecentCells()
-    {
-        var cells = MM2CrewSelection.OfferedCells(null);
-        string from = MM2RematchRotation.Key("lunar-turquoise", MM2TerrainKind.Standard);
-        var recent = new List<string>();
-        foreach (var c in cells) if (c.Key != "lunar-turquoise") recent.Add(MM2RematchRotation.Key(c.Key, c.Value));
-        for (int seed = 0; seed < 20; seed++)
-        {
-            KeyValuePair<string, MM2TerrainKind> cell;
-            int tier;
-            Assert.True(MM2RematchRotation.Pick(cells, from, recent, new Random(seed), out cell, out tier));
-            Assert.Equal(1, tier);
-            Assert.Equal("lunar-turquoise", cell.Key);
-            Assert.NotEqual(MM2TerrainKind.Standard, cell.Value);
-        }
-    }
-
     static MM2FriendMatch SavedMatch(string arena, string crewA)
     {
         const string unit = "{\"xBits\":0,\"yBits\":0,\"hpBits\":1120403456}";

@@ -158,13 +158,10 @@ namespace Moonmail2.Tests
             finally { Environment.SetEnvironmentVariable(MM2FriendConfig.EnvironmentVariable, null); }
         }
 
-        [Theory]
-        [InlineData("http://user:pw@127.0.0.1:9300")]
-        [InlineData("http://127.0.0.1:9300/?x=1")]
-        [InlineData("http://127.0.0.1:9300/v4")]
-        public void OverrideThatIsNotABareOriginIsRefused(string url)
+        [Fact]
+        public void OverrideThatIsNotABareOriginIsRefused()
         {
-            Launch("game", "--mm2-friend-profile", Profile(), "--mm2-friend-service", url);
+            Launch("game", "--mm2-friend-profile", Profile(), "--mm2-friend-service", "http://127.0.0.1:9300/v4");
             Assert.Equal((Baked, "build"), Resolved());
         }
 

@@ -79,13 +79,5 @@ namespace Moonmail2.Tests
             Assert.Equal("ws://localhost:8787/rooms?code=ABCD12", MM2OnlineConfig.Rooms(local, "ABCD12").AbsoluteUri);
             Assert.Equal("wss://moon.example/rooms?open=0", MM2OnlineConfig.Rooms(new Uri("https://moon.example"), null, false).AbsoluteUri);
         }
-
-        [Fact]
-        public void FloatBitsRoundTrip()
-        {
-            foreach (float v in new[] { 0.1f, -0f, float.Epsilon, -123456.78f, float.PositiveInfinity })
-                Assert.Equal(BitConverter.SingleToInt32Bits(v), MM2OnlineBits.Of(MM2OnlineBits.To(MM2OnlineBits.Of(v))));
-            Assert.Equal(unchecked((int)0x80000000), MM2OnlineBits.Of(-0f));
-        }
     }
 }

@@ -52,7 +52,11 @@ public class RulesTests
         Func<float, float> flat = x => 0f;
         float t = 0f, fraction;
         while (!MM2Ballistics.SweepTerrain(MM2Ballistics.Position(origin, velocity, t, 0f),
-            MM2Ballistics.Position(origin, velocity, t + Step, 0f), flat, out fraction)) t += Step;
+            MM2Ballistics.Position(origin, velocity, t + Step, 0f), flat, out fraction))
+        {
+            t += Step;
+            Assert.True(t < 10f, "the shot never came down");
+        }
         Vector2 landing = MM2Ballistics.Position(origin, velocity, t + fraction * Step, 0f);
         Assert.InRange(landing.x, 6f + range - 0.05f, 6f + range + 0.05f);
         Assert.InRange(landing.y, -0.01f, 0.01f);
@@ -64,8 +68,11 @@ public class RulesTests
         Vector2 origin = new Vector2(24f, 2f), velocity = MM2Ballistics.Launch(80f, 100f, -1);
         Assert.False(MM2Ballistics.Missed(new Vector2(24f, 200f), 3f));
         float t = 0f;
-        while (!MM2Ballistics.Missed(MM2Ballistics.Position(origin, velocity, t, 2.4f), t)) t += Step;
-        Assert.True(t < 25f);
+        while (!MM2Ballistics.Missed(MM2Ballistics.Position(origin, velocity, t, 2.4f), t))
+        {
+            t += Step;
+            Assert.True(t < 25f, "the shot was never missed");
+        }
     }
 
     [Fact]
