@@ -1,7 +1,11 @@
 #!/usr/bin/env bash
-# Saved matches between two copies of the game on this machine (jobs 18-31 of shared/gaps/menu.md §8
-# and a rematch): starts the servers stand-in on PORT and headless copies, each with its own --data and
-# --mm2-friend-profile, drives them with the command files beside this script and prints pass/fail.
+# Saved matches between two copies of the game on this machine: 18 make an invite and copy its link,
+# 19 cancel an invite, 20 paste a link, 21 accept, 22 the invite states, 23 an invite link at launch,
+# 24 Your Matches and Resume, 25 turns with the recap and Skip, 26 quit a match (from the match, from a
+# row), 27 a saved pair from a room, 28 move to another device, 29 the moved-away device starts fresh,
+# 30 turn alerts, 31 the your-turn banner, and a rematch. Starts the servers stand-in on PORT and headless
+# copies, each with its own --data and --mm2-friend-profile, drives them with the command files beside this
+# script and prints pass/fail.
 # Usage: scripts/friend/run.sh   (env: PORT default 18797, OUT logs default /tmp/friend-run, ART build
 # folder default /tmp/art-friend-scripts). Copies run at the player's default 1280x720, which the few
 # clicks by position assume (the header's Back arrow, the paste field, an empty spot of sky).

@@ -1,6 +1,8 @@
 #!/usr/bin/env bash
-# Room jobs 11-17 of shared/gaps/menu.md §8 between copies of the game (headless players, each with
-# its own --data) and the servers stand-in on a port of its own. Each copy reads the command files
+# Room jobs between copies of the game (headless players, each with its own --data) and the servers
+# stand-in on a port of its own: 11 the online lobby, 12 join a listed room, 13 the host starts, a
+# networked turn, 14 teams of four, 15 reopen a room, 16 leaving ends the other side, 17 a room invite
+# link, 27 a saved pair from a room. Each copy reads the command files
 # beside this script through a FIFO; the script waits for each file to finish, hands values from one
 # copy to another (room alias, invite link) and compares the boards. Prints PASS/FAIL per job.
 # Usage: scripts/rooms/run.sh [PORT]     (default 8791; logs and data under $OUT, default /tmp/mm2-rooms)

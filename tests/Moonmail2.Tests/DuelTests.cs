@@ -180,6 +180,32 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
+        public void PassAndPlayHandsOverAndBacksOutOneStepAtATime()
+        {
+            MM2Duel duel = Boot();
+            var menu = duel.GetComponent<MM2Menu>();
+            Click("Pass and Play");
+            Click("Post");
+            Click("Relay");
+            Assert.True(WaitFor(() => EngineHost.FindText("Pass to Player 2") != null, 2f), EngineHost.DumpScreen());
+            Click("Player 1 picks again");
+            Assert.NotNull(EngineHost.FindText("Player 1: tap two carriers"));
+            Assert.Empty(menu.CrewPicks.Crew(0));
+            Click("Post");
+            Click("Relay");
+            EngineHost.Wait(1.2f);
+            Click("I'm Player 2");
+            Assert.NotNull(EngineHost.FindText("Player 2: tap two carriers"));
+            // Back on Player 2's picks returns to the handoff with Player 1's crew kept; Back there lets Player 1 pick again.
+            Hold(KeyCode.Escape, 0.05f);
+            Assert.NotNull(EngineHost.FindText("Player 1 picked Post + Relay."));
+            Hold(KeyCode.Escape, 0.05f);
+            Assert.NotNull(EngineHost.FindText("Player 1: tap two carriers"));
+            Assert.Equal(MM2Menu.Page.Crew, menu.Current);
+            Assert.Equal("Uninitialized", duel.Phase);
+        }
+
+        [Fact]
         public void RInAnOfflineMatchRematchesTheCrewsOnANewArena()
         {
             MM2Duel duel = StartMatch(true);
