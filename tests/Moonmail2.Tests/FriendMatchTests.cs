@@ -49,7 +49,11 @@ namespace Moonmail2.Tests
 
             // A turn without a walk, aimed as the board shows the active carrier: its launch is the
             // board's own, as a device's fire would send it.
-            public (int Code, Dictionary<string, object> Json) Shoot(MM2Duel board, MM2FriendMatch m, string commandId, int baseVersion)
+            public (int Code, Dictionary<string, object> Json) Shoot(MM2Duel board, MM2FriendMatch m, string commandId, int baseVersion) =>
+                Call("POST", "/v4/matches/" + m.Id + "/turns", Turn(board, m, commandId, baseVersion));
+
+            // The turn's body alone, to be sent once the board has moved on.
+            public Dictionary<string, object> Turn(MM2Duel board, MM2FriendMatch m, string commandId, int baseVersion)
             {
                 Vector3 feet = board.CarrierPosition(m.Unit), origin = board.MuzzlePosition;
                 Vector2 velocity = board.LaunchVelocity;
@@ -61,10 +65,10 @@ namespace Moonmail2.Tests
                     VelocityXBits = MM2OnlineBits.Of(velocity.x), VelocityYBits = MM2OnlineBits.Of(velocity.y),
                     WindBits = MM2OnlineBits.Of(board.Wind)
                 };
-                return Call("POST", "/v4/matches/" + m.Id + "/turns", new Dictionary<string, object>
+                return new Dictionary<string, object>
                 {
                     ["commandId"] = commandId, ["baseVersion"] = baseVersion, ["turn"] = m.Turn, ["unit"] = m.Unit, ["command"] = c.ToJson()
-                });
+                };
             }
         }
 
@@ -87,6 +91,9 @@ namespace Moonmail2.Tests
             typeof(MM2FriendStore).GetField("profile", flags).SetValue(null, null);
             typeof(MM2FriendStore).GetField("profileResolved", flags).SetValue(null, false);
             typeof(MM2FriendService).GetField("instance", flags).SetValue(null, null);
+            typeof(MM2FriendPush).GetField("preference", flags).SetValue(null, null);
+            typeof(MM2FriendHost).GetField("instance", flags).SetValue(null, null);
+            MM2FriendNotify.ClearBanner();
             MM2FriendConfig.Reset();
             EngineHost.Boot(typeof(MM2Duel).Assembly, Path.Combine(dir, "data"));
             EngineHost.Frames(2);
@@ -109,6 +116,9 @@ namespace Moonmail2.Tests
             Assert.True(WaitFor(() => done, seconds), "no answer");
             return got;
         }
+
+        // The text is on the game's screen within the time.
+        static bool Shows(string text, float seconds) => WaitFor(() => EngineHost.FindText(text) != null, seconds);
 
         static bool Settled(MM2FriendPlay p) => p.State == MM2FriendPlay.Phase.Ready || p.State == MM2FriendPlay.Phase.Waiting || p.State == MM2FriendPlay.Phase.Over;
 
@@ -239,6 +249,80 @@ namespace Moonmail2.Tests
             Assert.NotEqual(moved.Device, MM2FriendStore.LoadCredentials().DeviceId);
             Await<bool>(cb => g.Svc.RefreshMatches(cb));
             Assert.Empty(g.Svc.Matches);
+        }
+
+        [Fact]
+        public void PastedLinkOpensTheInvitationAndAcceptOpensTheMatch()
+        {
+            Game g = Boot();
+            g.Peer = new Peer(server.Origin);
+            var invite = g.Peer.Call("POST", "/v4/invites", new Dictionary<string, object> { ["consent"] = true }).Json;
+            // The game's own menu: Online, Play a Friend, then a wrong text in the paste field.
+            DuelTests.Click("Online");
+            DuelTests.Click("Play a Friend");
+            Assert.True(Shows("Have a link from a friend?", 15f));
+            DuelTests.Click("Paste invite link");
+            foreach (char c in "no link") EngineHost.TypeChar(c);
+            DuelTests.Click("Open");
+            Assert.True(Shows("That doesn't look like a Moon Mail invite link.", 5f));
+            // The wrong text stays for correcting: erased, the peer's link typed in its place.
+            DuelTests.Click("no link");
+            foreach (char _ in "no link") { EngineHost.KeyDown(KeyCode.Backspace); EngineHost.KeyUp(KeyCode.Backspace); }
+            foreach (char c in MM2FriendJson.Str(invite, "url")) EngineHost.TypeChar(c);
+            DuelTests.Click("Open");
+            Assert.True(Shows(g.Peer.Callsign + " invited you", 15f));
+            DuelTests.Click("Accept");
+            Assert.True(Shows("SAVED MATCH WITH", 20f));
+            g.Play = g.Menu.GetComponent<MM2FriendPlay>();
+            Assert.True(WaitFor(() => Settled(g.Play), 15f), g.Play.State + " " + g.Play.Error);
+            g.MatchId = MM2FriendJson.Str(g.Peer.Call("GET", "/v4/invites/" + MM2FriendJson.Str(invite, "inviteId")).Json, "matchId");
+            Assert.Equal((g.MatchId, 1), (g.Play.MatchId, g.Play.Match.You));
+            // Your Matches lists it under the peer's name.
+            DuelTests.Click("Your Matches");
+            Assert.True(Shows(g.Peer.Callsign, 15f));
+            Assert.Contains(g.Svc.Matches, m => m.Id == g.MatchId);
+        }
+
+        [Fact]
+        public void TurnOnInYourMatchesKeepsTurnAlertsOnForTheDevice()
+        {
+            Game g = Opened();
+            if (g.Play.State == MM2FriendPlay.Phase.Ready) PlayTurn(g);
+            // Waiting for the friend: Your Matches offers the alert row.
+            DuelTests.Click("Your Matches");
+            Assert.True(Shows("Get an alert when it's your turn.", 15f));
+            DuelTests.Click("Turn on");
+            Assert.True(Shows("Turn alerts are on for this device.", 5f));
+            Assert.DoesNotContain(EngineHost.LastRepaint, d => d.Text == "Turn on");
+            // The choice is kept in the device's profile.
+            Assert.Equal("on", MM2FriendJson.Str(MM2FriendStore.LoadPrefs(), "turnAlerts"));
+        }
+
+        [Fact]
+        public void LiveTurnShowsTheBannerOverTheLobbyAndOpenResumesTheMatch()
+        {
+            Game g = Opened();
+            if (g.Play.State == MM2FriendPlay.Phase.Ready) PlayTurn(g);
+            int version = g.Play.Match.Version;
+            // The peer aims from the board the game shows; the game leaves for Your Matches, then Back
+            // (Escape) to the lobby.
+            var turn = g.Peer.Turn(g.Duel, g.Peer.Match(g.MatchId), Guid.NewGuid().ToString("N"), version);
+            DuelTests.Click("Your Matches");
+            Assert.True(Shows("WAITING · 1", 15f));
+            EngineHost.KeyDown(KeyCode.Escape);
+            EngineHost.Frame();
+            EngineHost.KeyUp(KeyCode.Escape);
+            Assert.True(WaitFor(() => g.Menu.FriendPage == MM2Menu.FriendView.None, 5f));
+            Assert.Equal((MM2Menu.Page.Online, MM2FriendPlay.Phase.Idle), (g.Menu.Current, g.Play.State));
+            // The peer's turn reaches the game on the live socket: the banner over the lobby opens it.
+            var r = g.Peer.Call("POST", "/v4/matches/" + g.MatchId + "/turns", turn);
+            Assert.True(r.Code == 200, MM2FriendJson.Write(r.Json));
+            Assert.True(Shows("It's your turn in a saved match", 20f), g.Svc.LiveStatus + " " + g.Svc.LastFrame);
+            Assert.Equal(g.MatchId, MM2FriendNotify.BannerMatch);
+            DuelTests.Click("Open");
+            Assert.True(WaitFor(() => g.Play.MatchId == g.MatchId && g.Play.State == MM2FriendPlay.Phase.Ready, 30f), g.Play.State + " " + g.Play.Error);
+            Assert.Equal(version + 1, g.Play.Match.Version);
+            Assert.True(Shows("SAVED MATCH WITH", 5f));
         }
     }
 }
