@@ -31,7 +31,7 @@ namespace Moonmail2.Tests
             EngineHost.Frames(2);
         }
 
-        static void Hold(KeyCode key, float seconds)
+        internal static void Hold(KeyCode key, float seconds)
         {
             EngineHost.KeyDown(key);
             EngineHost.Wait(seconds);

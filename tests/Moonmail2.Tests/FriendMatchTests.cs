@@ -86,15 +86,11 @@ namespace Moonmail2.Tests
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
             string dir = Path.Combine(Path.GetTempPath(), "mm2-friend-match-" + Guid.NewGuid().ToString("N"));
-            typeof(MM2LaunchArgs).GetField("all", flags).SetValue(null,
-                new[] { "--mm2-friend-service", server.Origin, "--mm2-friend-profile", Path.Combine(dir, "profile") });
-            typeof(MM2FriendStore).GetField("profile", flags).SetValue(null, null);
-            typeof(MM2FriendStore).GetField("profileResolved", flags).SetValue(null, false);
+            FriendConfigTests.Launch("--mm2-friend-service", server.Origin, "--mm2-friend-profile", Path.Combine(dir, "profile"));
             typeof(MM2FriendService).GetField("instance", flags).SetValue(null, null);
             typeof(MM2FriendPush).GetField("preference", flags).SetValue(null, null);
             typeof(MM2FriendHost).GetField("instance", flags).SetValue(null, null);
             MM2FriendNotify.ClearBanner();
-            MM2FriendConfig.Reset();
             EngineHost.Boot(typeof(MM2Duel).Assembly, Path.Combine(dir, "data"));
             EngineHost.Frames(2);
             var menu = UnityEngine.Object.FindFirstObjectByType<MM2Menu>();
@@ -309,9 +305,7 @@ namespace Moonmail2.Tests
             var turn = g.Peer.Turn(g.Duel, g.Peer.Match(g.MatchId), Guid.NewGuid().ToString("N"), version);
             DuelTests.Click("Your Matches");
             Assert.True(Shows("WAITING · 1", 15f));
-            EngineHost.KeyDown(KeyCode.Escape);
-            EngineHost.Frame();
-            EngineHost.KeyUp(KeyCode.Escape);
+            DuelTests.Hold(KeyCode.Escape, 0.05f);
             Assert.True(WaitFor(() => g.Menu.FriendPage == MM2Menu.FriendView.None, 5f));
             Assert.Equal((MM2Menu.Page.Online, MM2FriendPlay.Phase.Idle), (g.Menu.Current, g.Play.State));
             // The peer's turn reaches the game on the live socket: the banner over the lobby opens it.

@@ -15,12 +15,8 @@ namespace Moonmail2.Tests
     {
         static MM2Menu Boot(ServerProcess server, string launchUrl = "")
         {
-            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
-            typeof(MM2LaunchArgs).GetField("all", flags).SetValue(null, new[] { "--mm2-friend-service", server.Origin });
-            typeof(MM2FriendStore).GetField("profile", flags).SetValue(null, null);
-            typeof(MM2FriendStore).GetField("profileResolved", flags).SetValue(null, false);
-            typeof(MM2FriendService).GetField("instance", flags).SetValue(null, null);
-            MM2FriendConfig.Reset();
+            FriendConfigTests.Launch("--mm2-friend-service", server.Origin);
+            typeof(MM2FriendService).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             EngineHost.Boot(typeof(MM2Duel).Assembly, Path.Combine(Path.GetTempPath(), "mm2-room-" + Guid.NewGuid().ToString("N")), 1280, 720, launchUrl);
             EngineHost.Frames(2);
             return UnityEngine.Object.FindFirstObjectByType<MM2Menu>();
