@@ -1958,6 +1958,7 @@ namespace Moonmail2
                 if (input.Back.Pressed) Back37();
                 return;
             }
+            if (input.Back.Pressed) { RemoteBack(); return; }
             // Focus 0–2 are the mode buttons and 3 is the settings gear. ModeCursor keeps the last
             // mode while the gear is focused.
             int focus = MM2RemoteFocus.Main(RemoteMainSettings ? 3 : ModeCursor, input.StepY);

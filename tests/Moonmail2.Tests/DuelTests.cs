@@ -275,6 +275,11 @@ namespace Moonmail2.Tests
             Assert.Equal(0, duel.ShotsFired);
             Hold(KeyCode.JoystickButton14, 0.05f);
             Assert.Equal(1, duel.ShotsFired);
+            // Back opens the main menu, and Back there resumes the match.
+            Hold(KeyCode.JoystickButton0, 0.05f);
+            Assert.Equal(MM2Menu.Page.Main, menu.Current);
+            Hold(KeyCode.JoystickButton0, 0.05f);
+            Assert.Equal(MM2Menu.Page.Playing, menu.Current);
         }
 
         [Fact]
