@@ -121,7 +121,8 @@ namespace Moonmail2
             if (row < 0 || row >= 36) return;
             float half = HalfWidth(row + .5f, keyline);
             if (half <= 0f) return;
-            left = new Rect(r.center.x - half, r.yMin + row, half * 2f, 1f);
+            left = new Rect(r.center.x - half, r.yMin + row, half, 1f);
+            right = new Rect(r.center.x, r.yMin + row, half, 1f);
         }
     }
 }

@@ -2080,7 +2080,7 @@ namespace Moonmail2
             state = State.Ready;
             scene.ResetArenaPresentation();
             if (aimGuide != null) foreach (var guide in aimGuide) if (guide != null) guide.enabled = false;
-            Status = PlayerLabel(0) + ", make a delivery";
+            Status = PlayerLabel(ActivePlayer) + ", make a delivery";
             if (Layout != MM2LayoutKind.Default && LayeredModel == null)
                 Status += " · " + MM2Layout.Label(Layout);
         }

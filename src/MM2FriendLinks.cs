@@ -71,7 +71,8 @@ namespace Moonmail2
                 || s.StartsWith("moonmail://", StringComparison.OrdinalIgnoreCase))
             {
                 var scheme = s.IndexOf("://", StringComparison.Ordinal);
-                var slash = s.IndexOf('/', scheme + 3);
+                // The host ends at the first '/', '?' or '#'; only the host is lowercased.
+                var slash = s.IndexOfAny(new[] { '/', '?', '#' }, scheme + 3);
                 var origin = slash < 0 ? s.ToLowerInvariant() : s.Substring(0, slash).ToLowerInvariant() + s.Substring(slash);
                 return Parse(origin, serviceOrigin);
             }

@@ -340,7 +340,9 @@ namespace Moonmail2
                     var current = t.Match != null && t.Match.Last != null
                                   && t.Match.Last.CommandId == MM2FriendJson.Str(entry, "commandId", "");
                     if (!current) SetNotice("The board moved on while you were away. Here it is now.", 6f);
-                    if (t.Match != null) Present(t.Match);
+                    // A board that arrives while the local walk still animates is parked as above.
+                    if (t.Match != null && !localSettled) { presentedLocally = false; pendingResult = t.Match; }
+                    else if (t.Match != null) Present(t.Match);
                     else Reload(true);
                     break;
                 }

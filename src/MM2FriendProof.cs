@@ -348,7 +348,9 @@ namespace Moonmail2
             if (rendezvous == null) return null;
             string path = Path.Combine(rendezvous, name);
             if (!File.Exists(path)) return null;
-            return MM2FriendJson.Str(MM2FriendJson.Object(File.ReadAllText(path)), key, null);
+            // The other app may be rewriting the file; a failed read counts as not there yet.
+            try { return MM2FriendJson.Str(MM2FriendJson.Object(File.ReadAllText(path)), key, null); }
+            catch (Exception) { return null; }
         }
 
         /// <summary>
@@ -408,6 +410,11 @@ namespace Moonmail2
             if (report.complete) yield break;
             Pass("device registered (callsign)", svc.Registered, svc.Callsign);
             yield return Capture("02-play-a-friend");
+            // Matches listed before the invite exists are earlier runs', never the guest's.
+            yield return Fresh("Your Matches before the invite");
+            if (report.complete) yield break;
+            var known = new HashSet<string>();
+            foreach (MM2FriendMatchSummary row in svc.Matches) known.Add(row.Id);
 
             menu.ShareFriendInvite(false);
             yield return Wait(() => menu.FriendShownInvite != null || menu.FriendMessage.Length > 0, 20f, "invite creation");
@@ -431,11 +438,11 @@ namespace Moonmail2
             yield return Wait(() =>
             {
                 if (Time.realtimeSinceStartup > poll) { poll = Time.realtimeSinceStartup + 2f; svc.RefreshMatches(null); }
-                return svc.Matches.Count > 0;
+                return svc.Matches.Exists(m => !known.Contains(m.Id));
             }, 300f, "guest acceptance");
             if (report.complete) yield break;
-            // The first listed row is taken as the accepted match.
-            report.matchId = svc.Matches[0].Id;
+            // The first listed row that was not there before the invite is the accepted match.
+            report.matchId = svc.Matches.Find(m => !known.Contains(m.Id)).Id;
             Pass("accepted match listed for the host", true, report.matchId);
             yield return Notify();
             menu.OpenYourMatches();

@@ -399,9 +399,9 @@ namespace Moonmail2
                         Callsign = MM2FriendJson.Str(r.Json, "callsign"), Base = ServiceOrigin
                     };
                     // Local matches, invites, advertised versions and the socket all belonged to
-                    // the previous identity, so they are reset before the refresh.
-                    MM2FriendStore.SaveCredentials(credentials);
-                    MM2FriendStore.ClearPendingTransfer();
+                    // the previous identity, so they are reset before the refresh. The claim is
+                    // kept until the credentials are stored, so a later launch can claim again.
+                    if (MM2FriendStore.SaveCredentials(credentials)) MM2FriendStore.ClearPendingTransfer();
                     Revoked = false;
                     Matches.Clear(); Invites.Clear();
                     MatchesLoaded = InvitesLoaded = false;
@@ -975,7 +975,8 @@ namespace Moonmail2
         float lastMatchesRequest = -100f, lastInvitesRequest = -100f;
         void Update()
         {
-            if (!Configured || !Registered) return;
+            // A device revoked while its socket is open closes the socket here.
+            if (!Configured || !Registered) { if (live != null) CloseLive(); return; }
             // The socket is wanted only while the app has focus and the device is eligible. Losing
             // either closes it on the next Update.
             liveWanted = focused && LiveEligible;

@@ -38,6 +38,7 @@ public static class MM2FriendStore {
                 // A relative profile would otherwise move with the working directory.
                 try { profile = Path.GetFullPath(profile); } catch (Exception) { profile = null; }
             }
+            else profile = null;
             return profile;
         }
     }
@@ -171,9 +172,9 @@ public static class MM2FriendStore {
                 FileAccess.Write, FileShare.None)) { }
             OwnerOnly(pending, false);
             File.WriteAllText(pending, text);
-            // File.Move throws when the destination exists, so the old file is removed first.
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(pending, path);
+            // An existing file is replaced in one step, so a crash never leaves neither file.
+            if (File.Exists(path)) File.Replace(pending, path, null);
+            else File.Move(pending, path);
             OwnerOnly(path, false);
             return true;
         } catch (Exception e) { UnityEngine.Debug.LogWarning("MM2_FRIEND_STORE write " + file + ": " + e.GetType().Name); return false; }

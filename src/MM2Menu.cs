@@ -1617,8 +1617,9 @@ namespace Moonmail2
             FriendSvc.AcceptInvite(invite.Id, (matchId, err) =>
             {
                 friendBusy = false;
-                // On failure the invite is fetched again so the page shows its current state.
-                if (matchId == null) { FriendMessage = err; OpenIncomingFriendInvite(invite.Id); return; }
+                // On failure the invite is fetched again so the page shows its current state; the
+                // reason is set after, since opening the page clears the message.
+                if (matchId == null) { OpenIncomingFriendInvite(invite.Id); FriendMessage = err; return; }
                 OpenFriendMatch(matchId);
             });
         }
@@ -2682,9 +2683,10 @@ namespace Moonmail2
 
         void OnDestroy()
         {
-            // The scrim is created in Styles and owned here. The art textures are released through
-            // their own classes.
+            // The scrim is created in Styles and the QR code in Qr, both owned here. The art
+            // textures are released through their own classes.
             if (scrim) Destroy(scrim);
+            if (friendQr != null) Destroy(friendQr);
             if (carrierPreview != null) carrierPreview.Dispose();
             MM2Menu37Art.ReleaseTextures();
             MM2Menu56Art.ReleaseTextures();

@@ -33,6 +33,7 @@ namespace Moonmail2.Tests
         public void TypedTextIsALinkOrABareId()
         {
             Assert.Equal("Ab_cd-12", MM2FriendLinks.ParseTyped("  HTTPS://Link.Game.Example/f/Ab_cd-12 ", Origin));
+            Assert.Equal("Ab_cd-12", MM2FriendLinks.ParseTyped("HTTPS://Link.Game.Example?friend=Ab_cd-12", Origin));
             Assert.Equal("Ab_cd-12", MM2FriendLinks.ParseTyped("Ab_cd-12\n", Origin));
             Assert.Null(MM2FriendLinks.ParseTyped("my code Ab_cd-12", Origin));
         }
