@@ -20,7 +20,7 @@ namespace Moonmail2.Tests
 
         public FriendMatchTests(ServerProcess server) => this.server = server;
 
-        sealed class Peer
+        internal sealed class Peer
         {
             static readonly HttpClient http = new HttpClient();
             readonly string origin;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Xunit;
@@ -48,20 +46,6 @@ namespace Moonmail2.Tests
             catch (Exception e) when (e is IOException || e is JsonException) { return null; }
         }
 
-        // A device registered with the service, as (deviceId, token), and a POST made as it.
-        static (string, string) Device(HttpClient http)
-        {
-            JsonElement d = Post(http, "/v4/devices", null, "{\"platform\":\"mac\",\"build\":93,\"resolver\":\"mm2r-1\"}");
-            return (d.GetProperty("deviceId").GetString(), d.GetProperty("token").GetString());
-        }
-
-        static JsonElement Post(HttpClient http, string path, (string, string)? device, string body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-            if (device is (string id, string token)) request.Headers.Add("Authorization", "Bearer mm4." + id + "." + token);
-            return JsonDocument.Parse(http.Send(request).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
-        }
-
         static Dictionary<string, bool> Checks(JsonElement r) =>
             r.GetProperty("checks").EnumerateArray().GroupBy(c => c.GetProperty("name").GetString())
                 .ToDictionary(g => g.Key, g => g.All(c => c.GetProperty("pass").GetBoolean()));
@@ -71,15 +55,15 @@ namespace Moonmail2.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "mm2-proof-" + Guid.NewGuid().ToString("N"));
             using (var server = new ServerProcess())
-            using (var http = new HttpClient { BaseAddress = new Uri(server.Origin) })
             {
                 // The host's device already has a match from an earlier run, which is not the guest's.
-                var earlier = Device(http);
-                string invite = Post(http, "/v4/invites", earlier, "{\"consent\":true}").GetProperty("inviteId").GetString();
-                Post(http, "/v4/invites/" + invite + "/accept", Device(http), "{\"accept\":true}");
+                var earlier = new FriendMatchTests.Peer(server.Origin);
+                string invite = MM2FriendJson.Str(earlier.Call("POST", "/v4/invites", new Dictionary<string, object> { ["consent"] = true }).Json, "inviteId");
+                Assert.Equal(200, new FriendMatchTests.Peer(server.Origin).Call("POST", "/v4/invites/" + invite + "/accept",
+                    new Dictionary<string, object> { ["accept"] = true }).Code);
                 Directory.CreateDirectory(Path.Combine(dir, "host", "profile"));
                 File.WriteAllText(Path.Combine(dir, "host", "profile", "device.json"), JsonSerializer.Serialize(new Dictionary<string, string>
-                    { ["deviceId"] = earlier.Item1, ["token"] = earlier.Item2, ["base"] = server.Origin }));
+                    { ["deviceId"] = earlier.Device, ["token"] = earlier.Token, ["base"] = server.Origin }));
                 Process host = Copy(dir, "host", server.Origin), guest = Copy(dir, "guest", server.Origin);
                 try
                 {
