@@ -174,12 +174,12 @@ namespace Moonmail2
             {
                 // Anchored 40 units from the right and 36 from the bottom of the scaled canvas.
                 var rect = new Rect(virtualWidth - 40 - 520, virtualHeight - 128, 520, 92);
-                MM2Menu56Art.Surface(rect, 22, 0.95f);
-                MM2Menu37Art.Round(new Rect(rect.x + 22, rect.center.y - 9, 18, 18), MM2Menu37Art.Orange, 9, 0);
-                MM2Menu37Art.Label(new Rect(rect.x + 54, rect.y, rect.width - 250, rect.height),
-                    "It's your turn in a saved match", MM2Menu37Art.Text(22, TextAnchor.MiddleLeft, true), MM2Menu37Art.Cream);
-                if (MM2Menu56Art.Button(new Rect(rect.xMax - 180, rect.y + 16, 160, 56), "Open", 26,
-                    MM2Menu56Art.Tone.Orange))
+                MM2MenuWidgets.Surface(rect, 22, 0.95f);
+                MM2MenuArt.Round(new Rect(rect.x + 22, rect.center.y - 9, 18, 18), MM2MenuArt.Orange, 9, 0);
+                MM2MenuArt.Label(new Rect(rect.x + 54, rect.y, rect.width - 250, rect.height),
+                    "It's your turn in a saved match", MM2MenuArt.Text(22, TextAnchor.MiddleLeft, true), MM2MenuArt.Cream);
+                if (MM2MenuWidgets.Button(new Rect(rect.xMax - 180, rect.y + 16, 160, 56), "Open", 26,
+                    MM2MenuWidgets.Tone.Orange))
                 {
                     MM2FriendNotify.ClearBanner();
                     menu.OpenFriendMatch(id);

@@ -598,7 +598,7 @@ namespace Moonmail2
             {
                 var back = new Rect(24, h - 24 - 52 - 6, 250, 52);
                 Track(back, scale, origin);
-                if (MM2Menu56Art.Button(back, "Your Matches", 22, MM2Menu56Art.Tone.Cream, false, true, false)) Leave();
+                if (MM2MenuWidgets.Button(back, "Your Matches", 22, MM2MenuWidgets.Tone.Cream, false, true, false)) Leave();
                 var finalLine = Match == null ? ""
                     : RematchRequested ? "Rematch requested · starts when " + opponent + " says yes"
                     : Match.RematchOpponent ? opponent + " wants a rematch" : "";
@@ -612,36 +612,36 @@ namespace Moonmail2
             // ---- left column: status card binding both cranes, then two actions ----
             var colW = Mathf.Min(470f, w * 0.31f);
             var card = new Rect(24, 18, colW, 132);
-            MM2Menu56Art.Surface(card, 22f, 0.9f);
+            MM2MenuWidgets.Surface(card, 22f, 0.9f);
             Track(card, scale, origin);
-            MM2Menu37Art.Label(new Rect(card.x + 22, card.y + 12, card.width - 44, 24), "SAVED MATCH WITH",
-                               MM2Menu37Art.Text(17, TextAnchor.MiddleLeft, false),
-                               new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.7f));
-            var nameStyle = MM2Menu37Art.Text(opponent.Length > 18 ? 24 : 28, TextAnchor.MiddleLeft, false);
-            MM2Menu37Art.Label(new Rect(card.x + 22, card.y + 34, card.width - 44, 38), opponent, nameStyle, MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(card.x + 22, card.y + 12, card.width - 44, 24), "SAVED MATCH WITH",
+                               MM2MenuArt.Text(17, TextAnchor.MiddleLeft, false),
+                               new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.7f));
+            var nameStyle = MM2MenuArt.Text(opponent.Length > 18 ? 24 : 28, TextAnchor.MiddleLeft, false);
+            MM2MenuArt.Label(new Rect(card.x + 22, card.y + 34, card.width - 44, 38), opponent, nameStyle, MM2MenuArt.Cream);
             var status = StatusLine();
             var yourTurn = State == Phase.Ready;
             var showRecap = State == Phase.Recap;
             var statusW = card.width - 44 - (showRecap ? 128 : 0);
             var fontSize = 19;
-            var statusStyle = MM2Menu37Art.Text(fontSize, TextAnchor.MiddleCenter, false);
+            var statusStyle = MM2MenuArt.Text(fontSize, TextAnchor.MiddleCenter, false);
             // The font shrinks one step at a time, down to 13, until the text plus 30 of padding
             // fits beside the Skip button.
             while (fontSize > 13 && statusStyle.CalcSize(new GUIContent(status)).x + 30 > statusW)
-                statusStyle = MM2Menu37Art.Text(--fontSize, TextAnchor.MiddleCenter, false);
+                statusStyle = MM2MenuArt.Text(--fontSize, TextAnchor.MiddleCenter, false);
             // If even 13 is too wide during a recap, shorter wording without the opponent's name
             // is used.
             if (statusStyle.CalcSize(new GUIContent(status)).x + 30 > statusW && showRecap)
                 status = "Replaying their turn";
             var pillW = Mathf.Min(statusW, statusStyle.CalcSize(new GUIContent(status)).x + 30);
             var pill = new Rect(card.x + 22, card.y + 80, pillW, 36);
-            MM2Menu37Art.Round(pill, yourTurn ? MM2Menu37Art.Orange : new Color(MM2Menu37Art.TealDeep.r, MM2Menu37Art.TealDeep.g, MM2Menu37Art.TealDeep.b, 0.95f), 18, 0);
-            MM2Menu37Art.Label(pill, status, statusStyle, yourTurn ? MM2Menu37Art.Ink : MM2Menu37Art.Cream);
+            MM2MenuArt.Round(pill, yourTurn ? MM2MenuArt.Orange : new Color(MM2MenuArt.TealDeep.r, MM2MenuArt.TealDeep.g, MM2MenuArt.TealDeep.b, 0.95f), 18, 0);
+            MM2MenuArt.Label(pill, status, statusStyle, yourTurn ? MM2MenuArt.Ink : MM2MenuArt.Cream);
             if (showRecap)
             {
                 var skip = new Rect(card.xMax - 22 - 116, card.y + 72, 116, 46);
                 Track(skip, scale, origin);
-                if (MM2Menu56Art.Button(skip, "Skip", 24, MM2Menu56Art.Tone.Orange, false, true, false)) SkipRecap();
+                if (MM2MenuWidgets.Button(skip, "Skip", 24, MM2MenuWidgets.Tone.Orange, false, true, false)) SkipRecap();
             }
 
             var belowCard = card.yMax + 14;
@@ -652,12 +652,12 @@ namespace Moonmail2
             var resignW = showQuit ? (colW - gap) * 0.58f : colW;
             var leftRow = new Rect(24, belowCard, resignW, rowH);
             Track(leftRow, scale, origin);
-            if (MM2Menu56Art.Button(leftRow, "Your Matches", 22, MM2Menu56Art.Tone.Cream, false, true, false)) Leave();
+            if (MM2MenuWidgets.Button(leftRow, "Your Matches", 22, MM2MenuWidgets.Tone.Cream, false, true, false)) Leave();
             if (showQuit)
             {
                 var resign = new Rect(24 + resignW + gap, belowCard, colW - resignW - gap, rowH);
                 Track(resign, scale, origin);
-                if (MM2Menu56Art.Button(resign, "Quit Match", 22, MM2Menu56Art.Tone.Quiet, false,
+                if (MM2MenuWidgets.Button(resign, "Quit Match", 22, MM2MenuWidgets.Tone.Quiet, false,
                     State != Phase.Sending, false)) AskResign();
             }
 
@@ -680,33 +680,33 @@ namespace Moonmail2
 
         private void Hint(Rect r, string text)
         {
-            var style = MM2Menu37Art.Text(20, TextAnchor.MiddleLeft, false);
+            var style = MM2MenuArt.Text(20, TextAnchor.MiddleLeft, false);
             var width = Mathf.Min(r.width, style.CalcSize(new GUIContent(text)).x + 40f);
             var hint = new Rect(r.x, r.y, width, r.height);
-            MM2Menu37Art.Round(hint, new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, 0.86f), r.height * 0.5f, 0f);
-            MM2Menu37Art.Label(new Rect(hint.x + 20, hint.y, hint.width - 30, hint.height), text, style, MM2Menu37Art.Cream);
+            MM2MenuArt.Round(hint, new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, 0.86f), r.height * 0.5f, 0f);
+            MM2MenuArt.Label(new Rect(hint.x + 20, hint.y, hint.width - 30, hint.height), text, style, MM2MenuArt.Cream);
         }
 
         private void DrawResignCard(float w, float h, float scale, Vector2 origin, string opponent)
         {
-            MM2Menu37Art.Fill(new Rect(-4, -4, w + 8, h + 8), new Color(0f, 0.05f, 0.07f, 0.55f));
+            MM2MenuArt.Fill(new Rect(-4, -4, w + 8, h + 8), new Color(0f, 0.05f, 0.07f, 0.55f));
             var card = new Rect((w - 640f) * 0.5f, (h - 300f) * 0.5f, 640f, 300f);
             // The whole screen is tracked, so the modal blocks aiming everywhere.
             Track(new Rect(0, 0, w, h), scale, origin); // modal captures pointer everywhere
-            MM2Menu56Art.Surface(card, 28f, 0.97f);
-            MM2Menu37Art.Label(new Rect(card.x + 40, card.y + 30, card.width - 80, 56), "Quit this match?",
-                               MM2Menu37Art.Text(42, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(card.x + 40, card.y + 92, card.width - 80, 64),
+            MM2MenuWidgets.Surface(card, 28f, 0.97f);
+            MM2MenuArt.Label(new Rect(card.x + 40, card.y + 30, card.width - 80, 56), "Quit this match?",
+                               MM2MenuArt.Text(42, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(card.x + 40, card.y + 92, card.width - 80, 64),
                                opponent + " wins. This can't be undone.",
-                               MM2Menu37Art.Text(24, TextAnchor.UpperLeft, true),
-                               new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.88f));
+                               MM2MenuArt.Text(24, TextAnchor.UpperLeft, true),
+                               new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.88f));
             // The two buttons share the card width minus 40 on each side and a 20 gap, so
             // (640-100)/2 = 270 each.
             var third = (card.width - 100f) * 0.5f;
-            if (MM2Menu56Art.Button(new Rect(card.x + 40, card.yMax - 104, third, 70), "Keep playing",
-                                    28, MM2Menu56Art.Tone.Cream, false, true, false)) CancelResign();
-            if (MM2Menu56Art.Button(new Rect(card.x + 60 + third, card.yMax - 104, third, 70), "Quit Match",
-                                    28, MM2Menu56Art.Tone.Orange, false, true, false)) ConfirmResign();
+            if (MM2MenuWidgets.Button(new Rect(card.x + 40, card.yMax - 104, third, 70), "Keep playing",
+                                    28, MM2MenuWidgets.Tone.Cream, false, true, false)) CancelResign();
+            if (MM2MenuWidgets.Button(new Rect(card.x + 60 + third, card.yMax - 104, third, 70), "Quit Match",
+                                    28, MM2MenuWidgets.Tone.Orange, false, true, false)) ConfirmResign();
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Moonmail2
     {
         /// <summary>
         /// None means the ordinary Online lobby is drawn. Any other value replaces the whole Online
-        /// page with that friend screen (see DrawOnline37 and DrawFriendPage).
+        /// page with that friend screen (see DrawOnline and DrawFriendPage).
         /// </summary>
         public enum FriendView { None, Invite, Matches, Incoming }
 
@@ -27,7 +27,7 @@ namespace Moonmail2
         /// None is set after a friend match starts or an online session is left. Solo and Local
         /// pick crews on one device; Online submits the crew to the room.
         /// </summary>
-        public enum PlayMode37 { None, Solo, Local, Online }
+        public enum PlayMode { None, Solo, Local, Online }
 
         // The friend-work pages on the Online path.
         public FriendView FriendPage { get; private set; } = FriendView.None;
@@ -177,7 +177,7 @@ namespace Moonmail2
         static readonly Color Cream = new Color(0.98f, 0.93f, 0.82f);
         static readonly Color Orange = new Color(1f, 0.43f, 0.18f);
         static readonly Color Aqua = new Color(0.43f, 0.88f, 0.81f);
-        public static readonly string[] ModeLabels56 = { "Single Player", "Pass and Play", "Online" };
+        public static readonly string[] ModeLabels = { "Single Player", "Pass and Play", "Online" };
         public static readonly CarrierKind[] LabCrewA = { CarrierKind.Post, CarrierKind.Tuck };
         public static readonly CarrierKind[] LabCrewB = { CarrierKind.Cargo, CarrierKind.Zip };
 
@@ -333,7 +333,7 @@ namespace Moonmail2
 
         bool FriendBack()
         {
-            // False lets Back37 carry on with its own handling when no friend page is showing.
+            // False lets Back carry on with its own handling when no friend page is showing.
             if (FriendPage == FriendView.None || Current != Page.Online) return false;
             // Back first closes an open quit question and stays on the page.
             if (quitConfirmId.Length > 0) { CancelQuitFromRow(); return true; }
@@ -381,7 +381,7 @@ namespace Moonmail2
             FriendOpening = "";
             // A friend match is neither a menu mode nor a room match, so those states are cleared
             // before the duel resumes.
-            Mode37 = PlayMode37.None;
+            Mode = PlayMode.None;
             onlineMatch = false;
             CrewMatchActive = false;
             // Friend matches are always two people, one per team.
@@ -503,11 +503,11 @@ namespace Moonmail2
             var playRect = new Rect(right - 2f * width - gap, top, width, height);
             FriendPlayEntryRect = playRect;
             FriendMatchesEntryRect = matchesRect;
-            if (MM2Menu56Art.Button(playRect, "Play a Friend", 28,
-                MM2Menu56Art.Tone.Cream, keyboardFocusShown && lobbyFocus == FocusPlayFriend, enabled: true))
+            if (MM2MenuWidgets.Button(playRect, "Play a Friend", 28,
+                MM2MenuWidgets.Tone.Cream, keyboardFocusShown && lobbyFocus == FocusPlayFriend, enabled: true))
                 OpenPlayAFriend();
-            if (MM2Menu56Art.Button(matchesRect, "Your Matches", 28,
-                MM2Menu56Art.Tone.Cream, keyboardFocusShown && lobbyFocus == FocusYourMatches, enabled: true))
+            if (MM2MenuWidgets.Button(matchesRect, "Your Matches", 28,
+                MM2MenuWidgets.Tone.Cream, keyboardFocusShown && lobbyFocus == FocusYourMatches, enabled: true))
                 OpenYourMatches();
             // The count needs the service instance. When there is none yet, the count is 0 and no
             // badge shows.
@@ -520,11 +520,11 @@ namespace Moonmail2
             // A 38 px circle centred on c. The first fill is a shadow 3 px lower. Counts above 9
             // show as 9+.
             var r = new Rect(c.x - 19f, c.y - 19f, 38f, 38f);
-            MM2Menu37Art.Round(new Rect(r.x, r.y + 3f, r.width, r.height),
+            MM2MenuArt.Round(new Rect(r.x, r.y + 3f, r.width, r.height),
                 new Color(0f, 0.03f, 0.05f, 0.30f), 19f);
-            MM2Menu37Art.Round(r, MM2Menu37Art.Orange, 19f);
-            MM2Menu37Art.Label(r, count > 9 ? "9+" : count.ToString(),
-                MM2Menu37Art.Text(22, TextAnchor.MiddleCenter), MM2Menu37Art.Ink);
+            MM2MenuArt.Round(r, MM2MenuArt.Orange, 19f);
+            MM2MenuArt.Label(r, count > 9 ? "9+" : count.ToString(),
+                MM2MenuArt.Text(22, TextAnchor.MiddleCenter), MM2MenuArt.Ink);
         }
 
         // The two friend entries join the lobby's focus order.
@@ -712,7 +712,7 @@ namespace Moonmail2
         {
             if (FriendPage == FriendView.None) return false;
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.45f, MM2Menu37Art.TealDeep.g * 0.45f, MM2Menu37Art.TealDeep.b * 0.45f, 0.74f));
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.45f, MM2MenuArt.TealDeep.g * 0.45f, MM2MenuArt.TealDeep.b * 0.45f, 0.74f));
             // Cleared before any page draws. Each Add below defines the keyboard order for this
             // event.
             friendActions.Clear();
@@ -767,20 +767,20 @@ namespace Moonmail2
 
         void DrawInvitePage(float w, float h)
         {
-            PageHeader56("Play a Friend", "");
+            PageHeader("Play a Friend", "");
             var svc = FriendSvc;
             const float left = 40f, top = 136f;
             float cardW = Mathf.Min(640f, w * 0.46f);
             // The card runs from the header down to 90 px above the bottom, leaving room for the
             // banner.
             float cardH = h - top - 90f;
-            MM2Menu56Art.Surface(new Rect(left, top, cardW, cardH), 26f, 0.9f);
-            MM2Menu37Art.Label(new Rect(left + 28f, top + 20f, cardW - 56f, 44f),
-                "Invite one friend", MM2Menu37Art.Text(32, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(left + 28f, top + 74f, cardW - 56f, 96f),
+            MM2MenuWidgets.Surface(new Rect(left, top, cardW, cardH), 26f, 0.9f);
+            MM2MenuArt.Label(new Rect(left + 28f, top + 20f, cardW - 56f, 44f),
+                "Invite one friend", MM2MenuArt.Text(32, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(left + 28f, top + 74f, cardW - 56f, 96f),
                 "Send a private link. The first friend who accepts plays a saved match with you. Take your turns whenever you like; Moon Mail keeps the board.",
-                MM2Menu37Art.Text(22, TextAnchor.UpperLeft, wrap: true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.9f));
+                MM2MenuArt.Text(22, TextAnchor.UpperLeft, wrap: true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.9f));
             string[] promises =
             {
                 "Only someone with your link can join.",
@@ -790,9 +790,9 @@ namespace Moonmail2
             for (int i = 0; i < promises.Length; i++)
             {
                 float y = top + 186f + i * 40f;
-                MM2Menu37Art.Round(new Rect(left + 30f, y + 12f, 12f, 12f), MM2Menu37Art.Orange, 6f);
-                MM2Menu37Art.Label(new Rect(left + 54f, y, cardW - 84f, 36f), promises[i],
-                    MM2Menu37Art.Text(21, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                MM2MenuArt.Round(new Rect(left + 30f, y + 12f, 12f, 12f), MM2MenuArt.Orange, 6f);
+                MM2MenuArt.Label(new Rect(left + 54f, y, cardW - 84f, 36f), promises[i],
+                    MM2MenuArt.Text(21, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             }
             var invite = FriendShownInvite;
             // Buttons sit 108 px above the card's bottom edge.
@@ -802,21 +802,21 @@ namespace Moonmail2
                 friendActions.Add("share");
                 // A revoked device cannot create invites until it starts fresh.
                 bool canShare = svc.Configured && !friendBusy && !svc.Revoked;
-                if (MM2Menu56Art.Button(new Rect(left + 28f, by, cardW - 56f, 76f),
+                if (MM2MenuWidgets.Button(new Rect(left + 28f, by, cardW - 56f, 76f),
                     friendBusy ? "Making your invite…" : "Share invite",
-                    32, MM2Menu56Art.Tone.Orange, Focused("share"), canShare))
+                    32, MM2MenuWidgets.Tone.Orange, Focused("share"), canShare))
                     ShareInvite();
             }
             else
             {
                 float codeY = top + 316f;
-                MM2Menu37Art.Label(new Rect(left + 28f, codeY, cardW - 56f, 30f), "Your invite link",
-                    MM2Menu37Art.Text(20, TextAnchor.MiddleLeft),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.78f));
+                MM2MenuArt.Label(new Rect(left + 28f, codeY, cardW - 56f, 30f), "Your invite link",
+                    MM2MenuArt.Text(20, TextAnchor.MiddleLeft),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.78f));
                 var linkRect = new Rect(left + 28f, codeY + 34f, cardW - 56f, 56f);
-                MM2Menu37Art.Round(linkRect, new Color(0f, 0.06f, 0.08f, 0.75f), 14f);
-                MM2Menu37Art.Round(MM2Menu37Art.Inset(linkRect, 2f),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.18f), 12f, 1.5f);
+                MM2MenuArt.Round(linkRect, new Color(0f, 0.06f, 0.08f, 0.75f), 14f);
+                MM2MenuArt.Round(MM2MenuArt.Inset(linkRect, 2f),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.18f), 12f, 1.5f);
                 LinkLabel(new Rect(linkRect.x + 16f, linkRect.y, linkRect.width - 32f, linkRect.height), invite.Url);
                 bool canShare = MM2MacShare.Available;
                 // With the system sheet, the two buttons split the width less a 16 px gap. Without
@@ -825,55 +825,55 @@ namespace Moonmail2
                 if (canShare)
                 {
                     friendActions.Add("systemshare");
-                    if (MM2Menu56Art.Button(new Rect(left + 28f, by, half, 76f), "Share",
-                        30, MM2Menu56Art.Tone.Orange, Focused("systemshare")))
+                    if (MM2MenuWidgets.Button(new Rect(left + 28f, by, half, 76f), "Share",
+                        30, MM2MenuWidgets.Tone.Orange, Focused("systemshare")))
                         SystemShareShown();
                 }
                 friendActions.Add("copy");
                 var copyRect = new Rect(canShare ? left + 28f + half + 16f : left + 28f, by, half, 76f);
                 // Arm the pasteboard write before the press completes.
                 MM2FriendNotify.ArmCopyOnPress(copyRect, invite.Url);
-                if (MM2Menu56Art.Button(copyRect, "Copy link",
-                    30, canShare ? MM2Menu56Art.Tone.Cream : MM2Menu56Art.Tone.Orange,
+                if (MM2MenuWidgets.Button(copyRect, "Copy link",
+                    30, canShare ? MM2MenuWidgets.Tone.Cream : MM2MenuWidgets.Tone.Orange,
                     Focused("copy")))
                     CopyInvite();
             }
             float panelX = left + cardW + 36f;
             float panelW = w - panelX - 40f;
-            MM2Menu56Art.Surface(new Rect(panelX, top, panelW, cardH), 26f, 0.78f);
+            MM2MenuWidgets.Surface(new Rect(panelX, top, panelW, cardH), 26f, 0.78f);
             // Under remote input a shown invite is offered as a QR code instead of the invite
             // list. The early return below also leaves the paste row and its action out.
             bool backView = invite != null && RemoteOwnsInput;
             float panelMid = top + 80f, panelBottom = top + cardH - (backView ? 20f : 150f);
             if (backView)
             {
-                MM2Menu37Art.Label(new Rect(panelX + 24f, top + 18f, panelW - 48f, 44f),
-                    "Scan to send the invite", MM2Menu37Art.Text(30, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                MM2MenuArt.Label(new Rect(panelX + 24f, top + 18f, panelW - 48f, 44f),
+                    "Scan to send the invite", MM2MenuArt.Text(30, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                 var qr = Qr(invite.Url);
                 // The code is square, fitting both the panel width and the card height, inside a
                 // 14 px cream border.
                 float side = Mathf.Min(panelW - 80f, cardH - 160f);
                 var frame = new Rect(panelX + (panelW - side) * 0.5f, top + 80f, side, side);
-                MM2Menu37Art.Round(MM2Menu37Art.Inset(frame, -14f), MM2Menu37Art.Cream, 18f);
+                MM2MenuArt.Round(MM2MenuArt.Inset(frame, -14f), MM2MenuArt.Cream, 18f);
                 // Drawn on Repaint only; other events skip the texture.
                 if (qr != null && Event.current.type == EventType.Repaint)
                     GUI.DrawTexture(frame, qr, ScaleMode.ScaleToFit, false);
-                MM2Menu37Art.Label(new Rect(panelX + 24f, frame.yMax + 22f, panelW - 48f, 30f),
+                MM2MenuArt.Label(new Rect(panelX + 24f, frame.yMax + 22f, panelW - 48f, 30f),
                     "Point your phone's camera at the code.",
-                    MM2Menu37Art.Text(20, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+                    MM2MenuArt.Text(20, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
                 return;
             }
-            MM2Menu37Art.Label(new Rect(panelX + 24f, top + 18f, panelW - 48f, 44f), "Open invites",
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(panelX + 24f, top + 18f, panelW - 48f, 44f), "Open invites",
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             var list = svc.Invites;
             var listRect = new Rect(panelX + 20f, panelMid, panelW - 40f,
                 panelBottom - panelMid);
             if (list.Count == 0)
-                MM2Menu37Art.Label(listRect,
+                MM2MenuArt.Label(listRect,
                     svc.InvitesLoaded || !svc.Registered
                         ? "No open invites" : "Loading your invites…",
-                    MM2Menu37Art.Text(26, TextAnchor.MiddleCenter, wrap: true),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.8f));
+                    MM2MenuArt.Text(26, TextAnchor.MiddleCenter, wrap: true),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.8f));
             else
             {
                 const float rowH = 96f, gapR = 12f;
@@ -887,20 +887,20 @@ namespace Moonmail2
                 {
                     var inv = list[i];
                     var r = new Rect(0, i * (rowH + gapR), listRect.width - 24f, rowH);
-                    MM2Menu37Art.Round(r, new Color(1f, 1f, 1f, 0.07f), 18f);
+                    MM2MenuArt.Round(r, new Color(1f, 1f, 1f, 0.07f), 18f);
                     // Only the last six characters of the id are shown.
-                    MM2Menu37Art.Label(new Rect(r.x + 20f, r.y + 12f, r.width - 200f, 38f),
-                        "Invite …" + Tail(inv.Id, 6), MM2Menu37Art.Text(26, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                    MM2MenuArt.Label(new Rect(r.x + 20f, r.y + 12f, r.width - 200f, 38f),
+                        "Invite …" + Tail(inv.Id, 6), MM2MenuArt.Text(26, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                     // An empty result from Until drops the expiry part of the line.
                     string until = MM2FriendTime.Until(inv.ExpiresAt, now);
-                    MM2Menu37Art.Label(new Rect(r.x + 20f, r.y + 54f, r.width - 200f, 30f),
+                    MM2MenuArt.Label(new Rect(r.x + 20f, r.y + 54f, r.width - 200f, 30f),
                         until.Length > 0 ? "Waiting for a friend · " + until : "Waiting for a friend",
-                        MM2Menu37Art.Text(20, TextAnchor.MiddleLeft),
-                        new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.8f));
+                        MM2MenuArt.Text(20, TextAnchor.MiddleLeft),
+                        new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.8f));
                     string revoke = "revoke:" + inv.Id;
                     friendActions.Add(revoke);
-                    if (MM2Menu56Art.Button(new Rect(r.xMax - 170f, r.y + 18f, 150f, 56f), "Cancel",
-                        24, MM2Menu56Art.Tone.Quiet, Focused(revoke)))
+                    if (MM2MenuWidgets.Button(new Rect(r.xMax - 170f, r.y + 18f, 150f, 56f), "Cancel",
+                        24, MM2MenuWidgets.Tone.Quiet, Focused(revoke)))
                         RevokeInvite(inv.Id);
                 }
                 GUI.EndScrollView();
@@ -912,21 +912,21 @@ namespace Moonmail2
         // the native keyboard; otherwise it is an ordinary text field.
         void DrawPasteRow(Rect r)
         {
-            MM2Menu37Art.Label(new Rect(r.x, r.y, r.width, 32f), "Have a link from a friend?",
-                MM2Menu37Art.Text(22, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(r.x, r.y, r.width, 32f), "Have a link from a friend?",
+                MM2MenuArt.Text(22, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             var field = new Rect(r.x, r.y + 42f, r.width - 176f, 64f);
-            MM2Menu37Art.Round(field, new Color(0f, 0.06f, 0.08f, 0.75f), 14f);
-            MM2Menu37Art.Round(MM2Menu37Art.Inset(field, 2f),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.22f), 12f, 1.5f);
+            MM2MenuArt.Round(field, new Color(0f, 0.06f, 0.08f, 0.75f), 14f);
+            MM2MenuArt.Round(MM2MenuArt.Inset(field, 2f),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.22f), 12f, 1.5f);
             friendActions.Add("paste");
             bool scanTarget = MM2TouchProfile.Active || RemoteOwnsInput;
             if (scanTarget)
             {
                 if (GUI.Button(field, GUIContent.none, GUIStyle.none)) OpenFriendKeyboard();
-                MM2Menu37Art.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
+                MM2MenuArt.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
                     friendPaste.Length > 0 ? friendPaste : "Enter invite link",
-                    MM2Menu37Art.Text(22, TextAnchor.MiddleLeft),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, friendPaste.Length > 0 ? 1f : 0.55f));
+                    MM2MenuArt.Text(22, TextAnchor.MiddleLeft),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, friendPaste.Length > 0 ? 1f : 0.55f));
             }
             else
             {
@@ -939,9 +939,9 @@ namespace Moonmail2
                 if (Event.current.type == EventType.Repaint)
                     friendPasteFocused = GUI.GetNameOfFocusedControl() == "friend-paste";
                 if (friendPaste.Length == 0 && GUI.GetNameOfFocusedControl() != "friend-paste")
-                    MM2Menu37Art.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
-                        "Paste invite link", MM2Menu37Art.Text(22, TextAnchor.MiddleLeft),
-                        new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.5f));
+                    MM2MenuArt.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
+                        "Paste invite link", MM2MenuArt.Text(22, TextAnchor.MiddleLeft),
+                        new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.5f));
                 var ev = Event.current;
                 // Enter in the field opens the link and uses the event so no other control reacts
                 // to it.
@@ -949,8 +949,8 @@ namespace Moonmail2
                     && GUI.GetNameOfFocusedControl() == "friend-paste") { OpenPastedLink(); ev.Use(); }
             }
             // On a scan target an empty field makes Open bring up the keyboard.
-            if (MM2Menu56Art.Button(new Rect(r.xMax - 160f, r.y + 42f, 160f, 64f), "Open",
-                26, MM2Menu56Art.Tone.Cream, Focused("paste"),
+            if (MM2MenuWidgets.Button(new Rect(r.xMax - 160f, r.y + 42f, 160f, 64f), "Open",
+                26, MM2MenuWidgets.Tone.Cream, Focused("paste"),
                 friendPaste.Trim().Length > 0 || scanTarget))
             {
                 if (scanTarget && friendPaste.Trim().Length == 0) OpenFriendKeyboard();
@@ -966,12 +966,12 @@ namespace Moonmail2
                 if (pasteStyle != null) return pasteStyle;
                 pasteStyle = new GUIStyle
                 {
-                    font = MM2Menu37Art.UiFont, fontSize = 22,
+                    font = MM2MenuArt.UiFont, fontSize = 22,
                     alignment = TextAnchor.MiddleLeft, clipping = TextClipping.Clip,
                     padding = new RectOffset(8, 8, 0, 0),
                 };
                 pasteStyle.normal.textColor = pasteStyle.focused.textColor =
-                    pasteStyle.hover.textColor = MM2Menu37Art.Paint(MM2Menu37Art.Cream);
+                    pasteStyle.hover.textColor = MM2MenuArt.Paint(MM2MenuArt.Cream);
                 return pasteStyle;
             }
         }
@@ -1002,14 +1002,14 @@ namespace Moonmail2
 
         void LinkLabel(Rect r, string url)
         {
-            var style = MM2Menu37Art.Text(22, TextAnchor.MiddleLeft);
+            var style = MM2MenuArt.Text(22, TextAnchor.MiddleLeft);
             string shown = url ?? "";
             // Trims from the front so the end of the link stays visible. The first pass removes
             // four characters and adds the ellipsis; later passes drop the old ellipsis and three
             // more characters. The loop stops once the text fits or is 12 characters long.
             while (shown.Length > 12 && style.CalcSize(new GUIContent(shown)).x > r.width)
                 shown = "…" + shown.Substring(Mathf.Min(shown.Length - 1, 4));
-            MM2Menu37Art.Label(r, shown, style, MM2Menu37Art.Cream);
+            MM2MenuArt.Label(r, shown, style, MM2MenuArt.Cream);
         }
 
         static string Tail(string s, int n)
@@ -1098,29 +1098,29 @@ namespace Moonmail2
 
         void DrawMatchesPage(float w, float h)
         {
-            PageHeader56("Your Matches", "");
+            PageHeader("Your Matches", "");
             var svc = FriendSvc;
             // The primary action sits top right, leaving the body for lists.
             const float entryW = 270f, entryH = 72f, top = 30f, left = 40f;
             var playRect = new Rect(w - left - entryW, top, entryW, entryH);
             friendActions.Add("play");
-            if (MM2Menu56Art.Button(playRect, "Play a Friend",
-                28, MM2Menu56Art.Tone.Cream, Focused("play"), enabled: true))
+            if (MM2MenuWidgets.Button(playRect, "Play a Friend",
+                28, MM2MenuWidgets.Tone.Cream, Focused("play"), enabled: true))
                 OpenPlayAFriend();
             const float panelX = 40f, panelY = 136f;
             float panelW = w - panelX * 2f;
             float avail = h - panelY - 90f;
-            MM2Menu56Art.Surface(new Rect(panelX, panelY, panelW, avail), 26f, 0.88f);
+            MM2MenuWidgets.Surface(new Rect(panelX, panelY, panelW, avail), 26f, 0.88f);
             float by = panelY + 20f;
             // A revoked device sees only Start fresh: no push row, transfer row or list.
             if (svc.Revoked)
             {
-                MM2Menu37Art.Label(new Rect(panelX + 28f, by, panelW - 56f, 80f),
+                MM2MenuArt.Label(new Rect(panelX + 28f, by, panelW - 56f, 80f),
                     "This device's saved matches moved to another device or were turned off. Start fresh to play saved matches here.",
-                    MM2Menu37Art.Text(24, TextAnchor.UpperLeft, wrap: true), MM2Menu37Art.Cream);
+                    MM2MenuArt.Text(24, TextAnchor.UpperLeft, wrap: true), MM2MenuArt.Cream);
                 friendActions.Add("fresh");
-                if (MM2Menu56Art.Button(new Rect(panelX + 28f, by + 96f, 320f, 70f), "Start fresh",
-                    28, MM2Menu56Art.Tone.Orange, Focused("fresh")))
+                if (MM2MenuWidgets.Button(new Rect(panelX + 28f, by + 96f, 320f, 70f), "Start fresh",
+                    28, MM2MenuWidgets.Tone.Orange, Focused("fresh")))
                     FriendActivate("fresh");
                 return;
             }
@@ -1129,9 +1129,9 @@ namespace Moonmail2
             if (svc.Registered && push.Offer)
             {
                 var pushRow = new Rect(panelX + 20f, by, panelW - 40f, 76f);
-                MM2Menu37Art.Round(pushRow, new Color(1f, 1f, 1f, 0.07f), 18f);
-                MM2Menu37Art.Label(new Rect(pushRow.x + 22f, pushRow.y, pushRow.width - 300f, pushRow.height),
-                    push.Line, MM2Menu37Art.Text(22, TextAnchor.MiddleLeft, wrap: true), MM2Menu37Art.Cream);
+                MM2MenuArt.Round(pushRow, new Color(1f, 1f, 1f, 0.07f), 18f);
+                MM2MenuArt.Label(new Rect(pushRow.x + 22f, pushRow.y, pushRow.width - 300f, pushRow.height),
+                    push.Line, MM2MenuArt.Text(22, TextAnchor.MiddleLeft, wrap: true), MM2MenuArt.Cream);
                 // The row can show its line with no button when the OS can't be asked.
                 if (push.CanAsk)
                 {
@@ -1139,7 +1139,7 @@ namespace Moonmail2
                     var btn = new Rect(pushRow.xMax - 260f, pushRow.y + 10f, 240f, 56f);
                     // Arm the OS alert grant.
                     MM2FriendNotify.ArmPermissionOnPress(btn);
-                    if (MM2Menu56Art.Button(btn, "Turn on", 26, MM2Menu56Art.Tone.Orange,
+                    if (MM2MenuWidgets.Button(btn, "Turn on", 26, MM2MenuWidgets.Tone.Orange,
                         Focused("notify")))
                         MM2FriendPush.RequestOptIn();
                 }
@@ -1155,34 +1155,34 @@ namespace Moonmail2
             // While opening with nothing listed, the opening line replaces the empty state.
             if (FriendOpening.Length > 0 && list.Count == 0)
             {
-                MM2Menu37Art.Label(listRect, "Opening your match…",
-                    MM2Menu37Art.Text(28, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+                MM2MenuArt.Label(listRect, "Opening your match…",
+                    MM2MenuArt.Text(28, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
                 return;
             }
             // An unregistered device shows the empty state rather than a loading line.
             if (!svc.Registered || (svc.MatchesLoaded && list.Count == 0))
             {
-                MM2Menu37Art.Label(new Rect(listRect.x, listRect.center.y - 90f, listRect.width, 56f),
+                MM2MenuArt.Label(new Rect(listRect.x, listRect.center.y - 90f, listRect.width, 56f),
                     "No saved matches yet",
-                    MM2Menu37Art.Text(36, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
-                MM2Menu37Art.Label(new Rect(listRect.x, listRect.center.y - 30f, listRect.width, 40f),
+                    MM2MenuArt.Text(36, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
+                MM2MenuArt.Label(new Rect(listRect.x, listRect.center.y - 30f, listRect.width, 40f),
                     "Two-player Online matches and friend invites wait here for your turn.",
-                    MM2Menu37Art.Text(24, TextAnchor.MiddleCenter),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.85f));
+                    MM2MenuArt.Text(24, TextAnchor.MiddleCenter),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.85f));
                 return;
             }
             if (!svc.MatchesLoaded)
             {
-                MM2Menu37Art.Label(listRect, "Loading your matches…",
-                    MM2Menu37Art.Text(28, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+                MM2MenuArt.Label(listRect, "Loading your matches…",
+                    MM2MenuArt.Text(28, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
                 return;
             }
             DrawMatchRows(listRect, svc, list);
             if (svc.MatchesTruncated)
-                MM2Menu37Art.Label(new Rect(listRect.x, listRect.yMax + 2f, listRect.width, 22f),
+                MM2MenuArt.Label(new Rect(listRect.x, listRect.yMax + 2f, listRect.width, 22f),
                     "Showing your " + list.Count + " most recent matches.",
-                    MM2Menu37Art.Text(16, TextAnchor.MiddleRight),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.6f));
+                    MM2MenuArt.Text(16, TextAnchor.MiddleRight),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.6f));
         }
 
         // Section headers inside the scroll body, per-row action tracking,
@@ -1247,9 +1247,9 @@ namespace Moonmail2
                     // Clamped so an out-of-range group value still picks one of the three headers.
                     int gi = Mathf.Clamp(m.Group, 0, 2);
                     if (oy >= visTop && oy - 48f <= visBottom)
-                        MM2Menu37Art.Label(new Rect(6f, oy - 48f + 6f, body.width - 40f, 36f),
+                        MM2MenuArt.Label(new Rect(6f, oy - 48f + 6f, body.width - 40f, 36f),
                             headers[gi].ToUpperInvariant() + " · " + counts[gi],
-                            MM2Menu37Art.Text(20, TextAnchor.MiddleLeft), new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.7f));
+                            MM2MenuArt.Text(20, TextAnchor.MiddleLeft), new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.7f));
                 }
                 // Rows outside the widened view are skipped for drawing, but every row is already
                 // in friendActions.
@@ -1269,36 +1269,36 @@ namespace Moonmail2
             bool quitFocused = selected && !m.Over && rowColumn == 1;
             bool resumeFocused = selected && !quitFocused;
             bool hover = row.Contains(mouse);
-            MM2Menu37Art.Round(row,
-                selected ? MM2Menu37Art.Cream : new Color(1f, 1f, 1f, m.Group == 0 ? 0.14f : (hover ? 0.10f : 0.06f)), 20f);
-            if (selected) MM2Menu37Art.Round(MM2Menu37Art.Inset(row, 3f), MM2Menu37Art.Ink, 18f);
+            MM2MenuArt.Round(row,
+                selected ? MM2MenuArt.Cream : new Color(1f, 1f, 1f, m.Group == 0 ? 0.14f : (hover ? 0.10f : 0.06f)), 20f);
+            if (selected) MM2MenuArt.Round(MM2MenuArt.Inset(row, 3f), MM2MenuArt.Ink, 18f);
             if (m.Group == 0)
-                MM2Menu37Art.Round(new Rect(row.x, row.y + 16f, 6f, row.height - 32f), MM2Menu37Art.Orange, 3f);
+                MM2MenuArt.Round(new Rect(row.x, row.y + 16f, 6f, row.height - 32f), MM2MenuArt.Orange, 3f);
             const float actionsW = 318f; // Resume + Quit cluster
             // Text width leaves room for the 318 px action cluster, the 26 px left inset and 250
             // px for the time and dot.
             float textW = row.width - actionsW - 26f - 250f;
-            MM2Menu37Art.Label(new Rect(row.x + 26f, row.y + 12f, textW, 42f), m.Opponent,
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(row.x + 26f, row.y + 56f, textW, 32f), MatchLine(m),
-                MM2Menu37Art.Text(21, TextAnchor.MiddleLeft),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.85f));
+            MM2MenuArt.Label(new Rect(row.x + 26f, row.y + 12f, textW, 42f), m.Opponent,
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(row.x + 26f, row.y + 56f, textW, 32f), MatchLine(m),
+                MM2MenuArt.Text(21, TextAnchor.MiddleLeft),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.85f));
             string when = FriendOpening == m.Id ? "Opening…" : MM2FriendTime.Ago(m.UpdatedAt, now);
-            MM2Menu37Art.Label(new Rect(row.xMax - actionsW - 236f, row.y, 190f, row.height), when,
-                MM2Menu37Art.Text(20, TextAnchor.MiddleRight),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, FriendOpening == m.Id ? 1f : 0.7f));
+            MM2MenuArt.Label(new Rect(row.xMax - actionsW - 236f, row.y, 190f, row.height), when,
+                MM2MenuArt.Text(20, TextAnchor.MiddleRight),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, FriendOpening == m.Id ? 1f : 0.7f));
             // Your-turn rows always get the dot; other rows get it only when unseen.
             if (m.Unseen || m.Group == 0)
-                MM2Menu37Art.Round(new Rect(row.xMax - actionsW - 34f, row.center.y - 9f, 18f, 18f), MM2Menu37Art.Orange, 9f);
+                MM2MenuArt.Round(new Rect(row.xMax - actionsW - 34f, row.center.y - 9f, 18f, 18f), MM2MenuArt.Orange, 9f);
             var resume = new Rect(row.xMax - actionsW, row.y + (row.height - 64f) * 0.5f, 150f, 64f);
-            if (MM2Menu56Art.Button(resume, m.Over ? "Open" : "Resume",
-                24, m.Group == 0 ? MM2Menu56Art.Tone.Orange : MM2Menu56Art.Tone.Cream, resumeFocused, enabled: true))
+            if (MM2MenuWidgets.Button(resume, m.Over ? "Open" : "Resume",
+                24, m.Group == 0 ? MM2MenuWidgets.Tone.Orange : MM2MenuWidgets.Tone.Cream, resumeFocused, enabled: true))
                 OpenFriendMatch(m.Id);
             // Resume and Quit are drawn before the whole-row button below, so they take a press
             // first. The row button catches presses anywhere else on the row.
-            if (!m.Over && MM2Menu56Art.Button(
+            if (!m.Over && MM2MenuWidgets.Button(
                 new Rect(resume.xMax + 18f, resume.y, 132f, 64f), "Quit",
-                24, MM2Menu56Art.Tone.Quiet, quitFocused, enabled: !quitBusy))
+                24, MM2MenuWidgets.Tone.Quiet, quitFocused, enabled: !quitBusy))
                 AskQuitFromRow(m.Id);
             // Touch opens the row as a whole.
             if (GUI.Button(row, GUIContent.none, GUIStyle.none)) OpenFriendMatch(m.Id);
@@ -1369,26 +1369,26 @@ namespace Moonmail2
         void DrawQuitConfirm(float w, float h)
         {
             // Oversized by 4 px on each side so no page edge shows around the scrim at any scale.
-            MM2Menu37Art.Fill(new Rect(-4f, -4f, w + 8f, h + 8f), new Color(0f, 0.05f, 0.07f, 0.55f));
+            MM2MenuArt.Fill(new Rect(-4f, -4f, w + 8f, h + 8f), new Color(0f, 0.05f, 0.07f, 0.55f));
             var panel = new Rect((w - 660f) * 0.5f, (h - 320f) * 0.5f, 660f, 320f);
-            MM2Menu56Art.Surface(panel, 28f, 0.97f);
-            MM2Menu37Art.Label(new Rect(panel.x + 40f, panel.y + 30f, panel.width - 80f, 56f),
-                "Quit this match?", MM2Menu37Art.Text(42, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(panel.x + 40f, panel.y + 90f, panel.width - 80f, 32f),
-                quitConfirmLine, MM2Menu37Art.Text(21, TextAnchor.MiddleLeft),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.72f));
-            MM2Menu37Art.Label(new Rect(panel.x + 40f, panel.y + 128f, panel.width - 80f, 64f),
+            MM2MenuWidgets.Surface(panel, 28f, 0.97f);
+            MM2MenuArt.Label(new Rect(panel.x + 40f, panel.y + 30f, panel.width - 80f, 56f),
+                "Quit this match?", MM2MenuArt.Text(42, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(panel.x + 40f, panel.y + 90f, panel.width - 80f, 32f),
+                quitConfirmLine, MM2MenuArt.Text(21, TextAnchor.MiddleLeft),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.72f));
+            MM2MenuArt.Label(new Rect(panel.x + 40f, panel.y + 128f, panel.width - 80f, 64f),
                 quitConfirmName + " wins. This can't be undone.",
-                MM2Menu37Art.Text(24, TextAnchor.UpperLeft, wrap: true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.9f));
+                MM2MenuArt.Text(24, TextAnchor.UpperLeft, wrap: true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.9f));
             float buttonW = (panel.width - 100f) * 0.5f;
             friendActions.Add("quitcancel");
             friendActions.Add("quitconfirm");
-            if (MM2Menu56Art.Button(new Rect(panel.x + 40f, panel.yMax - 104f, buttonW, 70f),
-                "Keep playing", 28, MM2Menu56Art.Tone.Cream, Focused("quitcancel"), enabled: !quitBusy))
+            if (MM2MenuWidgets.Button(new Rect(panel.x + 40f, panel.yMax - 104f, buttonW, 70f),
+                "Keep playing", 28, MM2MenuWidgets.Tone.Cream, Focused("quitcancel"), enabled: !quitBusy))
                 CancelQuitFromRow();
-            if (MM2Menu56Art.Button(new Rect(panel.x + 60f + buttonW, panel.yMax - 104f, buttonW, 70f),
-                quitBusy ? "Quitting…" : "Quit Match", 28, MM2Menu56Art.Tone.Orange, Focused("quitconfirm"), enabled: !quitBusy))
+            if (MM2MenuWidgets.Button(new Rect(panel.x + 60f + buttonW, panel.yMax - 104f, buttonW, 70f),
+                quitBusy ? "Quitting…" : "Quit Match", 28, MM2MenuWidgets.Tone.Orange, Focused("quitconfirm"), enabled: !quitBusy))
                 ConfirmQuitFromRow();
         }
 
@@ -1397,21 +1397,21 @@ namespace Moonmail2
         void DrawTransferRow(Rect r)
         {
             var svc = FriendSvc;
-            MM2Menu37Art.Round(new Rect(r.x, r.y - 10f, r.width, 1.5f),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.16f), 0f);
+            MM2MenuArt.Round(new Rect(r.x, r.y - 10f, r.width, 1.5f),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.16f), 0f);
             // Test builds print the service origin below the row.
             if (MM2FriendConfig.TestBuild)
-                MM2Menu37Art.Label(new Rect(r.x, r.yMax + 26f, r.width, 20f),
+                MM2MenuArt.Label(new Rect(r.x, r.yMax + 26f, r.width, 20f),
                     "Test service " + svc.ServiceOrigin + " (" + MM2FriendConfig.Source + ")",
-                    MM2Menu37Art.Text(15, TextAnchor.MiddleLeft),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.55f));
+                    MM2MenuArt.Text(15, TextAnchor.MiddleLeft),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.55f));
             float small = 190f, gap = 14f;
             if (transferEntry)
             {
                 var field = new Rect(r.x, r.y + 4f, r.width - small * 2f - gap * 2f, 58f);
-                MM2Menu37Art.Round(field, new Color(0f, 0.06f, 0.08f, 0.75f), 14f);
-                MM2Menu37Art.Round(MM2Menu37Art.Inset(field, 2f),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.22f), 12f, 1.5f);
+                MM2MenuArt.Round(field, new Color(0f, 0.06f, 0.08f, 0.75f), 14f);
+                MM2MenuArt.Round(MM2MenuArt.Inset(field, 2f),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.22f), 12f, 1.5f);
                 if (MM2TouchProfile.Active || RemoteOwnsInput)
                 {
                     // The native keyboard is polled straight back into the
@@ -1434,10 +1434,10 @@ namespace Moonmail2
                             transferKeyboard = null;
                         }
                     }
-                    MM2Menu37Art.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
+                    MM2MenuArt.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
                         transferTyped.Length > 0 ? transferTyped : "Code from your other device",
-                        MM2Menu37Art.Text(22, TextAnchor.MiddleLeft),
-                        new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, transferTyped.Length > 0 ? 1f : 0.55f));
+                        MM2MenuArt.Text(22, TextAnchor.MiddleLeft),
+                        new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, transferTyped.Length > 0 ? 1f : 0.55f));
                 }
                 else
                 {
@@ -1448,17 +1448,17 @@ namespace Moonmail2
                     if (Event.current.type == EventType.Repaint)
                         transferTypedFocused = GUI.GetNameOfFocusedControl() == "friend-transfer";
                     if (transferTyped.Length == 0 && !transferTypedFocused)
-                        MM2Menu37Art.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
-                            "Code from your other device (ABCD-1234)", MM2Menu37Art.Text(20, TextAnchor.MiddleLeft),
-                            new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.5f));
+                        MM2MenuArt.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
+                            "Code from your other device (ABCD-1234)", MM2MenuArt.Text(20, TextAnchor.MiddleLeft),
+                            new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.5f));
                 }
                 // Move here is enabled only while NormalizeTransferCode accepts the typed text.
-                if (MM2Menu56Art.Button(new Rect(r.xMax - small * 2f - gap, r.y + 4f, small, 58f),
-                    transferBusy ? "Moving…" : "Move here", 24, MM2Menu56Art.Tone.Orange, false,
+                if (MM2MenuWidgets.Button(new Rect(r.xMax - small * 2f - gap, r.y + 4f, small, 58f),
+                    transferBusy ? "Moving…" : "Move here", 24, MM2MenuWidgets.Tone.Orange, false,
                     enabled: !transferBusy && MM2FriendService.NormalizeTransferCode(transferTyped) != null))
                     ClaimTransferCode();
-                if (MM2Menu56Art.Button(new Rect(r.xMax - small, r.y + 4f, small, 58f), "Cancel",
-                    24, MM2Menu56Art.Tone.Quiet, false, enabled: !transferBusy))
+                if (MM2MenuWidgets.Button(new Rect(r.xMax - small, r.y + 4f, small, 58f), "Cancel",
+                    24, MM2MenuWidgets.Tone.Quiet, false, enabled: !transferBusy))
                 { transferEntry = false; transferTyped = ""; }
                 return;
             }
@@ -1466,14 +1466,14 @@ namespace Moonmail2
             string line = transferCode.Length > 0
                 ? "Code " + transferCode + " · " + MM2FriendTime.Until(transferExpires, MM2FriendTime.NowMs) + " · enter it on your other device"
                 : "Playing on another device? Move your saved matches there.";
-            MM2Menu37Art.Label(new Rect(r.x, r.y, r.width - small * 2f - gap * 2f, r.height),
-                line, MM2Menu37Art.Text(transferCode.Length > 0 ? 24 : 21, TextAnchor.MiddleLeft, wrap: true),
-                MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(r.xMax - small * 2f - gap, r.y + 4f, small, 58f),
-                "Show code", 24, MM2Menu56Art.Tone.Quiet, false, enabled: svc.Registered && !transferBusy))
+            MM2MenuArt.Label(new Rect(r.x, r.y, r.width - small * 2f - gap * 2f, r.height),
+                line, MM2MenuArt.Text(transferCode.Length > 0 ? 24 : 21, TextAnchor.MiddleLeft, wrap: true),
+                MM2MenuArt.Cream);
+            if (MM2MenuWidgets.Button(new Rect(r.xMax - small * 2f - gap, r.y + 4f, small, 58f),
+                "Show code", 24, MM2MenuWidgets.Tone.Quiet, false, enabled: svc.Registered && !transferBusy))
                 ShowTransferCode();
-            if (MM2Menu56Art.Button(new Rect(r.xMax - small, r.y + 4f, small, 58f),
-                "Enter code", 24, MM2Menu56Art.Tone.Quiet, false, enabled: !transferBusy))
+            if (MM2MenuWidgets.Button(new Rect(r.xMax - small, r.y + 4f, small, 58f),
+                "Enter code", 24, MM2MenuWidgets.Tone.Quiet, false, enabled: !transferBusy))
             { transferEntry = true; transferTyped = ""; }
         }
 
@@ -1528,83 +1528,83 @@ namespace Moonmail2
 
         void DrawIncomingPage(float w, float h)
         {
-            PageHeader56("Invitation", "");
+            PageHeader("Invitation", "");
             // A 760 × 440 box, centred but never above y 140, so it clears the header.
             var box = new Rect((w - 760f) * 0.5f, Mathf.Max(140f, (h - 440f) * 0.5f), 760f, 440f);
-            MM2Menu56Art.Surface(box, 30f, 0.96f);
+            MM2MenuWidgets.Surface(box, 30f, 0.96f);
             var info = FriendIncoming;
             const float pad = 48f;
             float bx = box.x + pad, bw = box.width - pad * 2f;
             string host = info != null && !string.IsNullOrEmpty(info.Host) ? info.Host : "A friend";
-            MM2Menu37Art.Label(new Rect(bx, box.y + 34f, bw, 30f), "SAVED MATCH INVITE",
-                MM2Menu37Art.Text(20, TextAnchor.MiddleLeft), new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.7f));
+            MM2MenuArt.Label(new Rect(bx, box.y + 34f, bw, 30f), "SAVED MATCH INVITE",
+                MM2MenuArt.Text(20, TextAnchor.MiddleLeft), new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.7f));
             // Back stays in the focus order while loading, so selecting it still leaves even
             // though the button is hidden.
             if (friendIncomingLoading || info == null)
             {
-                MM2Menu37Art.Label(new Rect(bx, box.y + 80f, bw, 60f),
+                MM2MenuArt.Label(new Rect(bx, box.y + 80f, bw, 60f),
                     friendIncomingLoading ? "Checking the invite…" : "This invite couldn't be opened.",
-                    MM2Menu37Art.Text(36, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                    MM2MenuArt.Text(36, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                 friendActions.Add("decline");
-                if (!friendIncomingLoading && MM2Menu56Art.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "Back",
-                    30, MM2Menu56Art.Tone.Cream, Focused("decline")))
+                if (!friendIncomingLoading && MM2MenuWidgets.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "Back",
+                    30, MM2MenuWidgets.Tone.Cream, Focused("decline")))
                     FriendBack();
                 return;
             }
             // Cases in order: own invite, already accepted as guest, closed, then open.
             if (info.You == "host")
             {
-                MM2Menu37Art.Label(new Rect(bx, box.y + 76f, bw, 64f), "This is your invite",
-                    MM2Menu37Art.Text(44, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-                MM2Menu37Art.Label(new Rect(bx, box.y + 150f, bw, 90f),
+                MM2MenuArt.Label(new Rect(bx, box.y + 76f, bw, 64f), "This is your invite",
+                    MM2MenuArt.Text(44, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+                MM2MenuArt.Label(new Rect(bx, box.y + 150f, bw, 90f),
                     "Share it with a friend. They accept it on their device.",
-                    MM2Menu37Art.Text(24, TextAnchor.UpperLeft, wrap: true), MM2Menu37Art.Cream);
+                    MM2MenuArt.Text(24, TextAnchor.UpperLeft, wrap: true), MM2MenuArt.Cream);
                 friendActions.Add("play");
-                if (MM2Menu56Art.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "Play a Friend",
-                    30, MM2Menu56Art.Tone.Orange, Focused("play")))
+                if (MM2MenuWidgets.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "Play a Friend",
+                    30, MM2MenuWidgets.Tone.Orange, Focused("play")))
                     OpenPlayAFriend();
                 return;
             }
             if (info.You == "guest" && !string.IsNullOrEmpty(info.MatchId))
             {
-                MM2Menu37Art.Label(new Rect(bx, box.y + 76f, bw, 64f), "You're in this match",
-                    MM2Menu37Art.Text(44, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-                MM2Menu37Art.Label(new Rect(bx, box.y + 150f, bw, 90f), "You already accepted " + host + "'s invite.",
-                    MM2Menu37Art.Text(24, TextAnchor.UpperLeft, wrap: true), MM2Menu37Art.Cream);
+                MM2MenuArt.Label(new Rect(bx, box.y + 76f, bw, 64f), "You're in this match",
+                    MM2MenuArt.Text(44, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+                MM2MenuArt.Label(new Rect(bx, box.y + 150f, bw, 90f), "You already accepted " + host + "'s invite.",
+                    MM2MenuArt.Text(24, TextAnchor.UpperLeft, wrap: true), MM2MenuArt.Cream);
                 string openId = "match:" + info.MatchId;
                 friendActions.Add(openId);
-                if (MM2Menu56Art.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "Open match",
-                    30, MM2Menu56Art.Tone.Orange, Focused(openId)))
+                if (MM2MenuWidgets.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "Open match",
+                    30, MM2MenuWidgets.Tone.Orange, Focused(openId)))
                     OpenFriendMatch(info.MatchId);
                 return;
             }
             if (!info.Open)
             {
-                MM2Menu37Art.Label(new Rect(bx, box.y + 76f, bw, 64f), "No longer available",
-                    MM2Menu37Art.Text(44, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-                MM2Menu37Art.Label(new Rect(bx, box.y + 150f, bw, 90f),
+                MM2MenuArt.Label(new Rect(bx, box.y + 76f, bw, 64f), "No longer available",
+                    MM2MenuArt.Text(44, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+                MM2MenuArt.Label(new Rect(bx, box.y + 150f, bw, 90f),
                     "This invite was used, cancelled or has expired. Ask your friend for a new link.",
-                    MM2Menu37Art.Text(24, TextAnchor.UpperLeft, wrap: true), MM2Menu37Art.Cream);
+                    MM2MenuArt.Text(24, TextAnchor.UpperLeft, wrap: true), MM2MenuArt.Cream);
                 friendActions.Add("decline");
-                if (MM2Menu56Art.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "OK",
-                    30, MM2Menu56Art.Tone.Cream, Focused("decline")))
+                if (MM2MenuWidgets.Button(new Rect(bx, box.yMax - 116f, bw, 76f), "OK",
+                    30, MM2MenuWidgets.Tone.Cream, Focused("decline")))
                     FriendBack();
                 return;
             }
-            MM2Menu37Art.Label(new Rect(bx, box.y + 76f, bw, 64f), host + " invited you",
-                MM2Menu37Art.Text(44, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(bx, box.y + 150f, bw, 100f),
+            MM2MenuArt.Label(new Rect(bx, box.y + 76f, bw, 64f), host + " invited you",
+                MM2MenuArt.Text(44, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(bx, box.y + 150f, bw, 100f),
                 "Play a saved match: take your turns whenever you like and Moon Mail keeps the board between them.",
-                MM2Menu37Art.Text(24, TextAnchor.UpperLeft, wrap: true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.9f));
+                MM2MenuArt.Text(24, TextAnchor.UpperLeft, wrap: true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.9f));
             float acceptW = (bw - 20f) * 0.5f;
             friendActions.Add("accept");
             friendActions.Add("decline");
-            if (MM2Menu56Art.Button(new Rect(bx, box.yMax - 116f, acceptW, 76f),
-                friendBusy ? "Joining…" : "Accept", 32, MM2Menu56Art.Tone.Orange, Focused("accept"), !friendBusy))
+            if (MM2MenuWidgets.Button(new Rect(bx, box.yMax - 116f, acceptW, 76f),
+                friendBusy ? "Joining…" : "Accept", 32, MM2MenuWidgets.Tone.Orange, Focused("accept"), !friendBusy))
                 AcceptIncoming();
-            if (MM2Menu56Art.Button(new Rect(bx + acceptW + 20f, box.yMax - 116f, acceptW, 76f),
-                "Not now", 30, MM2Menu56Art.Tone.Quiet, Focused("decline"), !friendBusy))
+            if (MM2MenuWidgets.Button(new Rect(bx + acceptW + 20f, box.yMax - 116f, acceptW, 76f),
+                "Not now", 30, MM2MenuWidgets.Tone.Quiet, Focused("decline"), !friendBusy))
                 FriendBack();
         }
 
@@ -1627,47 +1627,47 @@ namespace Moonmail2
         public Rect LastOpenRoomJoinRect { get; private set; }
         public MM2RemoteFocus.Online RemoteOnlineFocus { get; private set; }
 
-        void DrawOnline37(float w, float h)
+        void DrawOnline(float w, float h)
         {
             // A friend page replaces the whole lobby, banners included.
             if (DrawFriendPage(w, h)) return;
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.45f, MM2Menu37Art.TealDeep.g * 0.45f, MM2Menu37Art.TealDeep.b * 0.45f, 0.7f));
-            PageHeader56("Online", "");
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.45f, MM2MenuArt.TealDeep.g * 0.45f, MM2MenuArt.TealDeep.b * 0.45f, 0.7f));
+            PageHeader("Online", "");
             DrawFriendEntries(w, h);
             float left = 40f, cardW = Mathf.Min(640f, w * 0.46f), top = 136f;
 
-            MM2Menu56Art.Surface(new Rect(left, top, cardW, h - top - 90f), 26f, 0.9f);
+            MM2MenuWidgets.Surface(new Rect(left, top, cardW, h - top - 90f), 26f, 0.9f);
             bool connected = online != null && online.Connected;
             bool busy = online != null && online.Busy;
             // Runs before drawing so focus never points at a control that isn't shown.
             NormalizeLobbyFocus();
             // Rooms hold at most 4 players.
-            MM2Menu37Art.Label(new Rect(left + 24f, top + 16f, cardW - 48f, 38f),
+            MM2MenuArt.Label(new Rect(left + 24f, top + 16f, cardW - 48f, 38f),
                 connected ? ((online.IsHost ? "Your room" : "Joined room") + " · " + online.Players + "/4") : (busy ? "Opening room…" : "Room unavailable"),
-                MM2Menu37Art.Text(28, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                MM2MenuArt.Text(28, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             if (connected)
             {
-                MM2Menu37Art.Label(new Rect(left + 24f, top + 64f, cardW - 188f, 58f), MM2RoomAlias.For(online.YourCode),
-                    MM2Menu37Art.Text(36, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-                if (MM2MacShare.Available && MM2Menu56Art.Button(new Rect(left + cardW - 148f, top + 60f, 124f, 70f),
-                    "Share", 26, MM2Menu56Art.Tone.Cream, keyboardFocusShown && lobbyFocus == 0, enabled: !busy))
+                MM2MenuArt.Label(new Rect(left + 24f, top + 64f, cardW - 188f, 58f), MM2RoomAlias.For(online.YourCode),
+                    MM2MenuArt.Text(36, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+                if (MM2MacShare.Available && MM2MenuWidgets.Button(new Rect(left + cardW - 148f, top + 60f, 124f, 70f),
+                    "Share", 26, MM2MenuWidgets.Tone.Cream, keyboardFocusShown && lobbyFocus == 0, enabled: !busy))
                     online.ShareCode();
                 for (int t = 0; t < 2; t++)
                 {
                     float x = left + 24f + t * (cardW - 40f) / 2f;
-                    MM2Menu37Art.Label(new Rect(x, top + 157f, (cardW - 72f) / 2f, 34f), "TEAM " + (t + 1),
-                        MM2Menu37Art.Text(24, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                    MM2MenuArt.Label(new Rect(x, top + 157f, (cardW - 72f) / 2f, 34f), "TEAM " + (t + 1),
+                        MM2MenuArt.Text(24, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                     int row = 0;
                     // Names are listed in Participants order, 62 px apart, in their team's column.
                     foreach (var p in online.Participants) if (p.team == t)
                     {
                         string name = online.Person(p.seat) + (p.seat == online.LocalSeat ? " · You" : "");
-                        MM2Menu37Art.Label(new Rect(x, top + 205f + row * 62, (cardW - 72f) / 2f, 36f), name,
-                            MM2Menu37Art.Text(24, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                        MM2MenuArt.Label(new Rect(x, top + 205f + row * 62, (cardW - 72f) / 2f, 36f), name,
+                            MM2MenuArt.Text(24, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                         if (!p.ready)
-                            MM2Menu37Art.Label(new Rect(x, top + 237f + row * 62, (cardW - 72f) / 2f, 26f),
-                                "Connecting…", MM2Menu37Art.Text(20, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                            MM2MenuArt.Label(new Rect(x, top + 237f + row * 62, (cardW - 72f) / 2f, 26f),
+                                "Connecting…", MM2MenuArt.Text(20, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                         row++;
                     }
                 }
@@ -1682,8 +1682,8 @@ namespace Moonmail2
                         // {0, 2, 1, 3}.
                         int target = online.Owners[0] != 0 ? 0 : 1;
                         string label = "Team 1 + " + online.Person(online.Owners[seat]);
-                        if (MM2Menu56Art.Button(new Rect(left + 24f + (seat - 2) * (cardW - 40f) / 2f, top + 334f, (cardW - 64f) / 2f, 64f),
-                            label, 18, MM2Menu56Art.Tone.Quiet, keyboardFocusShown && lobbyFocus == seat, enabled: !busy))
+                        if (MM2MenuWidgets.Button(new Rect(left + 24f + (seat - 2) * (cardW - 40f) / 2f, top + 334f, (cardW - 64f) / 2f, 64f),
+                            label, 18, MM2MenuWidgets.Tone.Quiet, keyboardFocusShown && lobbyFocus == seat, enabled: !busy))
                         {
                             // Cloned so the session's own array isn't changed before SetTeams
                             // receives the new order.
@@ -1695,26 +1695,26 @@ namespace Moonmail2
                 }
                 if (online.IsHost)
                 {
-                    MM2Menu37Art.Label(new Rect(left + 24f, h - 216f, cardW - 48f, 30f), LobbyPlayersNote,
-                        MM2Menu37Art.Text(23, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
-                    if (MM2Menu56Art.Button(new Rect(left + 24f, h - 182f, cardW - 48f, 70f),
-                        "Start", 32, MM2Menu56Art.Tone.Orange, keyboardFocusShown && lobbyFocus == 1,
+                    MM2MenuArt.Label(new Rect(left + 24f, h - 216f, cardW - 48f, 30f), LobbyPlayersNote,
+                        MM2MenuArt.Text(23, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
+                    if (MM2MenuWidgets.Button(new Rect(left + 24f, h - 182f, cardW - 48f, 70f),
+                        "Start", 32, MM2MenuWidgets.Tone.Orange, keyboardFocusShown && lobbyFocus == 1,
                         enabled: online.CanStart && !busy))
                         online.StartMatch();
                 }
-                else MM2Menu37Art.Label(new Rect(left + 24f, h - 182f, cardW - 48f, 70f), LobbyGuestNote,
-                    MM2Menu37Art.Text(26, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+                else MM2MenuArt.Label(new Rect(left + 24f, h - 182f, cardW - 48f, 70f), LobbyGuestNote,
+                    MM2MenuArt.Text(26, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
             }
             else if (!busy && online != null)
             {
                 // Any stale session is left before the new room opens.
-                if (MM2Menu56Art.Button(new Rect(left + 24f, h - 182f, cardW - 48f, 70f), "Open a room",
-                    28, MM2Menu56Art.Tone.Orange, keyboardFocusShown && lobbyFocus == -1,
+                if (MM2MenuWidgets.Button(new Rect(left + 24f, h - 182f, cardW - 48f, 70f), "Open a room",
+                    28, MM2MenuWidgets.Tone.Orange, keyboardFocusShown && lobbyFocus == -1,
                     enabled: true))
                 { online.LeaveRoom(); online.CreateRoom(true); }
             }
 
-            DrawOpenRooms56(new Rect(left + cardW + 36f, top, w - left - cardW - 76f, h - top - 90f));
+            DrawOpenRooms(new Rect(left + cardW + 36f, top, w - left - cardW - 76f, h - top - 90f));
             var hint = new Rect(left, h - 68f, w - 80f, 50f);
             // The menu's own error wins over the session's error, which wins over its busy status.
             if (error.Length > 0) ErrorBanner(hint);
@@ -1724,11 +1724,11 @@ namespace Moonmail2
 
         // A listed room's identity is the full code, because the joiner's own
         // field must accept it unchanged. The alias stays out of the list.
-        void DrawOpenRooms56(Rect r)
+        void DrawOpenRooms(Rect r)
         {
-            MM2Menu56Art.Surface(r, 26f, 0.78f);
-            MM2Menu37Art.Label(new Rect(r.x + 24f, r.y + 18f, r.width - 48f, 44f), "Open rooms",
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(r, 26f, 0.78f);
+            MM2MenuArt.Label(new Rect(r.x + 24f, r.y + 18f, r.width - 48f, 44f), "Open rooms",
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             var dir = roomDirectory;
             var rooms = LobbyRooms();
             var list = new Rect(r.x + 20f, r.y + 80f, r.width - 40f, r.height - 100f);
@@ -1750,15 +1750,15 @@ namespace Moonmail2
                     // Room focus ids start at 4, matching LobbyActions.
                     bool focused = joinable && keyboardFocusShown && lobbyFocus == 4 + i;
                     var rowRect = new Rect(0, i * row, list.width - 24f, row - 12f);
-                    MM2Menu37Art.Round(rowRect, focused ? MM2Menu37Art.Cream
+                    MM2MenuArt.Round(rowRect, focused ? MM2MenuArt.Cream
                         : own ? new Color(1f, 1f, 1f, 0.22f) : new Color(1f, 1f, 1f, joinable ? 0.08f : 0.025f), 18f);
                     if (focused)
-                        MM2Menu37Art.Round(MM2Menu37Art.Inset(rowRect, 3f), own ? MM2Menu37Art.TealDeep : MM2Menu37Art.Ink, 16f);
-                    Color ink = new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, joinable ? 1f : 0.42f);
-                    MM2Menu37Art.Label(new Rect(20f, rowRect.y + 10f, rowRect.width - 40f, 40f),
-                        MM2RoomAlias.For(entry.code), MM2Menu37Art.Text(30, TextAnchor.MiddleLeft), ink);
-                    MM2Menu37Art.Label(new Rect(20f, rowRect.y + 54f, rowRect.width - 40f, 30f),
-                        LobbyRoomPlayers(entry) + "/4 players", MM2Menu37Art.Text(23, TextAnchor.MiddleLeft), ink);
+                        MM2MenuArt.Round(MM2MenuArt.Inset(rowRect, 3f), own ? MM2MenuArt.TealDeep : MM2MenuArt.Ink, 16f);
+                    Color ink = new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, joinable ? 1f : 0.42f);
+                    MM2MenuArt.Label(new Rect(20f, rowRect.y + 10f, rowRect.width - 40f, 40f),
+                        MM2RoomAlias.For(entry.code), MM2MenuArt.Text(30, TextAnchor.MiddleLeft), ink);
+                    MM2MenuArt.Label(new Rect(20f, rowRect.y + 54f, rowRect.width - 40f, 30f),
+                        LobbyRoomPlayers(entry) + "/4 players", MM2MenuArt.Text(23, TextAnchor.MiddleLeft), ink);
                     // The first row's rect in menu space: the list offset is added and the scroll
                     // subtracted.
                     if (i == 0) LastOpenRoomJoinRect = new Rect(list.x + rowRect.x, list.y + rowRect.y - onlineRoomScroll.y,
@@ -1769,18 +1769,18 @@ namespace Moonmail2
                 GUI.EndScrollView();
                 // With rows shown, a directory that isn't ready adds a status line under the list.
                 if (dir == null || dir.State != MM2RoomDirectory.Phase.Ready)
-                    MM2Menu37Art.Label(new Rect(list.x, r.yMax - 46f, list.width, 30f),
-                        DirectoryStatus56(dir), MM2Menu37Art.Text(20, TextAnchor.MiddleCenter, wrap: true), MM2Menu37Art.Cream);
+                    MM2MenuArt.Label(new Rect(list.x, r.yMax - 46f, list.width, 30f),
+                        DirectoryStatus(dir), MM2MenuArt.Text(20, TextAnchor.MiddleCenter, wrap: true), MM2MenuArt.Cream);
             }
             else
             {
-                string line = DirectoryStatus56(dir);
-                MM2Menu37Art.Label(new Rect(list.x, list.center.y - 44f, list.width, 88f), line,
-                    MM2Menu37Art.Text(28, TextAnchor.MiddleCenter, wrap: true), MM2Menu37Art.Cream);
+                string line = DirectoryStatus(dir);
+                MM2MenuArt.Label(new Rect(list.x, list.center.y - 44f, list.width, 88f), line,
+                    MM2MenuArt.Text(28, TextAnchor.MiddleCenter, wrap: true), MM2MenuArt.Cream);
             }
         }
 
-        static string DirectoryStatus56(MM2RoomDirectory dir)
+        static string DirectoryStatus(MM2RoomDirectory dir)
         {
             // A missing directory reads as still looking.
             if (dir == null || dir.State == MM2RoomDirectory.Phase.Loading
@@ -1827,7 +1827,7 @@ namespace Moonmail2
                 ? online.Players : room.players;
         }
 
-        // The lobby's focus order, matching what DrawOnline37 shows.
+        // The lobby's focus order, matching what DrawOnline shows.
         List<int> LobbyActions()
         {
             var actions = new List<int>();
@@ -1844,7 +1844,7 @@ namespace Moonmail2
             }
             else actions.Add(-1);
             var rooms = LobbyRooms();
-            // Same joinable test as DrawOpenRooms56, minus the busy check already made above.
+            // Same joinable test as DrawOpenRooms, minus the busy check already made above.
             for (int i = 0; i < rooms.Length; i++)
                 if (rooms[i].players < 4
                     || MM2OnlineCode.Normalize(rooms[i].code) == MM2OnlineCode.Normalize(online.YourCode))
@@ -1872,7 +1872,7 @@ namespace Moonmail2
             if (i < 0) i = 0;
             if (step != 0) i = (i + (step > 0 ? 1 : -1) + actions.Count) % actions.Count;
             lobbyFocus = actions[i];
-            // 108 is the row height in DrawOpenRooms56, so the focused room scrolls to the top.
+            // 108 is the row height in DrawOpenRooms, so the focused room scrolls to the top.
             if (step != 0 && lobbyFocus >= 4) onlineRoomScroll.y = (lobbyFocus - 4) * 108;
             if (!select) return;
             if (FriendLobbySelect(lobbyFocus)) return;
@@ -1923,11 +1923,11 @@ namespace Moonmail2
         {
             // Back is ignored while an aim is held during play.
             if (Current == Page.Playing && duel.PointerAimHeld) return;
-            // Crew, Online and Settings follow Back37's rules. Play and the older pages go to
+            // Crew, Online and Settings follow Back's rules. Play and the older pages go to
             // Main. Main itself resumes the match.
             if (Current == Page.Crew || Current == Page.Online || SettingsOpen)
             {
-                Back37();
+                Back();
                 return;
             }
             if (Current == Page.Playing || Current == Page.Selector
@@ -1956,7 +1956,7 @@ namespace Moonmail2
             if (SettingsOpen)
             {
                 if (input.Select.Pressed) { SetSound(!SoundOn); return; }
-                if (input.Back.Pressed) Back37();
+                if (input.Back.Pressed) Back();
                 return;
             }
             if (input.Back.Pressed) { RemoteBack(); return; }
@@ -1972,7 +1972,7 @@ namespace Moonmail2
 
         void RemoteCrew(MM2RemoteInput input)
         {
-            if (input.Back.Pressed) { Back37(); return; }
+            if (input.Back.Pressed) { Back(); return; }
             if (AwaitingHandoff)
             {
                 if (input.Select.Pressed) AcceptHandoff();
@@ -1993,7 +1993,7 @@ namespace Moonmail2
 
         void RemoteOnline(MM2RemoteInput input)
         {
-            if (input.Back.Pressed) { Back37(); return; }
+            if (input.Back.Pressed) { Back(); return; }
             // Vertical steps take priority; a horizontal step is used only when there is no
             // vertical one.
             LobbyNavigate(input.StepY != 0 ? input.StepY : input.StepX, input.Select.Pressed);
@@ -2202,13 +2202,13 @@ namespace Moonmail2
             var scene = GetComponent<MM2Scene>();
             arenaId = scene.SelectedArenaId;
             SelectedTerrain = scene.SelectedTerrain;
-            // Filled before Initialize37, whose crew selection and cursor read available.
+            // Filled before InitializeParts, whose crew selection and cursor read available.
             foreach (CarrierKind kind in MM2Roster.All)
             {
                 previews[(int)kind] = MM2Roster.Preview(kind);
                 available[(int)kind] = MM2Roster.Available(kind);
             }
-            Initialize37();
+            InitializeParts();
             // OpenMain runs last, so the menu starts on Main with input blocked.
             OpenMain();
         }
@@ -2226,7 +2226,7 @@ namespace Moonmail2
             LeaveFriendMatch();
             // Checked before Current becomes Main, because the test reads the page being left.
             if (Current == Page.Online
-                || (Current == Page.Crew && Mode37 == PlayMode37.Online)
+                || (Current == Page.Crew && Mode == PlayMode.Online)
                 || (Current == Page.Playing && onlineMatch))
                 LeaveOnline();
             SettingsOpen = false;
@@ -2366,7 +2366,7 @@ namespace Moonmail2
         void Update()
         {
             if (duel == null) return;
-            Tick37();
+            Tick();
             // On the touch profile an open join keyboard takes the frame.
             if (MM2TouchProfile.Active && PollTouchKeyboard()) return;
             // Escape follows the remote Back rules. Under remote input, Back comes from the driver
@@ -2386,8 +2386,8 @@ namespace Moonmail2
             }
             // Under remote input all page navigation comes through RemoteStep.
             if (RemoteOwnsInput) return;
-            if (Current == Page.Main) { Keys37(); return; }
-            if (Current == Page.Crew || Current == Page.Online) { Keys37(); return; }
+            if (Current == Page.Main) { Keys(); return; }
+            if (Current == Page.Crew || Current == Page.Online) { Keys(); return; }
             if (Current == Page.TerrainTrials)
             {
                 KeyCode[] keys = { KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3, KeyCode.Alpha4, KeyCode.Alpha5 };
@@ -2521,7 +2521,7 @@ namespace Moonmail2
             // game.
             if (duel != null && Current == Page.Playing && onlineMatch && !string.IsNullOrEmpty(duel.NetworkEndReason))
             {
-                DrawConnectionEnded37();
+                DrawConnectionEnded();
                 return;
             }
             if (duel == null || !IsOpen) return;
@@ -2539,9 +2539,9 @@ namespace Moonmail2
             GUI.enabled = true;
             try
             {
-                if (Current == Page.Main) { DrawMain37(w, h); return; }
-                if (Current == Page.Crew) { DrawCrew37(w, h); return; }
-                if (Current == Page.Online) { DrawOnline37(w, h); return; }
+                if (Current == Page.Main) { DrawMain(w, h); return; }
+                if (Current == Page.Crew) { DrawCrew(w, h); return; }
+                if (Current == Page.Online) { DrawOnline(w, h); return; }
                 if (Current == Page.Arenas)
                 {
                     Fill(new Rect(0f, 0f, w, h), Ink);
@@ -2688,12 +2688,12 @@ namespace Moonmail2
             if (scrim) Destroy(scrim);
             if (friendQr != null) Destroy(friendQr);
             if (carrierPreview != null) carrierPreview.Dispose();
-            MM2Menu37Art.ReleaseTextures();
-            MM2Menu56Art.ReleaseTextures();
+            MM2MenuArt.ReleaseTextures();
+            MM2MenuWidgets.ReleaseTextures();
         }
 
         // === Modes and crews ===============================================
-        public PlayMode37 Mode37 { get; private set; }
+        public PlayMode Mode { get; private set; }
         public MM2CrewSelection CrewPicks { get; private set; }
         public int CrewSide { get; private set; }
         public bool AwaitingHandoff { get; private set; }
@@ -2707,7 +2707,7 @@ namespace Moonmail2
         public bool SoundOn { get; private set; } = true;
         public MM2OnlineSession Online { get { return online; } }
 
-        void Initialize37()
+        void InitializeParts()
         {
             // Only available kinds can be picked.
             CrewPicks = new MM2CrewSelection((k) => available[(int)k]);
@@ -2722,12 +2722,12 @@ namespace Moonmail2
 
         public void OpenOnePlayer()
         {
-            BeginCrew(PlayMode37.Solo, 0);
+            BeginCrew(PlayMode.Solo, 0);
         }
 
         public void OpenLocal()
         {
-            BeginCrew(PlayMode37.Local, 0);
+            BeginCrew(PlayMode.Local, 0);
         }
 
         public void OpenMode(int index)
@@ -2739,12 +2739,12 @@ namespace Moonmail2
             OpenOnline();
         }
 
-        void BeginCrew(PlayMode37 mode, int side)
+        void BeginCrew(PlayMode mode, int side)
         {
             MM2LayoutLab.Exit();
             LayoutTestOpen = false;
-            Mode37 = mode;
-            SoloMode = mode == PlayMode37.Solo;
+            Mode = mode;
+            SoloMode = mode == PlayMode.Solo;
             People = SoloMode ? 1 : 2;
             CrewPicks.Clear();
             CrewSide = side;
@@ -2791,7 +2791,7 @@ namespace Moonmail2
             if (CrewPicks.Contains(CrewSide, kind)) { error = ""; return true; }
             if (CrewPicks.Full(CrewSide)) { error = ""; return false; }
             error = CrewPicks.Pick(CrewSide, kind);
-            if (Mode37 == PlayMode37.Solo)
+            if (Mode == PlayMode.Solo)
             {
                 // In solo, the computer crew is drawn at random once the player's crew is full,
                 // and cleared whenever it isn't.
@@ -2835,7 +2835,7 @@ namespace Moonmail2
             CrewPicks.Remove(CrewSide, slot);
             // Removing a solo pick also drops the computer crew, which is drawn again when the
             // crew fills.
-            if (Mode37 == PlayMode37.Solo) CrewPicks.Clear(1);
+            if (Mode == PlayMode.Solo) CrewPicks.Clear(1);
             error = "";
         }
 
@@ -2850,16 +2850,16 @@ namespace Moonmail2
                 error = "Pick two carriers for your crew.";
                 return false;
             }
-            switch (Mode37)
+            switch (Mode)
             {
-                case PlayMode37.Solo:
+                case PlayMode.Solo:
                     if (!CrewPicks.Full(1))
                     {
                         error = "The computer crew is not ready. Pick again.";
                         return false;
                     }
                     return StartCrewMatch(CrewPicks.Crew(0), CrewPicks.Crew(1));
-                case PlayMode37.Local:
+                case PlayMode.Local:
                     // Player 1 confirming shows the handoff; Player 2 confirming starts the match.
                     if (CrewSide == 0)
                     {
@@ -2868,13 +2868,13 @@ namespace Moonmail2
                         return true;
                     }
                     return StartCrewMatch(CrewPicks.Crew(0), CrewPicks.Crew(1));
-                case PlayMode37.Online:
+                case PlayMode.Online:
                     if (online == null || !online.Connected)
                     {
                         error = "Not connected. Go back and connect with a code.";
                         return false;
                     }
-                    // The online match starts later, from Tick37, once the room reports
+                    // The online match starts later, from Tick, once the room reports
                     // MatchReady.
                     online.SubmitCrew(CrewPicks.Crew(CrewSide));
                     CrewSubmitted = true;
@@ -2970,7 +2970,7 @@ namespace Moonmail2
             bool oldSolo = duel.Solo;
             int oldTeamSize = duel.TeamSize;
             int oldHumans = duel.HumanCount;
-            int people = Mode37 == PlayMode37.Solo ? 1 : 2;
+            int people = Mode == PlayMode.Solo ? 1 : 2;
             ConfigureMatch(2, people);
             scene.SelectedArenaId = arena;
             scene.SelectedTerrain = terrain;
@@ -3012,7 +3012,7 @@ namespace Moonmail2
             lastCrewTerrain = terrain;
             CrewMatchActive = true;
             // Only the Online menu mode marks the match as online.
-            onlineMatch = Mode37 == PlayMode37.Online;
+            onlineMatch = Mode == PlayMode.Online;
             hasPlayed = true;
             Resume();
             return true;
@@ -3067,7 +3067,7 @@ namespace Moonmail2
         {
             MM2LayoutLab.Exit();
             LayoutTestOpen = false;
-            Mode37 = PlayMode37.Online;
+            Mode = PlayMode.Online;
             SoloMode = false;
             People = 2;
             SettingsOpen = false;
@@ -3086,7 +3086,7 @@ namespace Moonmail2
                 online.CreateRoom(true);
             if (roomDirectory == null) roomDirectory = GetComponent<MM2RoomDirectory>();
             if (roomDirectory == null) roomDirectory = gameObject.AddComponent<MM2RoomDirectory>();
-            // Begin runs every time the page opens. TickFriend's page paths and Tick37 end it when
+            // Begin runs every time the page opens. TickFriend's page paths and Tick end it when
             // the page is left.
             roomDirectory.Begin();
         }
@@ -3166,7 +3166,7 @@ namespace Moonmail2
         void LeaveOnline()
         {
             if (roomDirectory != null) roomDirectory.End();
-            if (online != null && Mode37 == PlayMode37.Online) online.LeaveRoom();
+            if (online != null && Mode == PlayMode.Online) online.LeaveRoom();
             if (onlineMatch)
             {
                 // A finished online session can't be resumed, so Resume is disabled until a new
@@ -3176,10 +3176,10 @@ namespace Moonmail2
             }
             onlineMatch = false;
             CrewSubmitted = false;
-            if (Mode37 == PlayMode37.Online) Mode37 = PlayMode37.None;
+            if (Mode == PlayMode.Online) Mode = PlayMode.None;
         }
 
-        void Tick37()
+        void Tick()
         {
             TickFriend();
             // A cursor on an unapproved kind snaps to the first available one.
@@ -3207,7 +3207,7 @@ namespace Moonmail2
                 if (carrierPreview != null) carrierPreview.Hide();
                 previewShowing = false;
             }
-            if (Mode37 != PlayMode37.Online || online == null) return;
+            if (Mode != PlayMode.Online || online == null) return;
             // The match starts from the lobby as soon as the room reports ready.
             if (Current == Page.Online && online.MatchReady) StartOnlineMatch();
         }
@@ -3262,7 +3262,7 @@ namespace Moonmail2
             Application.Quit();
         }
 
-        void Back37()
+        void Back()
         {
             // Back unwinds one layer at a time: settings, friend page, Layout Test, guest room,
             // handoff, Player 2's picks, an unsent online crew, then Main.
@@ -3279,13 +3279,13 @@ namespace Moonmail2
             }
             if (Current == Page.Crew && AwaitingHandoff) { CancelHandoff(); return; }
             // Back from Player 2's picks returns to the handoff screen with Player 1's crew kept.
-            if (Current == Page.Crew && Mode37 == PlayMode37.Local && CrewSide == 1)
+            if (Current == Page.Crew && Mode == PlayMode.Local && CrewSide == 1)
             {
                 CrewSide = 0;
                 AwaitingHandoff = true;
                 return;
             }
-            if (Current == Page.Crew && Mode37 == PlayMode37.Online && !CrewSubmitted)
+            if (Current == Page.Crew && Mode == PlayMode.Online && !CrewSubmitted)
             {
                 LeaveOnline();
                 OpenMain();
@@ -3294,7 +3294,7 @@ namespace Moonmail2
             OpenMain();
         }
 
-        void Keys37()
+        void Keys()
         {
             bool enter = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
             if (Current == Page.Main)
@@ -3338,8 +3338,8 @@ namespace Moonmail2
         {
             // Crew and Online use the selector backdrop when it loaded; other pages use the hero.
             var art = (Current == Page.Crew || Current == Page.Online) && selectorBackdrop ? selectorBackdrop : hero;
-            if (art) MM2Menu37Art.Image(bleed, art, ScaleMode.ScaleAndCrop, 1f);
-            else MM2Menu37Art.Fill(bleed, MM2Menu37Art.TealDeep);
+            if (art) MM2MenuArt.Image(bleed, art, ScaleMode.ScaleAndCrop, 1f);
+            else MM2MenuArt.Fill(bleed, MM2MenuArt.TealDeep);
             // The scrim spans from the bleed's left edge to scrimWidth.
             if (scrimWidth > 0f && scrim)
                 GUI.DrawTexture(new Rect(bleed.x, bleed.y, scrimWidth - bleed.x, bleed.height), scrim, ScaleMode.StretchToFill);
@@ -3351,10 +3351,10 @@ namespace Moonmail2
             return modeRects[i];
         }
 
-        void DrawMain37(float w, float h)
+        void DrawMain(float w, float h)
         {
-            if (SettingsOpen) { DrawSettingsPage56(w, h); return; }
-            if (LayoutTestOpen) { DrawLayoutTestPage62(w, h); return; }
+            if (SettingsOpen) { DrawSettingsPage(w, h); return; }
+            if (LayoutTestOpen) { DrawLayoutTestPage(w, h); return; }
             Backdrop(w, h, w * 0.55f);
             const float left = 84f, buttonH = 112f, gap = 28f, logoH = 104f;
             float buttonW = Mathf.Min(560f, w * 0.4f);
@@ -3363,7 +3363,7 @@ namespace Moonmail2
             // The logo, gap and three buttons are centred above the footer, never higher than y
             // 44. Example at h 900: footer 796, stack 560, top 106.
             float top = Mathf.Max(44f, (footer - 24f - stack) * 0.5f);
-            MM2Menu56Art.Logo(left, top, logoH);
+            MM2MenuWidgets.Logo(left, top, logoH);
             float y = top + logoH + 64f;
             for (int i = 0; i < 3; i++)
             {
@@ -3373,13 +3373,13 @@ namespace Moonmail2
                 // Hover moves the mode cursor only on MouseMove, so a still mouse doesn't override
                 // the keyboard.
                 if (rect.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseMove) ModeCursor = i;
-                if (MM2Menu56Art.Button(rect, ModeLabels56[i], 46, MM2Menu56Art.Tone.Cream, focused, true, false)) OpenMode(i);
+                if (MM2MenuWidgets.Button(rect, ModeLabels[i], 46, MM2MenuWidgets.Tone.Cream, focused, true, false)) OpenMode(i);
             }
             var gear = new Rect(left, footer, 72f, 72f);
-            if (MM2Menu56Art.IconButton(gear, MM2Menu56Art.Gear, "Settings", 30, RemoteMainSettings, MM2TouchProfile.Active ? 12f : 0f))
+            if (MM2MenuWidgets.IconButton(gear, MM2MenuWidgets.Gear, "Settings", 30, RemoteMainSettings, MM2TouchProfile.Active ? 12f : 0f))
                 ToggleSettings();
             LayoutTestEntryRect = LayoutTestEntryAfterSettings(gear,
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft).CalcSize(new GUIContent("Settings")).x,
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft).CalcSize(new GUIContent("Settings")).x,
                 MM2TouchProfile.Active ? 12f : 0f);
             if (MM2TouchProfile.Active)
             {
@@ -3393,11 +3393,11 @@ namespace Moonmail2
             // Without diagnostics the rect is zeroed, so hit-tests outside OnGUI find nothing.
             if (!MM2LayoutLab.DiagnosticsAvailable) LayoutTestEntryRect = default(Rect);
             if (MM2LayoutLab.DiagnosticsAvailable && !RemoteOwnsInput
-                && MM2Menu56Art.Button(LayoutTestEntryRect, "Layout Test", 26, MM2Menu56Art.Tone.Quiet, false, true, false))
+                && MM2MenuWidgets.Button(LayoutTestEntryRect, "Layout Test", 26, MM2MenuWidgets.Tone.Quiet, false, true, false))
                 OpenLayoutTest();
             // Quit is hidden under remote input and on touch.
             if (!RemoteOwnsInput && !MM2TouchProfile.Active
-                && MM2Menu56Art.IconButton(new Rect(gear.xMax + 320f, footer, 72f, 72f), MM2Menu56Art.Close, "Quit", 30, false, 0f))
+                && MM2MenuWidgets.IconButton(new Rect(gear.xMax + 320f, footer, 72f, 72f), MM2MenuWidgets.Close, "Quit", 30, false, 0f))
                 QuitGame();
             if (error.Length > 0) ErrorBanner(new Rect(left, footer - 72f, buttonW, 52f));
         }
@@ -3417,38 +3417,38 @@ namespace Moonmail2
             get { return !MM2TouchProfile.Active; }
         }
 
-        void DrawSettingsPage56(float w, float h)
+        void DrawSettingsPage(float w, float h)
         {
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.5f, MM2Menu37Art.TealDeep.g * 0.5f, MM2Menu37Art.TealDeep.b * 0.5f, 0.78f));
-            PageHeader56("Settings", "");
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.5f, MM2MenuArt.TealDeep.g * 0.5f, MM2MenuArt.TealDeep.b * 0.5f, 0.78f));
+            PageHeader("Settings", "");
             const float labelX = 120f, labelW = 330f, rowH = 80f, gap = 10f;
             float rowX = labelX + labelW;
             float rowW = Mathf.Min(760f, w - rowX - 90f);
             float y = 154f;
-            MM2Menu37Art.Label(new Rect(labelX, y, labelW, rowH), "Sound", MM2Menu37Art.Text(40, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(labelX, y, labelW, rowH), "Sound", MM2MenuArt.Text(40, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             float half = (rowW - 20f) * 0.5f;
-            if (MM2Menu56Art.Button(new Rect(rowX, y, half, rowH), "On", 36, MM2Menu56Art.Tone.Quiet, false, true, SoundOn) && !SoundOn)
+            if (MM2MenuWidgets.Button(new Rect(rowX, y, half, rowH), "On", 36, MM2MenuWidgets.Tone.Quiet, false, true, SoundOn) && !SoundOn)
                 SetSound(true);
-            if (MM2Menu56Art.Button(new Rect(rowX + half + 20f, y, half, rowH), "Off", 36, MM2Menu56Art.Tone.Quiet, false, true, !SoundOn) && SoundOn)
+            if (MM2MenuWidgets.Button(new Rect(rowX + half + 20f, y, half, rowH), "Off", 36, MM2MenuWidgets.Tone.Quiet, false, true, !SoundOn) && SoundOn)
                 SetSound(false);
             y += rowH + 46f + gap;
             bool right = RightHanded;
-            MM2Menu37Art.Label(new Rect(labelX, y, labelW, rowH), "Playing hand", MM2Menu37Art.Text(40, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(rowX, y, half, rowH), "Left", 36, MM2Menu56Art.Tone.Quiet, false, true, !right) && right)
+            MM2MenuArt.Label(new Rect(labelX, y, labelW, rowH), "Playing hand", MM2MenuArt.Text(40, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            if (MM2MenuWidgets.Button(new Rect(rowX, y, half, rowH), "Left", 36, MM2MenuWidgets.Tone.Quiet, false, true, !right) && right)
                 SetRightHanded(false);
-            if (MM2Menu56Art.Button(new Rect(rowX + half + 20f, y, half, rowH), "Right", 36, MM2Menu56Art.Tone.Quiet, false, true, right) && !right)
+            if (MM2MenuWidgets.Button(new Rect(rowX + half + 20f, y, half, rowH), "Right", 36, MM2MenuWidgets.Tone.Quiet, false, true, right) && !right)
                 SetRightHanded(true);
-            MM2Menu37Art.Label(new Rect(rowX, y + rowH + 12f, rowW, 30f),
+            MM2MenuArt.Label(new Rect(rowX, y + rowH + 12f, rowW, 30f),
                 right ? "Your team plays from the right." : "Your team plays from the left.",
-                MM2Menu37Art.Text(24, TextAnchor.MiddleLeft),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.8f));
+                MM2MenuArt.Text(24, TextAnchor.MiddleLeft),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.8f));
             y += rowH + 46f + gap;
             // The spacing row is offered only where layout diagnostics are available.
             if (!MM2LayoutLab.DiagnosticsAvailable) return;
             y += rowH + 74f;
             var spacing = MM2Spacing.Selected;
-            MM2Menu37Art.Label(new Rect(labelX, y, labelW, rowH), "Spacing", MM2Menu37Art.Text(40, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(labelX, y, labelW, rowH), "Spacing", MM2MenuArt.Text(40, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             int count = Mathf.Max(1, MM2Spacing.Options.Length);
             const float optionGap = 16f;
             // Options share the row width with 16 px gaps. Example: a 760 px row with 3 options
@@ -3459,62 +3459,62 @@ namespace Moonmail2
                 var option = MM2Spacing.Options[i];
                 bool selected = option == spacing;
                 string label = option == MM2SpacingOption.Original ? "Original" : MM2Spacing.Short(option);
-                if (MM2Menu56Art.Button(new Rect(rowX + i * (optionW + optionGap), y, optionW, rowH), label, 32,
-                    MM2Menu56Art.Tone.Quiet, false, true, selected) && !selected)
+                if (MM2MenuWidgets.Button(new Rect(rowX + i * (optionW + optionGap), y, optionW, rowH), label, 32,
+                    MM2MenuWidgets.Tone.Quiet, false, true, selected) && !selected)
                     MM2Spacing.TrySelectFromUi(option);
             }
-            MM2Menu37Art.Label(new Rect(rowX, y + rowH + 12f, rowW, 64f),
+            MM2MenuArt.Label(new Rect(rowX, y + rowH + 12f, rowW, 64f),
                 MM2Spacing.Label(spacing) + ". " + MM2Spacing.Meaning(spacing) + " Plays in " + MM2Spacing.Bank(spacing).Length
                     + " arenas. Online always uses Original.",
-                MM2Menu37Art.Text(22, TextAnchor.UpperLeft, wrap: true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.8f));
+                MM2MenuArt.Text(22, TextAnchor.UpperLeft, wrap: true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.8f));
         }
 
-        void PageHeader56(string title, string subtitle)
+        void PageHeader(string title, string subtitle)
         {
-            if (MM2Menu56Art.IconButton(new Rect(36f, 30f, 72f, 72f), MM2Menu56Art.Back, "", 0, false, MM2TouchProfile.Active ? 14f : 0f))
-                Back37();
+            if (MM2MenuWidgets.IconButton(new Rect(36f, 30f, 72f, 72f), MM2MenuWidgets.Back, "", 0, false, MM2TouchProfile.Active ? 14f : 0f))
+                Back();
             // A shadow copy, 2 px right and 3 px down.
-            MM2Menu37Art.Label(new Rect(134f, 33f, 900f, 72f), title, MM2Menu37Art.Text(58, TextAnchor.MiddleLeft), new Color(0f, 0f, 0f, 0.25f));
-            MM2Menu37Art.Label(new Rect(132f, 30f, 900f, 72f), title, MM2Menu37Art.Text(58, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(134f, 33f, 900f, 72f), title, MM2MenuArt.Text(58, TextAnchor.MiddleLeft), new Color(0f, 0f, 0f, 0.25f));
+            MM2MenuArt.Label(new Rect(132f, 30f, 900f, 72f), title, MM2MenuArt.Text(58, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             if (!string.IsNullOrEmpty(subtitle))
-                MM2Menu37Art.Label(new Rect(134f, 100f, 900f, 36f), subtitle, MM2Menu37Art.Text(28, TextAnchor.MiddleLeft),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.86f));
+                MM2MenuArt.Label(new Rect(134f, 100f, 900f, 36f), subtitle, MM2MenuArt.Text(28, TextAnchor.MiddleLeft),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.86f));
         }
 
-        void DrawConnectionEnded37()
+        void DrawConnectionEnded()
         {
             // Runs outside OnGUI's save and restore, so it keeps and restores the matrix itself.
             Matrix4x4 kept = GUI.matrix;
             float w, h;
             MenuMatrix(out w, out h);
             var panel = new Rect((w - 660f) * 0.5f, (h - 280f) * 0.5f, 660f, 280f);
-            MM2Menu56Art.Surface(panel, 28f, 0.95f);
-            MM2Menu37Art.Label(new Rect(panel.x + 40f, panel.y + 28f, 580f, 56f), "Connection ended",
-                MM2Menu37Art.Text(42, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(panel.x + 40f, panel.y + 90f, 580f, 80f), duel.NetworkEndReason,
-                MM2Menu37Art.Text(26, TextAnchor.UpperLeft, wrap: true), MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(panel.x + 40f, panel.yMax - 106f, 580f, 76f), "Main Menu", 34,
-                MM2Menu56Art.Tone.Orange, false, true, false))
+            MM2MenuWidgets.Surface(panel, 28f, 0.95f);
+            MM2MenuArt.Label(new Rect(panel.x + 40f, panel.y + 28f, 580f, 56f), "Connection ended",
+                MM2MenuArt.Text(42, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(panel.x + 40f, panel.y + 90f, 580f, 80f), duel.NetworkEndReason,
+                MM2MenuArt.Text(26, TextAnchor.UpperLeft, wrap: true), MM2MenuArt.Cream);
+            if (MM2MenuWidgets.Button(new Rect(panel.x + 40f, panel.yMax - 106f, 580f, 76f), "Main Menu", 34,
+                MM2MenuWidgets.Tone.Orange, false, true, false))
                 OpenMain();
             GUI.matrix = kept;
         }
 
         void ErrorBanner(Rect r)
         {
-            MM2Menu37Art.Round(r, MM2Menu37Art.Cream, 16f);
-            MM2Menu37Art.Round(new Rect(r.x + 14f, r.y + r.height * 0.5f - 9f, 18f, 18f), MM2Menu37Art.Orange, 9f);
-            MM2Menu37Art.Label(new Rect(r.x + 44f, r.y, r.width - 56f, r.height), error,
-                MM2Menu37Art.Text(20, TextAnchor.MiddleLeft, wrap: true), MM2Menu37Art.OrangeDeep);
+            MM2MenuArt.Round(r, MM2MenuArt.Cream, 16f);
+            MM2MenuArt.Round(new Rect(r.x + 14f, r.y + r.height * 0.5f - 9f, 18f, 18f), MM2MenuArt.Orange, 9f);
+            MM2MenuArt.Label(new Rect(r.x + 44f, r.y, r.width - 56f, r.height), error,
+                MM2MenuArt.Text(20, TextAnchor.MiddleLeft, wrap: true), MM2MenuArt.OrangeDeep);
         }
 
         string CrewSubtitle()
         {
             int count = CrewPicks.Count(CrewSide);
-            string who = Mode37 == PlayMode37.Online || Mode37 == PlayMode37.Solo ? "You"
+            string who = Mode == PlayMode.Online || Mode == PlayMode.Solo ? "You"
                 : CrewSide == 0 ? "Player 1" : "Player 2";
             // Once an online crew is sent, this line overrides the count.
-            if (Mode37 == PlayMode37.Online && CrewSubmitted) return "Crew sent. Waiting for the other player…";
+            if (Mode == PlayMode.Online && CrewSubmitted) return "Crew sent. Waiting for the other player…";
             if (count >= 2) return who + ": crew ready";
             return who + ": tap " + (count == 0 ? "two carriers" : "one more carrier");
         }
@@ -3526,13 +3526,13 @@ namespace Moonmail2
             return crewRects[i];
         }
 
-        void DrawCrew37(float w, float h)
+        void DrawCrew(float w, float h)
         {
             // Cleared each pass so kinds that aren't drawn report an empty rect.
             Array.Clear(crewRects, 0, crewRects.Length);
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.45f, MM2Menu37Art.TealDeep.g * 0.45f, MM2Menu37Art.TealDeep.b * 0.45f, 0.62f));
-            PageHeader56("Pick your crew", CrewSubtitle());
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.45f, MM2MenuArt.TealDeep.g * 0.45f, MM2MenuArt.TealDeep.b * 0.45f, 0.62f));
+            PageHeader("Pick your crew", CrewSubtitle());
             // The grid takes no picks while handing off, waiting, or about to advance.
             bool locked = AwaitingHandoff || CrewSubmitted || CrewAdvancePending;
             var crew = CrewPicks.Crew(CrewSide);
@@ -3543,27 +3543,27 @@ namespace Moonmail2
             {
                 var slot = new Rect(slotX, slotTop + t * (slotH + 20f), slotW, slotH);
                 bool filled = t < crew.Length;
-                MM2Menu56Art.Surface(slot, 22f, filled ? 0.9f : 0.6f);
-                if (filled) MM2Menu37Art.Round(slot, MM2Menu37Art.Orange, 22f, 4f);
+                MM2MenuWidgets.Surface(slot, 22f, filled ? 0.9f : 0.6f);
+                if (filled) MM2MenuArt.Round(slot, MM2MenuArt.Orange, 22f, 4f);
                 var badge = new Rect(slot.x + 16f, slot.y + 16f, 52f, 52f);
-                MM2Menu37Art.Round(badge, filled ? MM2Menu37Art.Orange : new Color(1f, 1f, 1f, 0.14f), 26f);
-                MM2Menu37Art.Label(badge, (t + 1).ToString(), MM2Menu37Art.Text(32, TextAnchor.MiddleCenter),
-                    filled ? MM2Menu37Art.Ink : MM2Menu37Art.Cream);
+                MM2MenuArt.Round(badge, filled ? MM2MenuArt.Orange : new Color(1f, 1f, 1f, 0.14f), 26f);
+                MM2MenuArt.Label(badge, (t + 1).ToString(), MM2MenuArt.Text(32, TextAnchor.MiddleCenter),
+                    filled ? MM2MenuArt.Ink : MM2MenuArt.Cream);
                 // Filled slots show the pick. Of the empty ones, the first prompts a tap and the
                 // one after shows Next pick.
                 if (filled)
                 {
                     var kind = crew[t];
                     if (previews[(int)kind])
-                        MM2Menu37Art.Image(new Rect(slot.x + 80f, slot.y + 10f, slot.width - 92f, slot.height - 58f),
+                        MM2MenuArt.Image(new Rect(slot.x + 80f, slot.y + 10f, slot.width - 92f, slot.height - 58f),
                             previews[(int)kind], ScaleMode.ScaleToFit, 1f);
-                    MM2Menu37Art.Label(new Rect(slot.x, slot.yMax - 48f, slot.width, 40f), kind.ToString(),
-                        MM2Menu37Art.Text(30, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+                    MM2MenuArt.Label(new Rect(slot.x, slot.yMax - 48f, slot.width, 40f), kind.ToString(),
+                        MM2MenuArt.Text(30, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
                 }
                 else
-                    MM2Menu37Art.Label(new Rect(slot.x + 80f, slot.y, slot.width - 96f, slot.height),
-                        t == crew.Length ? "Tap a carrier" : "Next pick", MM2Menu37Art.Text(26, TextAnchor.MiddleCenter),
-                        new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.7f));
+                    MM2MenuArt.Label(new Rect(slot.x + 80f, slot.y, slot.width - 96f, slot.height),
+                        t == crew.Length ? "Tap a carrier" : "Next pick", MM2MenuArt.Text(26, TextAnchor.MiddleCenter),
+                        new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.7f));
             }
             float gridX = w - 40f - 540f;
             const float gridTop = 150f, gridW = 540f, gap = 14f;
@@ -3585,22 +3585,22 @@ namespace Moonmail2
                 bool hover = !locked && usable && card.Contains(Event.current.mousePosition);
                 // Hover moves the cursor only for unpicked cards.
                 if (hover && Event.current.type == EventType.MouseMove && !picked) crewCursor = k;
-                if (focused) MM2Menu37Art.Round(MM2Menu37Art.Inset(card, -6f), MM2Menu37Art.Yellow, 22f, 4f);
-                Color fill = picked ? MM2Menu37Art.Orange
+                if (focused) MM2MenuArt.Round(MM2MenuArt.Inset(card, -6f), MM2MenuArt.Yellow, 22f, 4f);
+                Color fill = picked ? MM2MenuArt.Orange
                     : !usable ? new Color(0.4f, 0.45f, 0.45f, 0.6f)
                     : hover ? Color.white
-                    : new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, full ? 0.62f : 0.94f);
-                MM2Menu37Art.Round(card, fill, 18f);
+                    : new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, full ? 0.62f : 0.94f);
+                MM2MenuArt.Round(card, fill, 18f);
                 if (previews[k])
-                    MM2Menu37Art.Image(new Rect(card.x + 8f, card.y + 6f, card.width - 16f, card.height - 44f), previews[k],
+                    MM2MenuArt.Image(new Rect(card.x + 8f, card.y + 6f, card.width - 16f, card.height - 44f), previews[k],
                         ScaleMode.ScaleToFit, usable ? (full && !picked ? 0.6f : 1f) : 0.35f);
-                MM2Menu37Art.Label(new Rect(card.x + (picked ? 38f : 0f), card.yMax - 40f, card.width - (picked ? 44f : 0f), 34f),
-                    usable ? kind.ToString() : "Unavailable", MM2Menu37Art.Text(usable ? 24 : 18, TextAnchor.MiddleCenter), MM2Menu37Art.Ink);
+                MM2MenuArt.Label(new Rect(card.x + (picked ? 38f : 0f), card.yMax - 40f, card.width - (picked ? 44f : 0f), 34f),
+                    usable ? kind.ToString() : "Unavailable", MM2MenuArt.Text(usable ? 24 : 18, TextAnchor.MiddleCenter), MM2MenuArt.Ink);
                 if (picked)
                 {
                     var number = new Rect(card.x + 8f, card.yMax - 36f, 28f, 28f);
-                    MM2Menu37Art.Round(number, MM2Menu37Art.Ink, 14f);
-                    MM2Menu37Art.Label(number, (slotIndex + 1).ToString(), MM2Menu37Art.Text(20, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+                    MM2MenuArt.Round(number, MM2MenuArt.Ink, 14f);
+                    MM2MenuArt.Label(number, (slotIndex + 1).ToString(), MM2MenuArt.Text(20, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
                 }
                 bool wasEnabled = GUI.enabled;
                 // Picked cards and a full crew can't be pressed; picks are removed through
@@ -3620,62 +3620,62 @@ namespace Moonmail2
                 drawn = carrierPreview.PreviewTexture != null;
             }
             // Falls back to the static preview when the 3D preview isn't showing this kind.
-            if (!drawn && previews[crewCursor]) MM2Menu37Art.Image(stage, previews[crewCursor], ScaleMode.ScaleToFit, 1f);
+            if (!drawn && previews[crewCursor]) MM2MenuArt.Image(stage, previews[crewCursor], ScaleMode.ScaleToFit, 1f);
             // The name size scales with the stage width, within 44–80. Example: a stage 500 wide
             // gives 65.
             int nameSize = Mathf.RoundToInt(Mathf.Clamp(stageW * 0.13f, 44f, 80f));
-            MM2Menu37Art.Label(new Rect(stageX + 2f, h - 118f + 3f, stageW, 90f), CrewCursor.ToString(),
-                MM2Menu37Art.Text(nameSize, TextAnchor.MiddleCenter), new Color(0f, 0f, 0f, 0.25f));
-            MM2Menu37Art.Label(new Rect(stageX, h - 118f, stageW, 90f), CrewCursor.ToString(),
-                MM2Menu37Art.Text(nameSize, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(stageX + 2f, h - 118f + 3f, stageW, 90f), CrewCursor.ToString(),
+                MM2MenuArt.Text(nameSize, TextAnchor.MiddleCenter), new Color(0f, 0f, 0f, 0.25f));
+            MM2MenuArt.Label(new Rect(stageX, h - 118f, stageW, 90f), CrewCursor.ToString(),
+                MM2MenuArt.Text(nameSize, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
             // The ready banner shows while advancing, after sending, and in solo once the computer
             // crew exists.
-            if (CrewAdvancePending || CrewSubmitted || (Mode37 == PlayMode37.Solo && CrewPicks.Full(1)))
+            if (CrewAdvancePending || CrewSubmitted || (Mode == PlayMode.Solo && CrewPicks.Full(1)))
                 CrewReadyBanner(stage);
             if (error.Length > 0) ErrorBanner(new Rect(stageX, 140f, stageW, 52f));
-            else if (Mode37 == PlayMode37.Online && online != null && !string.IsNullOrEmpty(online.Status) && !CrewAdvancePending)
+            else if (Mode == PlayMode.Online && online != null && !string.IsNullOrEmpty(online.Status) && !CrewAdvancePending)
                 Hint(new Rect(stageX, 140f, stageW, 44f), online.Status);
             if (AwaitingHandoff) DrawHandoff(w, h);
         }
 
         void CrewReadyBanner(Rect stage)
         {
-            string line = Mode37 == PlayMode37.Solo
+            string line = Mode == PlayMode.Solo
                 ? (CrewPicks.Full(1) ? "Computer crew: " + CrewPicks.Crew(1)[0] + " + " + CrewPicks.Crew(1)[1] : "")
-                : Mode37 == PlayMode37.Local
+                : Mode == PlayMode.Local
                     ? (CrewSide == 0 ? "Passing to Player 2" : "Launching the match")
                     : (CrewSubmitted ? "Waiting for the other player" : "Sending your crew");
             var banner = new Rect(stage.x + 20f, stage.center.y - 70f, stage.width - 40f, 140f);
-            MM2Menu56Art.Surface(banner, 26f, 0.9f);
-            MM2Menu37Art.Label(new Rect(banner.x, banner.y + 16f, banner.width, 64f), "Crew ready",
-                MM2Menu37Art.Text(50, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(banner.x, banner.y + 80f, banner.width, 40f), line,
-                MM2Menu37Art.Text(28, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(banner, 26f, 0.9f);
+            MM2MenuArt.Label(new Rect(banner.x, banner.y + 16f, banner.width, 64f), "Crew ready",
+                MM2MenuArt.Text(50, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(banner.x, banner.y + 80f, banner.width, 40f), line,
+                MM2MenuArt.Text(28, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
         }
 
         void Hint(Rect r, string text)
         {
-            MM2Menu37Art.Round(r, new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, 0.82f), r.height * 0.5f);
-            MM2Menu37Art.Label(r, text, MM2Menu37Art.Text(20, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+            MM2MenuArt.Round(r, new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, 0.82f), r.height * 0.5f);
+            MM2MenuArt.Label(r, text, MM2MenuArt.Text(20, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
         }
 
         void DrawHandoff(float w, float h)
         {
-            MM2Menu37Art.Fill(bleed, new Color(0f, 0.05f, 0.07f, 0.7f));
+            MM2MenuArt.Fill(bleed, new Color(0f, 0.05f, 0.07f, 0.7f));
             var panel = new Rect(w * 0.5f - 360f, h * 0.5f - 226f, 720f, 452f);
-            MM2Menu56Art.Surface(panel, 30f, 0.97f);
-            MM2Menu37Art.Label(new Rect(panel.x, panel.y + 40f, panel.width, 80f), "Pass to Player 2",
-                MM2Menu37Art.Text(60, TextAnchor.MiddleCenter), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(panel, 30f, 0.97f);
+            MM2MenuArt.Label(new Rect(panel.x, panel.y + 40f, panel.width, 80f), "Pass to Player 2",
+                MM2MenuArt.Text(60, TextAnchor.MiddleCenter), MM2MenuArt.Cream);
             var first = CrewPicks.Crew(0);
             string picked = first.Length == 2 ? "Player 1 picked " + first[0] + " + " + first[1] + "." : "";
-            MM2Menu37Art.Label(new Rect(panel.x + 60f, panel.y + 132f, panel.width - 120f, 70f), picked + "\nHand over the device.",
-                MM2Menu37Art.Text(28, TextAnchor.MiddleCenter, wrap: true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.88f));
-            if (MM2Menu56Art.Button(new Rect(panel.x + 90f, panel.y + 236f, panel.width - 180f, 92f), "I'm Player 2", 40,
-                MM2Menu56Art.Tone.Orange, keyboardFocusShown, true, false))
+            MM2MenuArt.Label(new Rect(panel.x + 60f, panel.y + 132f, panel.width - 120f, 70f), picked + "\nHand over the device.",
+                MM2MenuArt.Text(28, TextAnchor.MiddleCenter, wrap: true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.88f));
+            if (MM2MenuWidgets.Button(new Rect(panel.x + 90f, panel.y + 236f, panel.width - 180f, 92f), "I'm Player 2", 40,
+                MM2MenuWidgets.Tone.Orange, keyboardFocusShown, true, false))
                 AcceptHandoff();
-            if (MM2Menu56Art.Button(new Rect(panel.center.x - 190f, panel.y + 346f, 380f, 64f), "Player 1 picks again", 26,
-                MM2Menu56Art.Tone.Quiet, false, true, false))
+            if (MM2MenuWidgets.Button(new Rect(panel.center.x - 190f, panel.y + 346f, 380f, 64f), "Player 1 picks again", 26,
+                MM2MenuWidgets.Tone.Quiet, false, true, false))
                 CancelHandoff();
         }
 
@@ -3683,7 +3683,7 @@ namespace Moonmail2
         {
             if (!MM2TouchProfile.Active) return false;
             // Widens the hit area by 18 px on every side, on touch only.
-            return GUI.Button(MM2Menu37Art.Inset(icon, -18f), GUIContent.none, GUIStyle.none);
+            return GUI.Button(MM2MenuArt.Inset(icon, -18f), GUIContent.none, GUIStyle.none);
         }
 
         public bool TouchKeyboardOpen { get { return touchKeyboard != null; } }
@@ -3823,13 +3823,13 @@ namespace Moonmail2
             bool switched = hud.SwitchLayoutTest(option, cell);
             if (switched)
             {
-                lastCrewArena = scene62.SelectedArenaId;
-                lastCrewTerrain = scene62.SelectedTerrain;
+                lastCrewArena = Scene.SelectedArenaId;
+                lastCrewTerrain = Scene.SelectedTerrain;
             }
             return switched;
         }
 
-        MM2Scene scene62 { get { return GetComponent<MM2Scene>(); } }
+        MM2Scene Scene { get { return GetComponent<MM2Scene>(); } }
 
         public void ExitLayoutTest()
         {
@@ -3858,7 +3858,7 @@ namespace Moonmail2
                 error = "Layout Test needs four available carriers.";
                 return false;
             }
-            Mode37 = solo ? PlayMode37.Solo : PlayMode37.Local;
+            Mode = solo ? PlayMode.Solo : PlayMode.Local;
             SoloMode = solo;
             People = solo ? 1 : 2;
             // The lab is entered before the match starts so the start applies it, and exited on
@@ -3883,24 +3883,24 @@ namespace Moonmail2
             return true;
         }
 
-        void DrawLayoutTestPage62(float w, float h)
+        void DrawLayoutTestPage(float w, float h)
         {
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.5f, MM2Menu37Art.TealDeep.g * 0.5f, MM2Menu37Art.TealDeep.b * 0.5f, 0.84f));
-            PageHeader56("Layout Test", "Offline comparison · same crews, wind and terrain on every switch");
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.5f, MM2MenuArt.TealDeep.g * 0.5f, MM2MenuArt.TealDeep.b * 0.5f, 0.84f));
+            PageHeader("Layout Test", "Offline comparison · same crews, wind and terrain on every switch");
             const float labelX = 120f, labelW = 250f, rowH = 90f, gap = 18f;
             float rowX = labelX + labelW;
             float rowW = Mathf.Min(1180f, w - rowX - 80f);
             float y = 160f;
-            var soft = new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.82f);
-            MM2Menu37Art.Label(new Rect(labelX, y, labelW, rowH), "Mode", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            var soft = new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.82f);
+            MM2MenuArt.Label(new Rect(labelX, y, labelW, rowH), "Mode", MM2MenuArt.Text(36, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             float modeW = Mathf.Min(360f, (rowW - 20f) * 0.5f);
-            if (MM2Menu56Art.Button(new Rect(rowX, y, modeW, rowH), "Single Player", 32, MM2Menu56Art.Tone.Quiet, false, true, LayoutTestSolo))
+            if (MM2MenuWidgets.Button(new Rect(rowX, y, modeW, rowH), "Single Player", 32, MM2MenuWidgets.Tone.Quiet, false, true, LayoutTestSolo))
                 LayoutTestSolo = true;
-            if (MM2Menu56Art.Button(new Rect(rowX + modeW + 20f, y, modeW, rowH), "Pass and Play", 32, MM2Menu56Art.Tone.Quiet, false, true, !LayoutTestSolo))
+            if (MM2MenuWidgets.Button(new Rect(rowX + modeW + 20f, y, modeW, rowH), "Pass and Play", 32, MM2MenuWidgets.Tone.Quiet, false, true, !LayoutTestSolo))
                 LayoutTestSolo = false;
             y += rowH + gap;
-            MM2Menu37Art.Label(new Rect(labelX, y, labelW, rowH), "Scene", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(labelX, y, labelW, rowH), "Scene", MM2MenuArt.Text(36, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             int cells = MM2LayoutLab.Cells.Length;
             const float cellGap = 16f;
             float cellW = (rowW - (cells - 1) * cellGap) / cells;
@@ -3909,49 +3909,49 @@ namespace Moonmail2
                 string cell = MM2LayoutLab.Cells[i];
                 // Long prefixes are shortened to fit the buttons.
                 string label = MM2LayoutLab.CellLabel(cell).Replace("Turquoise Quarry · ", "Turquoise · ").Replace("Silica Works · ", "Silica · ");
-                if (MM2Menu56Art.Button(new Rect(rowX + i * (cellW + cellGap), y, cellW, rowH), label, 26,
-                    MM2Menu56Art.Tone.Quiet, false, true, cell == labCellPick))
+                if (MM2MenuWidgets.Button(new Rect(rowX + i * (cellW + cellGap), y, cellW, rowH), label, 26,
+                    MM2MenuWidgets.Tone.Quiet, false, true, cell == labCellPick))
                     labCellPick = cell;
             }
             y += rowH + gap;
             float originalW = Mathf.Min(210f, rowW * 0.23f);
             float optionsX = rowX + originalW + 20f;
             float optionsW = rowW - originalW - 20f;
-            MM2Menu37Art.Label(new Rect(labelX, y, labelW, rowH), "Carriers", MM2Menu37Art.Text(36, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(rowX, y, originalW, rowH * 2f + 12f), "Original", 30,
-                MM2Menu56Art.Tone.Quiet, false, true, labPick == MM2LabOption.Baseline61))
+            MM2MenuArt.Label(new Rect(labelX, y, labelW, rowH), "Carriers", MM2MenuArt.Text(36, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
+            if (MM2MenuWidgets.Button(new Rect(rowX, y, originalW, rowH * 2f + 12f), "Original", 30,
+                MM2MenuWidgets.Tone.Quiet, false, true, labPick == MM2LabOption.Baseline61))
                 labPick = MM2LabOption.Baseline61;
             const float rowLabelW = 180f;
             float optionW = (optionsW - rowLabelW - 24f) / 3f;
             for (int r = 0; r < 2; r++)
             {
                 float ry = y + r * (rowH + 12f);
-                MM2Menu37Art.Label(new Rect(optionsX, ry, rowLabelW, rowH), r == 0 ? "10% closer" : "20% closer",
-                    MM2Menu37Art.Text(26, TextAnchor.MiddleLeft), MM2Menu37Art.Cream);
+                MM2MenuArt.Label(new Rect(optionsX, ry, rowLabelW, rowH), r == 0 ? "10% closer" : "20% closer",
+                    MM2MenuArt.Text(26, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
                 for (int c = 0; c < 3; c++)
                 {
                     // Options[0] is the baseline. The two rows of three map to indices 1–3 and
                     // 4–6, labelled +10%, +20% and +30%.
                     var option = MM2LayoutLab.Options[1 + r * 3 + c];
-                    if (MM2Menu56Art.Button(new Rect(optionsX + rowLabelW + c * (optionW + 12f), ry, optionW, rowH),
-                        "+" + (10 + c * 10) + "%", 30, MM2Menu56Art.Tone.Quiet, false, true, option == labPick))
+                    if (MM2MenuWidgets.Button(new Rect(optionsX + rowLabelW + c * (optionW + 12f), ry, optionW, rowH),
+                        "+" + (10 + c * 10) + "%", 30, MM2MenuWidgets.Tone.Quiet, false, true, option == labPick))
                         labPick = option;
                 }
             }
             y += 2f * rowH + 12f;
-            MM2Menu37Art.Label(new Rect(rowX, y + 8f, rowW, 34f), MM2LayoutLab.Label(labPick) + ": " + MM2LayoutLab.Meaning(labPick),
-                MM2Menu37Art.Text(22, TextAnchor.UpperLeft, wrap: true), soft);
+            MM2MenuArt.Label(new Rect(rowX, y + 8f, rowW, 34f), MM2LayoutLab.Label(labPick) + ": " + MM2LayoutLab.Meaning(labPick),
+                MM2MenuArt.Text(22, TextAnchor.UpperLeft, wrap: true), soft);
             // Start sits under the options but never lower than 112 px above the bottom.
             float startY = Mathf.Min(h - 112f, y + 52f);
             float startW = Mathf.Min(420f, rowW);
-            if (MM2Menu56Art.Button(new Rect(rowX, startY, startW, 92f), "Start Layout Test", 36,
-                MM2Menu56Art.Tone.Cream, false, true, false))
+            if (MM2MenuWidgets.Button(new Rect(rowX, startY, startW, 92f), "Start Layout Test", 36,
+                MM2MenuWidgets.Tone.Cream, false, true, false))
                 StartLayoutTest();
             float noteX = rowX + startW + 24f;
             float noteW = Mathf.Max(200f, rowW - startW - 24f);
-            MM2Menu37Art.Label(new Rect(noteX, startY - 4f, noteW, 56f),
+            MM2MenuArt.Label(new Rect(noteX, startY - 4f, noteW, 56f),
                 "Percentages compare with displayed Original; the same zoom is used for all seven.",
-                MM2Menu37Art.Text(22, TextAnchor.UpperLeft, wrap: true), soft);
+                MM2MenuArt.Text(22, TextAnchor.UpperLeft, wrap: true), soft);
             if (error.Length > 0) ErrorBanner(new Rect(noteX, startY + 60f, noteW, 52f));
         }
 

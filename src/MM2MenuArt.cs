@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Moonmail2
 {
     // The menu's palette, text styles and plain shapes. No art: shapes are flat colour fills.
-    public static class MM2Menu37Art
+    public static class MM2MenuArt
     {
         public static readonly Color Cream = new Color(0.98f, 0.93f, 0.82f);
         public static readonly Color Ink = new Color(0.025f, 0.13f, 0.15f);
