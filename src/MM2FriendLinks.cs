@@ -70,11 +70,11 @@ namespace Moonmail2
                 || s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                 || s.StartsWith("moonmail://", StringComparison.OrdinalIgnoreCase))
             {
-                var scheme = s.IndexOf("://", StringComparison.Ordinal);
+                var schemeEnd = s.IndexOf("://", StringComparison.Ordinal);
                 // The host ends at the first '/', '?' or '#'; only the host is lowercased.
-                var slash = s.IndexOfAny(new[] { '/', '?', '#' }, scheme + 3);
-                var origin = slash < 0 ? s.ToLowerInvariant() : s.Substring(0, slash).ToLowerInvariant() + s.Substring(slash);
-                return Parse(origin, serviceOrigin);
+                var slash = s.IndexOfAny(new[] { '/', '?', '#' }, schemeEnd + 3);
+                var normalized = slash < 0 ? s.ToLowerInvariant() : s.Substring(0, slash).ToLowerInvariant() + s.Substring(slash);
+                return Parse(normalized, serviceOrigin);
             }
             // Any other input must be a bare id.
             return ValidId(s) ? s : null;

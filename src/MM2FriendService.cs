@@ -8,8 +8,8 @@ using UnityEngine.Networking;
 
 namespace Moonmail2
 {
-    // The save service's client (PROTOCOL-FRIEND-V4 §4, §6.5, §12). A
-    // process-lifetime actor, sibling of MM2OnlineService: it owns the
+    // The save service's client. A
+    // process-lifetime actor, sibling of MM2OnlineSession: it owns the
     // MM4 bearer credential, the bounded local journal of our own
     // unacknowledged turns, and — while the app is frontmost — one
     // per-process live socket. Everything reaches the UI from the main
@@ -194,7 +194,7 @@ namespace Moonmail2
             // after the credentials were cleared mid-request, does not.
             if (r.Code == 401 && sentAuth)
             {
-                // §3.4: only this device/token pair is over. Nothing is
+                // Only this device/token pair is over. Nothing is
                 // minted again implicitly; starting over is an explicit act.
                 Revoked = true;
                 Note($"401 {r.Error} on {method} {PathOnly(path)}");
@@ -214,7 +214,7 @@ namespace Moonmail2
         public void Request(string method, string path, object body, Action<Response> done) =>
             StartCoroutine(Send(method, path, body, done));
 
-        // --- friendly failures (§5.2): never a raw status for a known one
+        // --- friendly failures: never a raw status for a known one
 
         public static string Explain(Response r, string fallback)
         {
@@ -237,7 +237,7 @@ namespace Moonmail2
             return fallback;
         }
 
-        // --- identity: register once, persist, reuse (§4.1) ----------
+        // --- identity: register once, persist, reuse ----------
 
         readonly List<Action<bool>> registerWaiters = new List<Action<bool>>();
 
@@ -290,7 +290,7 @@ namespace Moonmail2
             }, auth: false));
         }
 
-        // Starting over (§3.5) is one explicit editor action: erase the
+        // Starting over is one explicit editor action: erase the
         // old bearer and register anew, which mints a fresh callsign. It
         // never mints from nothing while a matches screen is showing.
         public void StartFresh(Action<bool> done)
@@ -305,7 +305,7 @@ namespace Moonmail2
             EnsureRegistered(done);
         }
 
-        // --- moving devices (§3.5) -----------------------------------
+        // --- moving devices -----------------------------------
         public void RequestTransferCode(Action<string, long, string> done)
         {
             if (!Registered) { done(null, 0, "This device has no saved matches to move."); return; }
@@ -323,7 +323,7 @@ namespace Moonmail2
         public static string NormalizeTransferCode(string typed)
         {
             if (typed == null) return null;
-            var s = new System.Text.StringBuilder();
+            var s = new StringBuilder();
             foreach (char ch in typed.ToUpperInvariant())
             {
                 if ((ch >= 'A' && ch <= 'Z') || (ch >= '0' && ch <= '9')) s.Append(ch);
@@ -388,14 +388,14 @@ namespace Moonmail2
             };
             StartCoroutine(Send("POST", "/v4/devices/transfer", body, r =>
             {
-                string did = r.Ok ? MM2FriendJson.Str(r.Json, "deviceId") : "";
+                string deviceId = r.Ok ? MM2FriendJson.Str(r.Json, "deviceId") : "";
                 // Only a non-empty deviceId counts as success. The bearer installed is the locally
                 // stored token, not anything from the response.
-                if (did.Length > 0)
+                if (deviceId.Length > 0)
                 {
                     credentials = new MM2FriendStore.Credentials
                     {
-                        DeviceId = did, Token = MM2FriendJson.Str(pending, "token"),
+                        DeviceId = deviceId, Token = MM2FriendJson.Str(pending, "token"),
                         Callsign = MM2FriendJson.Str(r.Json, "callsign"), Base = ServiceOrigin
                     };
                     // Local matches, invites, advertised versions and the socket all belonged to
@@ -471,7 +471,7 @@ namespace Moonmail2
         IEnumerator LoadMatches(Action<bool> done)
         {
             var rows = new List<MM2FriendMatchSummary>();
-            var at = new Dictionary<string, int>();
+            var indexById = new Dictionary<string, int>();
             string cursor = null;
             Response last = null;
             bool ok = false;
@@ -485,7 +485,7 @@ namespace Moonmail2
                 last = page; pages++;
                 if (page == null || !page.Ok) break;
                 var items = page.Json as List<object> ?? MM2FriendJson.Arr(page.Json, "items") ?? MM2FriendJson.Arr(page.Json, "matches");
-                if (items != null) foreach (var it in items) MergeRow(rows, at, MM2FriendMatchSummary.From(it));
+                if (items != null) foreach (var it in items) MergeRow(rows, indexById, MM2FriendMatchSummary.From(it));
                 // A bare-array response has no continuation cursor, so it is always treated as the
                 // last page.
                 string next = page.Json is List<object> ? "" : MM2FriendJson.Str(page.Json, "next");
@@ -539,11 +539,11 @@ namespace Moonmail2
         }
 
         // An `updated` event's row merges into the known page rows the
-        // same way (§5.2), version-ordered and idempotent on duplicates.
-        public static void MergeRow(List<MM2FriendMatchSummary> rows, Dictionary<string, int> at, MM2FriendMatchSummary s)
+        // same way, version-ordered and idempotent on duplicates.
+        public static void MergeRow(List<MM2FriendMatchSummary> rows, Dictionary<string, int> indexById, MM2FriendMatchSummary s)
         {
             if (s == null || string.IsNullOrEmpty(s.Id)) return;
-            if (at.TryGetValue(s.Id, out int i))
+            if (indexById.TryGetValue(s.Id, out int i))
             {
                 var cur = rows[i];
                 // A row replaces the known one only if its version is higher, or the version is
@@ -551,7 +551,7 @@ namespace Moonmail2
                 // arriving late, leaves the list as it was.
                 if (s.Version > cur.Version || (s.Version == cur.Version && MM2FriendTime.ToMs(s.UpdatedAt) > MM2FriendTime.ToMs(cur.UpdatedAt))) rows[i] = s;
             }
-            else { at[s.Id] = rows.Count; rows.Add(s); }
+            else { indexById[s.Id] = rows.Count; rows.Add(s); }
         }
 
         // --- invites --------------------------------------------------
@@ -628,7 +628,7 @@ namespace Moonmail2
             });
         }
 
-        // Public invite detail (§5.8): shows who is inviting, without a
+        // Public invite detail: shows who is inviting, without a
         // device and without a moment of the match.
         public void GetInvite(string id, Action<MM2FriendInviteInfo, string> done)
         {
@@ -643,7 +643,7 @@ namespace Moonmail2
             }, auth: Registered)); // works without a device: it's how a visitor reads it
         }
 
-        // Accepting mints this device's credential if it has none (§9.1).
+        // Accepting mints this device's credential if it has none.
         public void AcceptInvite(string id, Action<string, string> done)
         {
             EnsureRegistered(ok =>
@@ -719,8 +719,8 @@ namespace Moonmail2
             });
         }
 
-        // A match has to be open when the command arrives (§6.1, §9.1:
-        // sending open is what removes it from a resignation line), and
+        // A match has to be open when the command arrives (sending
+        // open is what removes it from a resignation line), and
         // seen confirms that the player saw it.
         public void Seen(string matchId, int version)
         {
@@ -753,7 +753,7 @@ namespace Moonmail2
             });
         }
 
-        // The Online hello's first-party pickup (§10.4): a short-lived
+        // The Online hello's first-party pickup: a short-lived
         // proof that this device's true v4 Friend matches belong to the
         // account a fresh Online identity redeems.
         public void RoomTicket(Action<string> done)
@@ -767,7 +767,7 @@ namespace Moonmail2
             {
                 if (!ok) { done(null); return; }
                 // A brand-new credential is created by Online, not by
-                // Matches — keep the transport asleep for it (§9 privacy).
+                // Matches — keep the transport asleep for it (privacy).
                 if (fresh) MarkOnlineOnly(true);
                 Request("POST", "/v4/me/room-ticket", new Dictionary<string, object>(), r =>
                 {
@@ -777,7 +777,7 @@ namespace Moonmail2
             });
         }
 
-        // --- privacy posture (§3.8): no live bearer for Online alone ---
+        // --- privacy posture: no live bearer for Online alone ---
         // A preference: once the player has an active saved match
         // ("saved matches", not merely a registration) the live socket
         // and its presence follow the app like any first-party feature.
@@ -818,7 +818,7 @@ namespace Moonmail2
         /// </summary>
         bool LiveEligible => !OnlineOnly || SurfaceActive;
 
-        // --- push target (§6.8) ---------------------------------------
+        // --- push target ---------------------------------------
 
         public void PutPush(string provider, string token, string environment, Action<Response> done)
         {
@@ -837,7 +837,7 @@ namespace Moonmail2
             Request("DELETE", "/v4/me/push", null, done);
         }
 
-        // --- local journal (§6.4) -------------------------------------
+        // --- local journal -------------------------------------
         // One unacknowledged command per match at most. An entry is kept
         // until the service acknowledges the same identifier, or proves
         // the base stale on the same version chain (the turn is void).
@@ -896,7 +896,7 @@ namespace Moonmail2
             finally { resending = false; }
         }
 
-        // §6.4 reconciliation after a resend.
+        // Reconciliation after a resend.
         public void ResolveJournal(string matchId, Dictionary<string, object> entry, TurnResult t)
         {
             string cid = MM2FriendJson.Str(entry, "commandId");
@@ -917,7 +917,7 @@ namespace Moonmail2
                 Unjournal(matchId, cid);
         }
 
-        // --- presence (§6.5) and live socket (§12.2) ------------------
+        // --- presence and live socket ------------------
 
         public bool AppVisible => focused;
         bool focused = true;
@@ -1046,7 +1046,7 @@ namespace Moonmail2
                 lastVisibleSent = focused;
                 Note("live open");
                 // Realtime is an enhancement: on (re)open, reconcile from
-                // HTTP so a dropped frame never hides a turn (§6.5).
+                // HTTP so a dropped frame never hides a turn.
                 RefreshMatches();
                 Revision++;
             }

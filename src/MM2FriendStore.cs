@@ -26,13 +26,13 @@ public static class MM2FriendStore {
         get {
             if (profileResolved) return profile;
             profileResolved = true;
-            string[] a = MM2LaunchArgs.All;
-            for (int i = 0; i < a.Length; i++) {
+            string[] args = MM2LaunchArgs.All;
+            for (int i = 0; i < args.Length; i++) {
                 // The last matching argument wins. A trailing flag with no value after it is
                 // ignored.
-                if (a[i] == ProfileArgument && i + 1 < a.Length) profile = a[i + 1];
-                else if (a[i] != null && a[i].StartsWith(ProfileArgument + "=", StringComparison.Ordinal))
-                    profile = a[i].Substring(ProfileArgument.Length + 1);
+                if (args[i] == ProfileArgument && i + 1 < args.Length) profile = args[i + 1];
+                else if (args[i] != null && args[i].StartsWith(ProfileArgument + "=", StringComparison.Ordinal))
+                    profile = args[i].Substring(ProfileArgument.Length + 1);
             }
             if (!string.IsNullOrEmpty(profile)) {
                 // A relative profile would otherwise move with the working directory.

@@ -1,4 +1,4 @@
-// Stand-in for the saved-match service's live socket, /v4/me/live?ticket=… (friend.md §2.7): one
+// Stand-in for the saved-match service's live socket, /v4/me/live?ticket=…: one
 // WebSocket per device, opened with a single-use ticket. It carries "match" and "inbox" frames to
 // the device as matches change, records the device's "visible" frames and answers "ping".
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the game's saved-match service (shared/gaps/friend.md §2-3), on the rooms' origin:
+// Stand-in for the game's saved-match service, on the rooms' origin:
 // devices and their bearer tokens, invites, matches and their list, turns resolved by the game's
 // own duel (FriendResolver), recaps, resign, rematch, seen, presence, room and live tickets, push
 // targets (recorded, never delivered) and moving to another device. State lives in memory.

@@ -1,4 +1,4 @@
-// Stand-in for the game's room service (shared/gaps/online.md §2-3): live rooms of up to four
+// Stand-in for the game's room service: live rooms of up to four
 // players over WebSocket at /rooms (?open=1|0 creates, ?code=X joins), the open-room list at
 // GET /rooms/open. The server owns lobby layout, crews, cell and the order of every act.
 using System;
@@ -149,7 +149,7 @@ namespace Moonmail2.Server
             member.Out.Writer.TryComplete();
         }
 
-        // The §2.5 layouts: the host holds both side-0 units below four players, a lone guest
+        // The seat layouts: the host holds both side-0 units below four players, a lone guest
         // holds side 1, two guests share it, and four players hold one unit each.
         static int[] Layout(Room room)
         {
