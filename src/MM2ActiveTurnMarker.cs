@@ -30,9 +30,9 @@ namespace Moonmail2
             if (Clear(r, tags, used, count, power, powerShown, layout)) return r;
             // When the row above the hull is taken, scan upward in three columns
             // (centred, left and right) for a spot with a real gap.
-            for (int side = 0; side < 3; side++)
+            for (int column = 0; column < 3; column++)
             {
-                float offset = side == 0 ? 0f : (side == 1 ? -(Width + 5f) : Width + 5f);
+                float offset = column == 0 ? 0f : (column == 1 ? -(Width + 5f) : Width + 5f);
                 r.x = Mathf.Clamp(x + offset, layout.World.xMin + 8f, layout.World.xMax - Width - 8f);
                 for (int clearance = 0; clearance < 64; clearance++)
                 {

@@ -18,14 +18,14 @@ namespace Moonmail2
             public readonly MM2ArenaSuiteData.Theme Theme;
             internal readonly MM2TerrainKind[] Roster;
             // Classic has no authored suites; its layered kinds come from the presets.
-            internal readonly bool Suites;
+            internal readonly bool HasSuites;
             readonly float level, swell, wave, phase;
             readonly Dictionary<MM2TerrainKind, MM2ArenaSuiteData> suites = new Dictionary<MM2TerrainKind, MM2ArenaSuiteData>();
 
             internal Bundle(string id, string label, bool authored, float level, float swell, float wave, float phase,
                 Color dark, Color light, Color dust, params MM2TerrainKind[] roster)
             {
-                Id = id; Label = label; Suites = authored; Roster = roster;
+                Id = id; Label = label; HasSuites = authored; Roster = roster;
                 this.level = level; this.swell = swell; this.wave = wave; this.phase = phase;
                 Theme = new MM2ArenaSuiteData.Theme(dark, light, dust);
             }
@@ -50,7 +50,7 @@ namespace Moonmail2
             /// <summary>The authored board of a cell, or null where this arena has none.</summary>
             public MM2ArenaSuiteData Suite(MM2TerrainKind kind)
             {
-                if (!Suites || Array.IndexOf(Roster, kind) < 0) return null;
+                if (!HasSuites || Array.IndexOf(Roster, kind) < 0) return null;
                 MM2ArenaSuiteData data;
                 if (!suites.TryGetValue(kind, out data)) suites[kind] = data = new MM2ArenaSuiteData(this, kind);
                 return data;

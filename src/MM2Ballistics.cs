@@ -11,8 +11,8 @@ namespace Moonmail2
     public static class MM2Ballistics
     {
         const float Gravity = 9.8f;
-        // The duel's MaxLaunchSpeed: power 100 launches at 23.
-        const float MaxSpeed = 23f;
+        // Power 100 launches at the duel's top speed.
+        const float MaxSpeed = MM2Duel.MaxLaunchSpeed;
         /// <summary>Splash reaches this far from the impact; the crater and the impact burst share it.</summary>
         const float BlastRadius = 2.5f;
         const float DirectDamage = 40f;

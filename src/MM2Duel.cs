@@ -97,7 +97,7 @@ namespace Moonmail2
             if (friendReplay)
             {
                 friendReplay = false;
-                recapPhase = 3;
+                recapPhase = RecapDone;
                 friend.RecapSettled();
                 return;
             }
@@ -332,7 +332,7 @@ namespace Moonmail2
             // A "skip" record is logged and counted in AdoptSkipped only; it does not become
             // LastAdopt.
             if (r.presented == "skip") { r.compared = false; r.exact = false; AdoptSkipped++;
-                UnityEngine.Debug.Log("MM2_FRIEND_ADOPT " + UnityEngine.JsonUtility.ToJson(r)); return; }
+                UnityEngine.Debug.Log("MM2_FRIEND_ADOPT " + JsonUtility.ToJson(r)); return; }
             r.exact = r.unitsMoved == 0 && r.hpChanged == 0 && r.aliveAgree
                 && r.nextUnitAgree && r.turnAgree && r.winnerAgree && r.overAgree && r.terrainAgree;
             LastAdopt = r;
@@ -341,7 +341,7 @@ namespace Moonmail2
             if (r.terrainImported) AdoptTerrainImports++;
             if (!r.terrainAgree) AdoptTerrainMismatches++;
             if (!r.aliveAgree || !r.nextUnitAgree || !r.winnerAgree || !r.overAgree) AdoptOutcomeMismatches++;
-            UnityEngine.Debug.Log("MM2_FRIEND_ADOPT " + UnityEngine.JsonUtility.ToJson(r));
+            UnityEngine.Debug.Log("MM2_FRIEND_ADOPT " + JsonUtility.ToJson(r));
         }
 
         /// <summary>Moves this phone's simulation onto a board and turn order the
@@ -359,7 +359,7 @@ namespace Moonmail2
             if (friend == null) { error = "No saved match."; return false; }
             if (s == null) { error = "The saved state is missing."; return false; }
             // Saved snapshots always describe exactly four carriers.
-            if (UnitCount != 4)
+            if (UnitCount != MM2FriendSnapshot.Units)
             {
                 error = "The saved state has the wrong carrier count.";
                 return false;
@@ -413,7 +413,7 @@ namespace Moonmail2
                 {
                     // The payload is decoded before the reset, so a bad payload throws while the
                     // board is still untouched.
-                    int[] runs = Moonmail2.Friend.FriendTerrainCodec.FromBase64(s.TerrainRuns, 3);
+                    int[] runs = FriendTerrainCodec.FromBase64(s.TerrainRuns, 3);
                     // The arena's starting board is restored before the saved solid runs are
                     // imported onto it.
                     scene.Suite.ResetTerrain();
@@ -483,7 +483,7 @@ namespace Moonmail2
             PointerAimHeld = PointerAimArmed = false;
             presentationShot = false;
             rockShot = ShotsFired;
-            System.Array.Clear(rockCharged, 0, rockCharged.Length);
+            Array.Clear(rockCharged, 0, rockCharged.Length);
             friendMoves.Clear(); friendMovesTurn = -1;
             friendFiredThisTurn = false;
             friendReplay = false; recapCommand = null;
@@ -844,7 +844,7 @@ namespace Moonmail2
                 if (rockShot != ShotsFired)
                 {
                     rockShot = ShotsFired;
-                    System.Array.Clear(rockCharged, 0, rockCharged.Length);
+                    Array.Clear(rockCharged, 0, rockCharged.Length);
                 }
                 for (int u = 0; u < UnitCount; u++)
                 {
@@ -1693,9 +1693,9 @@ namespace Moonmail2
 
         private void ResetSupport()
         {
-            System.Array.Clear(supportVelocity, 0, supportVelocity.Length);
+            Array.Clear(supportVelocity, 0, supportVelocity.Length);
             supportNotice = "";
-            System.Array.Clear(rockCharged, 0, rockCharged.Length); rockShot = -1;
+            Array.Clear(rockCharged, 0, rockCharged.Length); rockShot = -1;
         }
         private string WithSupportNotice(string message)
         {
@@ -1997,14 +1997,14 @@ namespace Moonmail2
             }
             catch (Exception) { }
             string substituteCell;
-            string previousArena;
-            MM2TerrainKind previousTerrain;
+            string substituteArena;
+            MM2TerrainKind substituteTerrain;
             // Offline only, an arena swap replaces the selection before loading.
             if (!IsNetworkMatch && MM2Spacing.SubstituteForSelected(selectedCell, out substituteCell) &&
-                MM2ArenaSuiteProof.TrySplit(substituteCell, out previousArena, out _, out previousTerrain))
+                MM2ArenaSuiteProof.TrySplit(substituteCell, out substituteArena, out _, out substituteTerrain))
             {
-                scene.SelectedArenaId = previousArena;
-                scene.SelectedTerrain = previousTerrain;
+                scene.SelectedArenaId = substituteArena;
+                scene.SelectedTerrain = substituteTerrain;
                 selectedCell = substituteCell;
             }
             MM2Spacing.BeginArenaLoad(IsNetworkMatch, selectedCell);
@@ -2268,7 +2268,7 @@ namespace Moonmail2
             {
                 // One dash every 1/60 s, sub-stepped at Step. The arc stops before the first
                 // terrain or carrier contact.
-                float next = i * 0.0166666675f;
+                float next = i * (1f / 60f);
                 while (cursor < next - 0.000001f)
                 {
                     float end = Mathf.Min(next, cursor + Step);

@@ -36,7 +36,7 @@ namespace Moonmail2
         /// -1 while both sides live, 0 or 1 for the winning side, and -2 when both sides are wiped
         /// out.
         /// </summary>
-        public int Winner => Living(0) == 0 ? (Living(1) == 0 ? -2 : 1) : (Living(1) == 0 ? 0 : -1);
+        public int Winner => Living(0) == 0 ? (Living(1) == 0 ? DrawWinner : 1) : (Living(1) == 0 ? 0 : -1);
         /// <summary>
         /// Allows only one shot per turn; Advance clears the flag.
         /// </summary>
