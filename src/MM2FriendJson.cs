@@ -194,8 +194,8 @@ public static class MM2FriendJson
                 return;
             case System.Collections.IEnumerable seq:
                 b.Append('[');
-                var at = true;
-                foreach (var item in seq) { if (!at) b.Append(','); at = false; WriteValue(b, item); }
+                var firstItem = true;
+                foreach (var item in seq) { if (!firstItem) b.Append(','); firstItem = false; WriteValue(b, item); }
                 b.Append(']');
                 return;
             default:

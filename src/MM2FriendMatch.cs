@@ -99,11 +99,11 @@ namespace Moonmail2 {
             c.XBits = MM2FriendJson.Bits(d, "xBits"); c.YBits = MM2FriendJson.Bits(d, "yBits");
             c.AngleBits = MM2FriendJson.Bits(d, "angleBits"); c.PowerBits = MM2FriendJson.Bits(d, "powerBits");
             c.DragSpeedBits = MM2FriendJson.Has(d, "dragSpeedBits") ? MM2FriendJson.Bits(d, "dragSpeedBits") : MM2OnlineBits.Of(-1f);
-            var o2 = MM2FriendJson.IntArray(d, "originBits"); var v = MM2FriendJson.IntArray(d, "velocityBits");
+            var origin = MM2FriendJson.IntArray(d, "originBits"); var v = MM2FriendJson.IntArray(d, "velocityBits");
             // Origin and velocity must both be exact pairs or the whole command is rejected. Other
             // missing fields only fall back to defaults.
-            if (o2 == null || o2.Length != 2 || v == null || v.Length != 2) return null;
-            c.OriginXBits = o2[0]; c.OriginYBits = o2[1]; c.VelocityXBits = v[0]; c.VelocityYBits = v[1];
+            if (origin == null || origin.Length != 2 || v == null || v.Length != 2) return null;
+            c.OriginXBits = origin[0]; c.OriginYBits = origin[1]; c.VelocityXBits = v[0]; c.VelocityYBits = v[1];
             c.WindBits = MM2FriendJson.Bits(d, "windBits");
             return c;
         }

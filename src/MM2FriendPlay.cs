@@ -609,7 +609,7 @@ namespace Moonmail2
                 return;
             }
 
-            // ---- left column: status card binding both cranes, then two actions ----
+            // ---- left column: status card, then two actions ----
             var colW = Mathf.Min(470f, w * 0.31f);
             var card = new Rect(24, 18, colW, 132);
             MM2MenuWidgets.Surface(card, 22f, 0.9f);
@@ -649,13 +649,13 @@ namespace Moonmail2
             var showQuit = !finished && Match != null && State != Phase.Loading && State != Phase.Failed;
             // With Quit shown, the row is split 58/42 after the gap. For colW 470 that gives 265.6
             // and 192.4.
-            var resignW = showQuit ? (colW - gap) * 0.58f : colW;
-            var leftRow = new Rect(24, belowCard, resignW, rowH);
+            var leftW = showQuit ? (colW - gap) * 0.58f : colW;
+            var leftRow = new Rect(24, belowCard, leftW, rowH);
             Track(leftRow, scale, origin);
             if (MM2MenuWidgets.Button(leftRow, "Your Matches", 22, MM2MenuWidgets.Tone.Cream, false, true, false)) Leave();
             if (showQuit)
             {
-                var resign = new Rect(24 + resignW + gap, belowCard, colW - resignW - gap, rowH);
+                var resign = new Rect(24 + leftW + gap, belowCard, colW - leftW - gap, rowH);
                 Track(resign, scale, origin);
                 if (MM2MenuWidgets.Button(resign, "Quit Match", 22, MM2MenuWidgets.Tone.Quiet, false,
                     State != Phase.Sending, false)) AskResign();
@@ -692,7 +692,7 @@ namespace Moonmail2
             MM2MenuArt.Fill(new Rect(-4, -4, w + 8, h + 8), new Color(0f, 0.05f, 0.07f, 0.55f));
             var card = new Rect((w - 640f) * 0.5f, (h - 300f) * 0.5f, 640f, 300f);
             // The whole screen is tracked, so the modal blocks aiming everywhere.
-            Track(new Rect(0, 0, w, h), scale, origin); // modal captures pointer everywhere
+            Track(new Rect(0, 0, w, h), scale, origin);
             MM2MenuWidgets.Surface(card, 28f, 0.97f);
             MM2MenuArt.Label(new Rect(card.x + 40, card.y + 30, card.width - 80, 56), "Quit this match?",
                                MM2MenuArt.Text(42, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
@@ -702,10 +702,10 @@ namespace Moonmail2
                                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.88f));
             // The two buttons share the card width minus 40 on each side and a 20 gap, so
             // (640-100)/2 = 270 each.
-            var third = (card.width - 100f) * 0.5f;
-            if (MM2MenuWidgets.Button(new Rect(card.x + 40, card.yMax - 104, third, 70), "Keep playing",
+            var buttonW = (card.width - 100f) * 0.5f;
+            if (MM2MenuWidgets.Button(new Rect(card.x + 40, card.yMax - 104, buttonW, 70), "Keep playing",
                                     28, MM2MenuWidgets.Tone.Cream, false, true, false)) CancelResign();
-            if (MM2MenuWidgets.Button(new Rect(card.x + 60 + third, card.yMax - 104, third, 70), "Quit Match",
+            if (MM2MenuWidgets.Button(new Rect(card.x + 60 + buttonW, card.yMax - 104, buttonW, 70), "Quit Match",
                                     28, MM2MenuWidgets.Tone.Orange, false, true, false)) ConfirmResign();
         }
     }

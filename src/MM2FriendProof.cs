@@ -700,12 +700,12 @@ namespace Moonmail2
                             // covers the case where the process is still alive.
                             QuitApp(0); yield break;
                         }
-                        // Shots vary per turn but stay in range: power 48..64, angle 66..78. Turn
+                        // Shots vary per turn but stay in range: angle 48..64, power 66..78. Turn
                         // 1 gives 48 + 7 = 55 and 66 + 5 = 71. Turn 3 gives 48 + 21 % 17 = 52 and
                         // 66 + 15 % 13 = 68.
-                        float tp = 48f + (report.ownTurns * 7) % 17;
-                        float ang = 66f + (report.ownTurns * 5) % 13;
-                        if (!duel.FriendFireLocal(tp, ang)) { Fail("own shot refused"); yield break; }
+                        float degrees = 48f + (report.ownTurns * 7) % 17;
+                        float power = 66f + (report.ownTurns * 5) % 13;
+                        if (!duel.FriendFireLocal(degrees, power)) { Fail("own shot refused"); yield break; }
                         if (report.ownTurns == 1)
                         {
                             yield return new WaitForSecondsRealtime(0.25f);
@@ -1000,7 +1000,7 @@ namespace Moonmail2
             {
                 sb.Append(" alive ").Append(state.AliveMask).Append(" thash ").Append(state.TerrainHash).Append(" wind ").Append(state.WindBits);
                 // Always four units, indices 0..3; the snapshot arrays are read at those indices.
-                for (int u = 0; u < 4; u++)
+                for (int u = 0; u < MM2FriendSnapshot.Units; u++)
                     sb.Append(" u").Append(u).Append(' ').Append(state.XBits[u]).Append(',').Append(state.YBits[u]).Append(" hp ").Append(state.HpBits[u]);
             }
             sb.Append(" board ").Append(duel.FriendTerrainHash);
@@ -1133,10 +1133,10 @@ namespace Moonmail2
                         own++;
                         report.ownTurns++;
                         Save();
-                        // Power and angle vary by turn so the boards differ, and stay in 50..64
+                        // Angle and power vary by turn so the boards differ, and stay in 50..64
                         // and 64..75. With ownTurns 3: 50 + 21 % 15 = 56 and 64 + 15 % 12 = 67.
-                        float power = 50f + report.ownTurns * 7 % 15;
-                        float angle = 64f + report.ownTurns * 5 % 12;
+                        float degrees = 50f + report.ownTurns * 7 % 15;
+                        float power = 64f + report.ownTurns * 5 % 12;
                         // loseOn counts own turns within this call only, not report.ownTurns; 0
                         // never drops an answer.
                         if (loseOn > 0 && own == loseOn)
@@ -1152,7 +1152,7 @@ namespace Moonmail2
                             // app drops the answer.
                             MM2FriendPlay.ProofLostCode = 0;
                             MM2FriendPlay.ProofLoseResponse = true;
-                            if (!duel.FriendFireLocal(power, angle)) { Fail(step + ": own shot refused"); yield break; }
+                            if (!duel.FriendFireLocal(degrees, power)) { Fail(step + ": own shot refused"); yield break; }
                             yield return Wait(() => MM2FriendPlay.ProofLostCode != 0, 60f, step + ": relay answers the last turn");
                             if (report.complete) yield break;
                             Committed(before + 1);
@@ -1166,7 +1166,7 @@ namespace Moonmail2
                             QuitApp(0);
                             yield break;
                         }
-                        if (!duel.FriendFireLocal(power, angle)) { Fail(step + ": own shot refused"); yield break; }
+                        if (!duel.FriendFireLocal(degrees, power)) { Fail(step + ": own shot refused"); yield break; }
                         yield return Wait(() => play.State != MM2FriendPlay.Phase.Sending && play.State != MM2FriendPlay.Phase.Ready, 60f,
                             step + ": own turn commits");
                         if (report.complete) yield break;

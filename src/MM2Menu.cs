@@ -29,7 +29,7 @@ namespace Moonmail2
         /// </summary>
         public enum PlayMode { None, Solo, Local, Online }
 
-        // The friend-work pages on the Online path.
+        // The friend pages on the Online path.
         public FriendView FriendPage { get; private set; } = FriendView.None;
         public MM2FriendInviteInfo FriendIncoming { get; private set; }
         public MM2FriendInvite FriendShownInvite { get; private set; }
@@ -717,7 +717,7 @@ namespace Moonmail2
             // event.
             friendActions.Clear();
             bool quitting = FriendPage == FriendView.Matches && quitConfirmId.Length > 0;
-            bool page = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             if (quitting) GUI.enabled = false; // nothing below answers behind a quit question
             switch (FriendPage)
             {
@@ -726,7 +726,7 @@ namespace Moonmail2
                 default: DrawIncomingPage(w, h); break;
             }
             // Restored before the banner and the quit panel, which must stay interactive.
-            GUI.enabled = page;
+            GUI.enabled = wasEnabled;
             if (!quitting)
             {
                 // Focus is restored only once the page has listed its actions. With an empty list
@@ -843,9 +843,9 @@ namespace Moonmail2
             MM2MenuWidgets.Surface(new Rect(panelX, top, panelW, cardH), 26f, 0.78f);
             // Under remote input a shown invite is offered as a QR code instead of the invite
             // list. The early return below also leaves the paste row and its action out.
-            bool backView = invite != null && RemoteOwnsInput;
-            float panelMid = top + 80f, panelBottom = top + cardH - (backView ? 20f : 150f);
-            if (backView)
+            bool showQr = invite != null && RemoteOwnsInput;
+            float listTop = top + 80f, panelBottom = top + cardH - (showQr ? 20f : 150f);
+            if (showQr)
             {
                 MM2MenuArt.Label(new Rect(panelX + 24f, top + 18f, panelW - 48f, 44f),
                     "Scan to send the invite", MM2MenuArt.Text(30, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
@@ -866,8 +866,8 @@ namespace Moonmail2
             MM2MenuArt.Label(new Rect(panelX + 24f, top + 18f, panelW - 48f, 44f), "Open invites",
                 MM2MenuArt.Text(30, TextAnchor.MiddleLeft), MM2MenuArt.Cream);
             var list = svc.Invites;
-            var listRect = new Rect(panelX + 20f, panelMid, panelW - 40f,
-                panelBottom - panelMid);
+            var listRect = new Rect(panelX + 20f, listTop, panelW - 40f,
+                panelBottom - listTop);
             if (list.Count == 0)
                 MM2MenuArt.Label(listRect,
                     svc.InvitesLoaded || !svc.Registered
@@ -919,8 +919,8 @@ namespace Moonmail2
             MM2MenuArt.Round(MM2MenuArt.Inset(field, 2f),
                 new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.22f), 12f, 1.5f);
             friendActions.Add("paste");
-            bool scanTarget = MM2TouchProfile.Active || RemoteOwnsInput;
-            if (scanTarget)
+            bool nativeKeyboard = MM2TouchProfile.Active || RemoteOwnsInput;
+            if (nativeKeyboard)
             {
                 if (GUI.Button(field, GUIContent.none, GUIStyle.none)) OpenFriendKeyboard();
                 MM2MenuArt.Label(new Rect(field.x + 16f, field.y, field.width - 32f, field.height),
@@ -948,12 +948,12 @@ namespace Moonmail2
                 if (ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter)
                     && GUI.GetNameOfFocusedControl() == "friend-paste") { OpenPastedLink(); ev.Use(); }
             }
-            // On a scan target an empty field makes Open bring up the keyboard.
+            // With the native keyboard an empty field makes Open bring up the keyboard.
             if (MM2MenuWidgets.Button(new Rect(r.xMax - 160f, r.y + 42f, 160f, 64f), "Open",
                 26, MM2MenuWidgets.Tone.Cream, Focused("paste"),
-                friendPaste.Trim().Length > 0 || scanTarget))
+                friendPaste.Trim().Length > 0 || nativeKeyboard))
             {
-                if (scanTarget && friendPaste.Trim().Length == 0) OpenFriendKeyboard();
+                if (nativeKeyboard && friendPaste.Trim().Length == 0) OpenFriendKeyboard();
                 else OpenPastedLink();
             }
         }
@@ -1310,8 +1310,7 @@ namespace Moonmail2
             // Ignored while a quit is being sent.
             if (quitBusy) return;
             MM2FriendMatchSummary m = null;
-            var list = FriendSvc.Matches;
-            foreach (var x in list) if (x.Id == matchId) { m = x; break; }
+            foreach (var x in FriendSvc.Matches) if (x.Id == matchId) { m = x; break; }
             // Unknown and finished matches can't be quit.
             if (m == null || m.Over) return;
             // The row's position is recorded now, while the list still holds it, so focus can
@@ -1774,8 +1773,7 @@ namespace Moonmail2
             }
             else
             {
-                string line = DirectoryStatus(dir);
-                MM2MenuArt.Label(new Rect(list.x, list.center.y - 44f, list.width, 88f), line,
+                MM2MenuArt.Label(new Rect(list.x, list.center.y - 44f, list.width, 88f), DirectoryStatus(dir),
                     MM2MenuArt.Text(28, TextAnchor.MiddleCenter, wrap: true), MM2MenuArt.Cream);
             }
         }

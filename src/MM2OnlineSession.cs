@@ -492,8 +492,8 @@ namespace Moonmail2
                     if (pendingSeat < 0 || !ValidLobby(m, pendingSeat))
                     { JoinFailed("This room sent invalid team assignments."); return; }
                     bool ready = false;
-                    foreach (MM2OnlineParticipant roster in m.participants)
-                        if (roster.seat == pendingSeat) ready = roster.ready;
+                    foreach (MM2OnlineParticipant participant in m.participants)
+                        if (participant.seat == pendingSeat) ready = participant.ready;
                     // The join is not adopted until the lobby shows this seat as ready.
                     if (!ready) continue;
                     // The old link, including the player's own created room, is closed before the
@@ -731,7 +731,7 @@ namespace Moonmail2
             // These are the same eligibility, support and Uniform30 spacing tests that PickCell
             // applies.
             if (set.Count != 4 || w.owner != Owners[w.first]
-                || !Enum.IsDefined(typeof(MM2TerrainKind), (int)w.terrain)
+                || !Enum.IsDefined(typeof(MM2TerrainKind), w.terrain)
                 || !MM2TerrainSelection.OnlineEligible(w.arena, (MM2TerrainKind)w.terrain)
                 || !MM2TerrainSelection.Supported(w.arena, (MM2TerrainKind)w.terrain)
                 || !MM2Spacing.Fits(MM2TerrainSelection.CellId(w.arena, (MM2TerrainKind)w.terrain),

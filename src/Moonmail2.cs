@@ -75,7 +75,7 @@ namespace Moonmail2
 
     public struct MM2CarveResult
     {
-        public UnityEngine.Vector3 point;
+        public Vector3 point;
         public float radius;
         public float requestedDepth;
         public float maxRemoval;
