@@ -77,9 +77,9 @@ line() { grep -aE "$2" "$OUT/$1.log" | tail -1; }
 # job N TEXT CONDITION...: runs the condition and records pass or fail.
 job()
 {
-    local n=$1 what=$2; shift 2
-    if "$@"; then echo "PASS job $n: $what"; PASSED=$((PASSED + 1))
-    else echo "FAIL job $n: $what"; FAILED=$((FAILED + 1)); fi
+    local what=$1; shift
+    if "$@"; then echo "PASS $what"; PASSED=$((PASSED + 1))
+    else echo "FAIL $what"; FAILED=$((FAILED + 1)); fi
 }
 
 finish()

@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# Saved matches between two copies of the game on this machine: 18 make an invite and copy its link,
-# 19 cancel an invite, 20 paste a link, 21 accept, 22 the invite states, 23 an invite link at launch,
-# 24 Your Matches and Resume, 25 turns with the recap and Skip, 26 quit a match (from the match, from a
-# row), 27 a saved pair from a room, 28 move to another device, 29 the moved-away device starts fresh,
-# 30 turn alerts, 31 the your-turn banner, and a rematch. Starts the servers stand-in on PORT and headless
+# Saved matches between two copies of the game on this machine: make an invite and copy its link,
+# cancel an invite, paste a link, accept, the invite states, an invite link at launch, Your Matches
+# and Resume, turns with the recap and Skip, quit a match (from the match, from a row), a saved pair
+# from a room, move to another device, the moved-away device starts fresh, turn alerts, the your-turn
+# banner, and a rematch. Starts the servers stand-in on PORT and headless
 # copies, each with its own --data and --mm2-friend-profile, drives them with the command files beside this
 # script and prints pass/fail.
 # Usage: scripts/friend/run.sh   (env: PORT default 18797, OUT logs default /tmp/friend-run, ART build
@@ -34,26 +34,26 @@ same_boards()
 copy host
 send host host-invite.txt || exit 1
 LINK1=$(link_ids | head -1); LINK2=$(link_ids | tail -1); ID2=${LINK2##*/}
-job 18 "make an invite and copy its link" eval 'seen host "Link copied. Paste it to your friend." && [ "$LINK1" != "$LINK2" ]'
-job 19 "cancel an invite" seen host "No open invites"
+job "make an invite and copy its link" eval 'seen host "Link copied. Paste it to your friend." && [ "$LINK1" != "$LINK2" ]'
+job "cancel an invite" seen host "No open invites"
 
 copy guest
 send guest guest-launch.txt APPLINK="moonmail://friend/$ID2"
-job 23 "an invite link at launch opens the invitation" seen guest "invited you"
+job "an invite link at launch opens the invitation" seen guest "invited you"
 send guest guest-paste.txt LINK1="$LINK1" LINK2="$LINK2"
-job 20 "paste a link (and a wrong text) on the other copy" eval 'seen guest "That doesn'"'"'t look like" && seen guest "invited you"'
-job 21 "accept" eval '[ -n "$(state guest)" ] && seen guest "SAVED MATCH WITH"'
+job "paste a link (and a wrong text) on the other copy" eval 'seen guest "That doesn'"'"'t look like" && seen guest "invited you"'
+job "accept" eval '[ -n "$(state guest)" ] && seen guest "SAVED MATCH WITH"'
 send host host-own.txt LINK2="$LINK2"
 copy lost lost --mm2-friend-service http://127.0.0.1:9
 send lost lost-link.txt APPLINK="moonmail://friend/$ID2"; stop lost
 send guest guest-reopen.txt LINK2="$LINK2"
-job 22 "invite states" eval 'seen guest "No longer available" && seen host "This is your invite" && seen lost "couldn'"'"'t be opened" && seen guest "You'"'"'re in this match"'
+job "invite states" eval 'seen guest "No longer available" && seen host "This is your invite" && seen lost "couldn'"'"'t be opened" && seen guest "You'"'"'re in this match"'
 
 send host host-matches.txt
-job 24 "Your Matches lists the match and Resume opens it" eval '[ "$(match_id host)" = "$(match_id guest)" ] && seen host "Resume"'
+job "Your Matches lists the match and Resume opens it" eval '[ "$(match_id host)" = "$(match_id guest)" ] && seen host "Resume"'
 MATCH=$(match_id host)
 
-# Job 25: turns on both sides, the recap twice, then Skip.
+# Turns on both sides, the recap twice, then Skip.
 mover() { [ "$(state guest)" = "Ready" ] && echo guest || echo host; }
 other() { [ "$1" = host ] && echo guest || echo host; }
 ok=1
@@ -61,41 +61,41 @@ for how in recap recap skip; do
     a=$(mover); b=$(other "$a")
     send "$a" turn.txt && send "$b" "$how.txt" && send "$a" state.txt && send "$b" state.txt || { ok=0; break; }
 done
-job 25 "turns on both sides with the recap and Skip, same boards" \
+job "turns on both sides with the recap and Skip, same boards" \
     eval '[ $ok = 1 ] && same_boards 4 && grep -aq "RecapsSkipped = 1" "$OUT/$b.log"'
 
-# Jobs 30-31: the waiting side turns alerts on and waits in the lobby; the other side's turn
+# The waiting side turns alerts on and waits in the lobby; the other side's turn
 # brings the banner.
 a=$(mover); b=$(other "$a")
 send "$b" alerts.txt
-job 30 "the alert opt-in row" seen "$b" "Turn alerts are on for this device."
+job "the alert opt-in row" seen "$b" "Turn alerts are on for this device."
 send "$a" turn.txt && send "$b" banner.txt
-job 31 "the your-turn banner from a live update" eval 'seen "$b" "It'"'"'s your turn in a saved match" && [ "$(state "$b")" = Ready ]'
+job "the your-turn banner from a live update" eval 'seen "$b" "It'"'"'s your turn in a saved match" && [ "$(state "$b")" = Ready ]'
 
-# Job 26 from the match, then a rematch.
+# Quitting from the match, then a rematch.
 send "$b" quit-match.txt && send "$a" won.txt
-job 26a "quit a match from the match" eval 'seen "$b" "wins the route" && seen "$a" "wins the route"'
+job "quit a match from the match" eval 'seen "$b" "wins the route" && seen "$a" "wins the route"'
 send "$a" rematch-ask.txt && send "$b" rematch-open.txt CLICK='click "Rematch"' && send "$a" rematch-open.txt CLICK=
-job rematch "a rematch opens the next match on both sides" \
+job "a rematch opens the next match on both sides" \
     eval 'NEXT=$(match_id host); [ -n "$NEXT" ] && [ "$NEXT" != "$MATCH" ] && [ "$NEXT" = "$(match_id guest)" ]'
 
-# Job 26 from a row: the host quits the rematch on Your Matches.
+# Quitting from a row: the host quits the rematch on Your Matches.
 g=$(at guest)
 send host row-quit.txt && send guest won.txt
-job 26b "quit a match from a row" eval 'seen host "You quit the match with" && seen guest "wins the route" $g'
+job "quit a match from a row" eval 'seen host "You quit the match with" && seen guest "wins the route" $g'
 
-# Jobs 28-29: the host moves to a new device; the old one starts fresh.
+# The host moves to a new device; the old one starts fresh.
 send host transfer-code.txt
 CODE=$(grep -aoE "Code [A-Z0-9]{4}-[A-Z0-9]{4}" "$OUT/host.log" | tail -1 | cut -c6-)
 copy host2
 send host2 transfer-claim.txt CODE="$CODE"
-job 28 "move to another device" eval '[ -n "$CODE" ] && seen host2 "FINISHED · 2"'
+job "move to another device" eval '[ -n "$CODE" ] && seen host2 "FINISHED · 2"'
 send host revoked.txt
-job 29 "the moved-away device starts fresh" eval 'seen host "Start fresh" && seen host "No saved matches yet"'
+job "the moved-away device starts fresh" eval 'seen host "Start fresh" && seen host "No saved matches yet"'
 
-# Job 27: the moved host and the guest meet in a room; Start hands them a saved match.
+# The moved host and the guest meet in a room; Start hands them a saved match.
 send host2 room-host.txt
 ALIAS=$(grep -aA1 'label "Your room · 1/4"' "$OUT/host2.log" | tail -1 | grep -o 'label "[^"]*"' | cut -d'"' -f2)
 send guest room-join.txt ALIAS="$ALIAS" && send host2 room-start.txt && send guest room-saved.txt
-job 27 "a saved pair from a room" \
+job "a saved pair from a room" \
     eval 'ROOM=$(match_id host2); [ -n "$ROOM" ] && [ "$ROOM" != "$NEXT" ] && [ "$ROOM" = "$(match_id guest)" ]'

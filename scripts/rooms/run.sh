@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Room jobs between copies of the game (headless players, each with its own --data) and the servers
-# stand-in on a port of its own: 11 the online lobby, 12 join a listed room, 13 the host starts, a
-# networked turn, 14 teams of four, 15 reopen a room, 16 leaving ends the other side, 17 a room invite
-# link, 27 a saved pair from a room. Each copy reads the command files
+# stand-in on a port of its own: the online lobby, join a listed room, the host starts, a networked
+# turn, teams of four, reopen a room, leaving ends the other side, a room invite link, a saved pair
+# from a room. Each copy reads the command files
 # beside this script through a FIFO; the script waits for each file to finish, hands values from one
 # copy to another (room alias, invite link) and compares the boards. Prints PASS/FAIL per job.
 # Usage: scripts/rooms/run.sh [PORT]     (default 8791; logs and data under $OUT, default /tmp/mm2-rooms)
@@ -86,10 +86,10 @@ val() { grep "^$2 = " "$RUN/$1.log" | tail -n 1 | cut -d' ' -f3-; }
 pass() { echo "PASS $JOB"; }
 
 # a and b share one saved-match profile: two ticket holders who are different players would be
-# handed a saved match instead (job 27), and these jobs play the room's live match.
+# handed a saved match instead, and these jobs play the room's live match.
 start a --mm2-friend-profile "$RUN/ab.profile"
 
-JOB="job 11 online lobby"
+JOB="online lobby"
 step a open.txt
 ALIAS=$(grep -A1 'label "Your room · 1/4"' "$RUN/a.log" | tail -n 1 | grep -o 'label "[^"]*"' | cut -d'"' -f2)
 [ -n "$ALIAS" ] || fail "no room alias"
@@ -97,12 +97,12 @@ pass
 
 start b --mm2-friend-profile "$RUN/ab.profile"
 
-JOB="job 12 join a listed room"
+JOB="join a listed room"
 NOTE="Waiting for the host to start"
 step b join-list.txt
 pass
 
-JOB="job 13 host starts"
+JOB="host starts"
 PLAYERS=2
 feed a start.txt
 feed b playing.txt
@@ -134,12 +134,12 @@ done
 echo "  $X played turn 1; both boards at turn 2, shots $(val a MM2Duel.ShotsFired), terrain hash $(val a MM2Duel.FriendTerrainHash)"
 pass
 
-JOB="job 16 leaving ends the other side"
+JOB="leaving ends the other side"
 step b leave.txt
 step a ended.txt
 pass
 
-JOB="job 15 reopen a room"
+JOB="reopen a room"
 step a open.txt
 ALIAS=$(grep -A1 'label "Your room · 1/4"' "$RUN/a.log" | tail -n 1 | grep -o 'label "[^"]*"' | cut -d'"' -f2)
 step b join-list.txt
@@ -147,7 +147,7 @@ step a back.txt
 step b reopen.txt
 pass
 
-JOB="job 17 room invite link"
+JOB="room invite link"
 step a open.txt
 LINK=$(val a MM2OnlineSession.InviteLink | tr -d '"')
 [ -n "$LINK" ] || fail "no invite link"
@@ -155,7 +155,7 @@ echo "  link $LINK"
 step b link.txt
 pass
 
-JOB="job 14 teams of four"
+JOB="teams of four"
 start c
 start d
 PLAYERS=3; step c link.txt
@@ -175,7 +175,7 @@ for n in b c d; do feed $n ended.txt; done
 finish b c d
 pass
 
-JOB="job 27 saved pair from a room"
+JOB="saved pair from a room"
 # c and d are different saved-match players: the room hands them a saved match, not a live one.
 feed c open.txt
 finish c
