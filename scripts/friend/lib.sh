@@ -74,7 +74,7 @@ send()
 # line NAME: the newest log line of a copy matching a pattern.
 line() { grep -aE "$2" "$OUT/$1.log" | tail -1; }
 
-# job N TEXT CONDITION...: runs the condition and records pass or fail.
+# job TEXT CONDITION...: runs the condition and records pass or fail.
 job()
 {
     local what=$1; shift
